@@ -1,0 +1,114 @@
+// Stand-in for TextMeshPro (texts, font assets, the input field and their enums): only what this plug-in calls, in plain form.
+using System;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
+using UnityEngine.UI;
+
+namespace TMPro
+{
+    /// <summary>TextMeshPro's values: the low byte is the horizontal flag, the next bits the vertical one.</summary>
+    public enum TextAlignmentOptions
+    {
+        TopLeft = 257, Top = 258, TopRight = 260, TopJustified = 264, TopFlush = 272, TopGeoAligned = 288,
+        Left = 513, Center = 514, Right = 516, Justified = 520, Flush = 528, CenterGeoAligned = 544,
+        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, BottomJustified = 1032, BottomFlush = 1040, BottomGeoAligned = 1056,
+        BaselineLeft = 2049, Baseline = 2050, BaselineRight = 2052, BaselineJustified = 2056, BaselineFlush = 2064, BaselineGeoAligned = 2080,
+        MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100, MidlineJustified = 4104, MidlineFlush = 4112, MidlineGeoAligned = 4128,
+        CaplineLeft = 8193, Capline = 8194, CaplineRight = 8196, CaplineJustified = 8200, CaplineFlush = 8208, CaplineGeoAligned = 8224,
+        Converted = 65535,
+    }
+
+    [Flags]
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64, Superscript = 128, Subscript = 256, Highlight = 512 }
+
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+
+    public class TMP_FontAsset : ScriptableObject { }
+
+    public abstract class TMP_Text : MaskableGraphic
+    {
+        string textField = "";
+        public virtual string text { get => textField; set => textField = value ?? ""; }
+        public TMP_FontAsset font { get; set; }
+        public float fontSize { get; set; } = 36f;
+        public float fontSizeMin { get; set; } = 18f;
+        public float fontSizeMax { get; set; } = 72f;
+        public bool enableAutoSizing { get; set; }
+        public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
+        public FontStyles fontStyle { get; set; }
+        public bool enableWordWrapping { get; set; } = true;
+        public bool richText { get; set; } = true;
+        public TextOverflowModes overflowMode { get; set; }
+        public float characterSpacing { get; set; }
+    }
+
+    public class TextMeshProUGUI : TMP_Text { }
+
+    /// <summary>
+    /// The text entry: setting text (cut to characterLimit, one line for SingleLine) shows it in textComponent, hides the
+    /// placeholder when there is text and fires onValueChanged. Selecting or clicking the field focuses it from the next
+    /// LateUpdate; Return pressed while focused submits (onSubmit, onEndEdit) unless the line type keeps newlines; losing
+    /// the selection ends editing (onEndEdit).
+    /// </summary>
+    public class TMP_InputField : Selectable, IPointerClickHandler
+    {
+        public enum LineType { SingleLine = 0, MultiLineSubmit = 1, MultiLineNewline = 2 }
+        public class SubmitEvent : UnityEvent<string> { }
+        public class OnChangeEvent : UnityEvent<string> { }
+
+        string textField = "";
+        [NonSerialized] bool focused, activating;
+        public TMP_Text textComponent { get; set; }
+        public Graphic placeholder { get; set; }
+        public RectTransform textViewport { get; set; }
+        public LineType lineType { get; set; }
+        public int characterLimit { get; set; }
+        public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
+        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
+        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
+        public bool isFocused => focused;
+
+        public string text
+        {
+            get => textField;
+            set
+            {
+                var v = value ?? "";
+                if (lineType == LineType.SingleLine) v = v.Replace("\r", "").Replace("\n", "");
+                if (characterLimit > 0 && v.Length > characterLimit) v = v.Substring(0, characterLimit);
+                if (v == textField) return;
+                textField = v;
+                if (textComponent) textComponent.text = v;
+                if (placeholder) placeholder.enabled = v.Length == 0;
+                onValueChanged.Invoke(v);
+            }
+        }
+
+        public void ActivateInputField() { if (IsActive() && IsInteractable()) activating = true; }
+        public void DeactivateInputField(bool clearSelection = false)
+        {
+            activating = false;
+            if (!focused) return;
+            focused = false;
+            onEndEdit.Invoke(textField);
+        }
+
+        public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }
+        public override void OnDeselect(BaseEventData eventData) { DeactivateInputField(); base.OnDeselect(eventData); }
+        public virtual void OnPointerClick(PointerEventData eventData) { if (eventData.button == PointerEventData.InputButton.Left) ActivateInputField(); }
+
+        protected virtual void OnDisable() => DeactivateInputField();
+
+        protected virtual void LateUpdate()
+        {
+            if (activating) { activating = false; focused = true; return; }
+            if (!focused) return;
+            if (Input.GetKeyDown(KeyCode.Return) && lineType != LineType.MultiLineNewline)
+            {
+                onSubmit.Invoke(textField);
+                DeactivateInputField();
+            }
+        }
+    }
+}
