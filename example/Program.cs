@@ -66,6 +66,7 @@ static class Program
   hold <key> / release <key> hold a key down / let it go
   aim <x> <y> <z> | aim enemy  point the camera
   lobby / pick <survivor>    open character select / click a survivor's icon
+  skin <index>               pick the picked survivor's skin in the loadout (0 = default)
   run                        start a run with the picked survivor (the Ready button)
   spawn <body> [metres]      spawn a monster (e.g. LemurianBody) ahead of the player
   click <object> / rightclick <object> / hover <object>   click or hover a UI object by name
@@ -97,6 +98,7 @@ Anything else goes to the game's console (e.g. deadlock_store_buy extra_health, 
                 Click("SurvivorIcon (" + rest + ")", PointerEventData.InputButton.Left);
                 Console.WriteLine("Picked: " + (user.currentNetworkUser.GetSurvivorPreference()?.cachedName ?? "none"));
                 break;
+            case "skin": user.userProfile.loadout.bodyLoadoutManager.SetSkinIndex(user.currentNetworkUser.bodyIndexPreference, uint.Parse(rest)); break;
             case "run":
                 Run.Begin();
                 Console.WriteLine("Run started as " + user.cachedBody?.GetDisplayName() + ".");
@@ -112,7 +114,7 @@ Anything else goes to the game's console (e.g. deadlock_store_buy extra_health, 
             case "rightclick": Click(rest, PointerEventData.InputButton.Right); break;
             case "hover":
                 var target = Find(rest);
-                if (target) ExecuteEvents.ExecuteHierarchy(target, new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
+                for (var t = target ? target.transform : null; t; t = t.parent) ExecuteEvents.Execute(t.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
                 break;
             case "type":
                 var field = Find(parts[1])?.GetComponentInParent<TMP_InputField>();
@@ -159,7 +161,9 @@ Anything else goes to the game's console (e.g. deadlock_store_buy extra_health, 
     {
         var target = Find(name);
         if (!target) { Console.WriteLine("Nothing named " + name + " on screen."); return; }
-        ExecuteEvents.ExecuteHierarchy(target, new PointerEventData(EventSystem.current) { button = button }, ExecuteEvents.pointerClickHandler);
+        var data = new PointerEventData(EventSystem.current) { button = button };
+        ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerDownHandler);
+        ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerClickHandler);
     }
 
     static string Path(Transform t) => t.parent ? Path(t.parent) + "/" + t.name : t.name;

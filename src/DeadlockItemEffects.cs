@@ -97,8 +97,9 @@ namespace GalbeZa
                 // Only hits of at least three times the attacker's base damage qualify.
                 if (Has (inv, "mystic_burst") && damageInfo.damage >= attacker.damage * 3.0f) scale *= 1.25f;
             }
-            bool dot = (source & DamageSource.DOT) != 0;
-            scale *= DeadlockItemsMore.DamageScale(attacker, inv, __instance, damageInfo, primary, skilled, dot);
+            // Electric Punch hits are Hazard damage, as DeadlockItemsMore.OnServerDamage reads them.
+            bool punch = (source & DamageSource.Hazard) != 0;
+            scale *= DeadlockItemsMore.DamageScale(attacker, inv, __instance, damageInfo, primary, skilled, punch);
             // Bonuses stack multiplicatively. A primary crit on a target above 65% health scales
             // damage by 1.3 × 1.2 = 1.56.
             if (scale != 1.0f) damageInfo.damage *= scale;

@@ -129,7 +129,7 @@ namespace GalbeZa
         internal static ItemDef Souls;
         private static readonly HashSet<string> enabledBodies = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "JelxysSevenBody",
+            "BrilavikSevenBody",
         };
         private static bool commandsRegistered;
 

@@ -96,6 +96,24 @@ namespace GalbeZa
 			}
 		}
 		/// <summary>
+		/// One electrical zap, dealt where the server runs: the owner's damage at the given
+		/// position, crit rolled as above, tagged with the skill's damage source, then the game's
+		/// on-hit processing.
+		/// </summary>
+		internal static void Strike(CharacterBody owner, Vector3 position, HurtBox target, float damage, float procCoefficient, DamageSource source)
+		{
+			if (!owner || !target || !target.healthComponent) return;
+			var info = new DamageInfo { attacker = owner.gameObject, inflictor = owner.gameObject, position = position, damage = damage,
+				crit = Util.CheckRoll(owner.crit, owner.master), procCoefficient = procCoefficient, damageColorIndex = DamageColorIndex.Default,
+				damageType = new DamageTypeCombo { damageType = DamageType.Generic, damageTypeExtended = DamageTypeExtended.Electrical, damageSource = source } };
+			target.healthComponent.TakeDamage(info);
+			if (!info.rejected && procCoefficient > 0f && GlobalEventManager.instance)
+			{
+				GlobalEventManager.instance.OnHitEnemy(info, target.healthComponent.gameObject);
+				GlobalEventManager.instance.OnHitAll(info, target.healthComponent.gameObject);
+			}
+		}
+		/// <summary>
 		/// Nothing is spawned if the prefab fails to load.
 		/// </summary>
 		internal static void Pulse(Vector3 position, float scale)

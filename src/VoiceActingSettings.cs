@@ -337,7 +337,7 @@ namespace GalbeZa
         /// settings panel. The Audio tab's sfx slider is the last resort; there the toggle goes to the end of
         /// the row. A toggle that already sits in another row is moved.</summary>
         internal static void InjectToggle(string convar, string nameToken, string descToken,
-                                          Func<BaseConVar> make, string[] anchors)
+                                          Func<BaseConVar> make, params string[] anchors)
         {
             // Keyed by PanelKey, which is a Transform, so the cast to Component below succeeds.
             var rowsByPanel = new Dictionary<UnityEngine.Object, Tuple<BaseSettingsControl, int>>();

@@ -20,7 +20,7 @@ namespace RoR2
         public bool isChampion;
         public HurtBox mainHurtBox;
         public Transform coreTransform;
-        [NonSerialized] public BodyIndex bodyIndex = BodyIndex.None;
+        public BodyIndex bodyIndex = BodyIndex.None;
         [NonSerialized] public uint skinIndex;
         [NonSerialized] CharacterMaster masterField;
         [NonSerialized] bool statsDirty = true, sprinting;
@@ -88,6 +88,9 @@ namespace RoR2
         }
         internal void OnTakeDamage() { outOfDangerStopwatch = 0f; }
         internal void OnDealDamage() { outOfCombatStopwatch = 0f; }
+        /// <summary>Fires on the peer with authority when one of the body's skills starts.</summary>
+        public event Action<GenericSkill> onSkillActivatedAuthority;
+        public void OnSkillActivated(GenericSkill skill) => onSkillActivatedAuthority?.Invoke(skill);
 
         /// <summary>Base and level stats, then the buffs that change them, then sprint; skills get their scales reset before anything adds to them.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -257,6 +260,32 @@ namespace RoR2
         void OnDisable() => bullseyes.Remove(this);
     }
 
+    /// <summary>A hurtbox as a message carries it: its character's object and its place in the group.</summary>
+    public struct HurtBoxReference
+    {
+        public GameObject rootObject;
+        public byte hurtBoxIndexPlusOne;
+        public static HurtBoxReference FromHurtBox(HurtBox hurtBox)
+        {
+            if (!hurtBox || !hurtBox.healthComponent) return default;
+            var group = hurtBox.hurtBoxGroup;
+            return new HurtBoxReference { rootObject = hurtBox.healthComponent.gameObject, hurtBoxIndexPlusOne = (byte)(group ? Array.IndexOf(group.hurtBoxes, hurtBox) + 1 : 0) };
+        }
+        public HurtBox ResolveHurtBox()
+        {
+            var body = rootObject ? rootObject.GetComponent<CharacterBody>() : null;
+            var group = body && body.modelLocator && body.modelLocator.modelTransform ? body.modelLocator.modelTransform.GetComponent<HurtBoxGroup>() : null;
+            return group && hurtBoxIndexPlusOne > 0 && hurtBoxIndexPlusOne <= group.hurtBoxes.Length ? group.hurtBoxes[hurtBoxIndexPlusOne - 1] : body ? body.mainHurtBox : null;
+        }
+        public void Write(UnityEngine.Networking.NetworkWriter writer) { writer.Write(rootObject ? rootObject.GetInstanceID() : 0); writer.Write(hurtBoxIndexPlusOne); }
+        public void Read(UnityEngine.Networking.NetworkReader reader)
+        {
+            int id = reader.ReadInt32();
+            rootObject = GameObject.Live().FirstOrDefault(g => g.GetInstanceID() == id);
+            hurtBoxIndexPlusOne = reader.ReadByte();
+        }
+    }
+
     public class HurtBoxGroup : MonoBehaviour
     {
         public HurtBox[] hurtBoxes = new HurtBox[0];
@@ -401,6 +430,7 @@ namespace RoR2
     {
         public SkinDef[] skins = new SkinDef[0];
         [NonSerialized] public int currentSkinIndex = -1;
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public void ApplySkin(int skinIndex)
         {
             if (skinIndex < 0 || skinIndex >= skins.Length) return;

@@ -61,7 +61,7 @@ namespace RoR2
         public static event Action<DamageDealtMessage> onClientDamageNotified;
         public static event Action<DamageReport> onCharacterDeathGlobal;
         public static event Action<DamageInfo, GameObject> onHitEnemy;
-        void OnEnable() { if (!instance) instance = this; }
+        void OnEnable() => instance = this;
         void OnDisable() { if (instance == this) instance = null; }
         internal static void ServerDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
         internal static void ClientDamageNotified(DamageDealtMessage message) => onClientDamageNotified?.Invoke(message);
@@ -277,7 +277,7 @@ namespace RoR2.Orbs
     {
         public static OrbManager instance;
         readonly List<Orb> orbs = new List<Orb>();
-        void OnEnable() { if (!instance) instance = this; }
+        void OnEnable() => instance = this;
         void OnDisable() { if (instance == this) instance = null; }
         public void AddOrb(Orb orb) { orb.Begin(); orbs.Add(orb); }
         void FixedUpdate()

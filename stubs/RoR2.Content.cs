@@ -368,6 +368,7 @@ namespace RoR2
             var def = ScriptableObject.CreateInstance<SkillDef>();
             def.name = def.skillName = bodyName + slotName;
             def.skillNameToken = bodyName.ToUpperInvariant() + "_" + slotName.ToUpperInvariant() + "_NAME";
+            Language.english[def.skillNameToken] = slotName;
             def.activationState = new SerializableEntityStateType(state);
             def.activationStateMachineName = machine;
             def.baseRechargeInterval = cooldown;

@@ -135,6 +135,7 @@ namespace RoR2
     {
         public string name = "Player";
         public string survivorPreference = "Commando";
+        public readonly Loadout loadout = new Loadout();
         public bool HasUnlockable(UnlockableDef unlockableDef) => !unlockableDef;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public bool HasSurvivorUnlocked(SurvivorIndex survivorIndex)
@@ -214,14 +215,14 @@ namespace RoR2
         public static event Action<Run> onRunStartGlobal;
         void OnEnable() => instance = this;
         void OnDisable() { if (instance == this) instance = null; }
-        void OnDestroy() { if (sceneRoot) Destroy(sceneRoot); }
+        void OnDestroy() { if (sceneRoot) DestroyImmediate(sceneRoot); }
 
         /// <summary>Starts a run as the lobby does: each local player gets the survivor of its network user's preference.</summary>
         public static Run Begin()
         {
             var user = LocalUserManager.GetFirstLocalUser();
             var preference = user.currentNetworkUser.GetSurvivorPreference() ?? SurvivorCatalog.defaultSurvivor;
-            return Begin(preference.bodyPrefab);
+            return Begin(preference.bodyPrefab, user.userProfile.loadout.bodyLoadoutManager.GetSkinIndex(BodyCatalog.FindBodyIndex(preference.bodyPrefab.name)));
         }
 
         /// <summary>Starts a run with the local player in the given body (skin and loadout variants by slot name), as a test begins one.</summary>
@@ -242,9 +243,9 @@ namespace RoR2
         public static void End()
         {
             if (!instance) return;
-            var user = LocalUserManager.GetFirstLocalUser();
-            var master = user?.currentNetworkUser?.master;
-            if (master) { var body = master.GetBodyObject(); if (body) DestroyImmediate(body); DestroyImmediate(master.gameObject); }
+            // Every character of the run goes with it.
+            foreach (var body in FindObjectsOfType<CharacterBody>()) DestroyImmediate(body.gameObject);
+            foreach (var master in FindObjectsOfType<CharacterMaster>()) DestroyImmediate(master.gameObject);
             foreach (var hud in HUD.readOnlyInstanceList.ToArray()) if (hud) DestroyImmediate(hud.gameObject);
             DestroyImmediate(instance.gameObject);
             instance = null;

@@ -138,6 +138,7 @@ namespace RoR2
             if (def.beginSkillCooldownOnSkillEnd) { stateRunning = true; runningState = state; }
             var body = characterBody;
             if (body && def.cancelSprintingOnActivation) body.isSprinting = false;
+            if (body) body.OnSkillActivated(this);
             return true;
         }
         [NonSerialized] EntityState runningState;

@@ -133,7 +133,10 @@ namespace RoR2.UI
         public AllyCardManager allyCardManager;
         public EquipmentIcon[] equipmentIcons = new EquipmentIcon[0];
         [NonSerialized] public LocalUser localUserViewer;
-        [NonSerialized] public CharacterMaster targetMaster;
+        [NonSerialized] CharacterMaster targetMasterField;
+        /// <summary>Fires when a HUD gets a new master to watch.</summary>
+        public static event Action<HUD> onHudTargetChangedGlobal;
+        public CharacterMaster targetMaster { get => targetMasterField; set { if (targetMasterField == value) return; targetMasterField = value; onHudTargetChangedGlobal?.Invoke(this); } }
         public GameObject targetBodyObject => targetMaster ? targetMaster.GetBodyObject() : null;
         void OnEnable() => instances.Add(this);
         void OnDisable() => instances.Remove(this);
@@ -399,6 +402,8 @@ namespace RoR2.UI
             }
             var user = LocalUserManager.GetFirstLocalUser();
             user.currentNetworkUser.SetSurvivorPreferenceClient(user.userProfile.GetSurvivorPreference());
+            var mannequin = new GameObject("SurvivorMannequinSlot").AddComponent<SurvivorMannequinSlotController>();
+            mannequin.transform.SetParent(root.transform, false); mannequin.networkUser = user.currentNetworkUser;
             Language.english["CHARACTER_SELECT_READY"] = "Ready";
             UiBuild.Button(root.transform, "ReadyButton", "CHARACTER_SELECT_READY", () => Run.Begin());
             return controller;

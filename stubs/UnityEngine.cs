@@ -597,8 +597,10 @@ namespace UnityEngine
             Time.unscaledTimeField += FrameSeconds;
             Time.timeField += FrameSeconds * Time.timeScale;
             StartAll();
+            bool stepped = false;
             while (Time.fixedTimeField + Time.fixedDeltaTime <= Time.timeField + 1e-5f)
             {
+                stepped = true;
                 Time.fixedTimeField += Time.fixedDeltaTime;
                 Time.inFixed = true;
                 try { StartAll(); Call("FixedUpdate"); RunCoroutines("fixed"); }
@@ -610,7 +612,7 @@ namespace UnityEngine
             Call("LateUpdate");
             RenderStep?.Invoke();
             RunCoroutines("end");
-            Input.EndFrame();
+            Input.EndFrame(stepped);
             Tuple<Object, float>[] due;
             lock (gate) { due = doomed.Where(d => d.Item2 <= Time.timeField).ToArray(); foreach (var d in due) doomed.Remove(d); }
             foreach (var d in due) if (d.Item1) d.Item1.DestroyNow();
@@ -644,10 +646,13 @@ namespace UnityEngine
         public static void Hold(KeyCode key) { if (held.Add(key)) down.Add(key); }
         public static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
         public static void Press(KeyCode key) { Hold(key); pressed.Add(key); }
+        public static void ReleaseAll() { foreach (var k in held.ToArray()) Release(k); }
         static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
-        internal static void EndFrame()
+        /// <summary>A press is held until a fixed step has seen it, so physics-step input never misses it.</summary>
+        internal static void EndFrame(bool fixedStepped)
         {
             down.Clear(); up.Clear();
+            if (!fixedStepped) return;
             foreach (var k in pressed) if (held.Remove(k)) up.Add(k);
             pressed.Clear();
         }
