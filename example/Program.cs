@@ -27,6 +27,8 @@ static class Program
         // R2API's modules are plug-ins too: they load first, so others can depend on them.
         manager.AddComponent<R2API.PrefabPlugin>();
         manager.AddComponent<R2API.LanguagePlugin>();
+        // Other plug-ins the player installed, named in the start's arguments: only the ItemShare stand-in.
+        if (args.Contains("ItemShare", StringComparer.OrdinalIgnoreCase)) { Console.WriteLine("Loading [ItemShare 1.0.0]"); manager.AddComponent<ItemShare.ItemSharePlugin>(); }
         var plugins = Assembly.LoadFrom(System.IO.Path.Combine(folder, "Seven.dll")).GetTypes()
             .Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null).ToArray();
         if (plugins.Length == 0) Console.WriteLine("No plug-in found in Seven.dll.");
@@ -71,6 +73,7 @@ static class Program
   spawn <body> [metres]      spawn a monster (e.g. LemurianBody) ahead of the player
   click <object> / rightclick <object> / hover <object>   click or hover a UI object by name
   type <object> <text>       type into an input field (and submit it)
+  share <item>               share a held item as ItemShare does (start with the argument ItemShare)
   settings / closesettings   open or close the settings panel
   menu                       end the run and go back to the main menu
   show                       print what the screen holds
@@ -122,6 +125,7 @@ Anything else goes to the game's console (e.g. deadlock_store_buy extra_health, 
                 field.text = parts.Length > 2 ? line.Substring(line.IndexOf(parts[1]) + parts[1].Length).Trim() : "";
                 field.onSubmit.Invoke(field.text);
                 break;
+            case "share": ItemShare.ItemSharePlugin.Share(user.cachedBody, ItemCatalog.FindItemIndex(rest)); break;
             case "settings": SettingsPanelController.Open(); break;
             case "closesettings": SettingsPanelController.Close(); break;
             case "menu": Run.End(); break;
@@ -178,8 +182,8 @@ Anything else goes to the game's console (e.g. deadlock_store_buy extra_health, 
         if (!body) return;
         var hc = body.healthComponent;
         Console.WriteLine($"  body {body.name}: health {hc.health:0.#}/{hc.fullHealth:0.#}, shield {hc.shield:0.#}, barrier {hc.barrier:0.#}, position {body.transform.position}, level {body.level}");
-        for (int i = 0; i < BuffCatalog.buffCount; i++)
-            if (body.GetBuffCount((BuffIndex)i) > 0) Console.WriteLine("  buff " + BuffCatalog.GetBuffDef((BuffIndex)i).name + " x" + body.GetBuffCount((BuffIndex)i));
+        Console.WriteLine($"  stats damage {body.damage:0.##}, attack speed {body.attackSpeed:0.##}, crit {body.crit:0.#}%, armor {body.armor:0.#}, move speed {body.moveSpeed:0.##}, regen {body.regen:0.##}/s, jumps {body.maxJumpCount}");
+        Buffs(body, "  buff ");
         foreach (var skill in body.GetComponents<GenericSkill>())
             Console.WriteLine($"  skill {skill.skillName}: {Language.GetString(skill.skillDef?.skillNameToken)} {skill.stock}/{skill.maxStock}" + (skill.cooldownRemaining > 0f ? $" ({skill.cooldownRemaining:0.0}s)" : ""));
         for (int i = 0; i < ItemCatalog.itemCount; i++)
@@ -187,6 +191,17 @@ Anything else goes to the game's console (e.g. deadlock_store_buy extra_health, 
         foreach (var machine in body.GetComponents<EntityStateMachine>())
             Console.WriteLine("  state " + machine.customName + ": " + machine.state?.GetType().Name);
         foreach (var monster in HurtBox.readOnlyBullseyesList.Where(h => h && h.teamIndex == TeamIndex.Monster).Select(h => h.healthComponent).Distinct())
+        {
             Console.WriteLine($"  enemy {monster.name}: health {monster.health:0.#}/{monster.fullHealth:0.#} at {monster.transform.position}");
+            Buffs(monster.body, "    buff ");
+        }
+        foreach (var pickup in GenericPickupController.readOnlyInstancesList)
+            Console.WriteLine("  pickup " + pickup.pickupIndex + " at " + pickup.transform.position);
+    }
+
+    static void Buffs(CharacterBody body, string prefix)
+    {
+        for (int i = 0; i < BuffCatalog.buffCount; i++)
+            if (body.GetBuffCount((BuffIndex)i) > 0) Console.WriteLine(prefix + BuffCatalog.GetBuffDef((BuffIndex)i).name + " x" + body.GetBuffCount((BuffIndex)i));
     }
 }

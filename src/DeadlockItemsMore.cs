@@ -155,7 +155,7 @@ namespace GalbeZa
                 {
                     // The victim is pre-listed as bounced so the chain starts from it toward
                     // someone else. If no other target is within 13 units, no orb is sent.
-                    LightningOrb orb = new LightningOrb { attacker = attacker.gameObject, origin = report.damageInfo.position, target = victimBody.mainHurtBox, damageValue = report.damageDealt * .5f, isCrit = false, teamIndex = attacker.teamComponent.teamIndex, procCoefficient = .25f, procChainMask = report.damageInfo.procChainMask, lightningType = LightningOrb.LightningType.Ukulele, damageColorIndex = DamageColorIndex.Item, bouncesRemaining = 2, range = 13, targetsToFindPerBounce = 1, damageCoefficientPerBounce = 1, bouncedObjects = new List<HealthComponent> { victimBody.healthComponent } };
+                    LightningOrb orb = new LightningOrb { attacker = attacker.gameObject, origin = report.damageInfo.position, target = victimBody.mainHurtBox, damageValue = report.damageDealt * .5f, isCrit = false, teamIndex = attacker.teamComponent.teamIndex, procCoefficient = .25f, procChainMask = report.damageInfo.procChainMask, lightningType = LightningOrb.LightningType.Ukulele, damageColorIndex = DamageColorIndex.Item, bouncesRemaining = 1, range = 13, targetsToFindPerBounce = 1, damageCoefficientPerBounce = 1, bouncedObjects = new List<HealthComponent> { victimBody.healthComponent } };
                     HurtBox next = orb.PickNextTarget(victimBody.corePosition);
                     if (next) { orb.target = next; OrbManager.instance.AddOrb(orb); }
                 }

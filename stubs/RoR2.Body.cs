@@ -122,7 +122,6 @@ namespace RoR2
                 foreach (var s in GetComponents<GenericSkill>()) { s.cooldownScale = 1f; s.SetBonusStockFromBody(0); }
             var hc = healthComponent;
             if (hc && oldMax > 0f && maxHealth > oldMax) hc.health += maxHealth - oldMax;
-            if (hc) hc.health = Mathf.Min(hc.health, maxHealth);
         }
 
         int Index(BuffIndex b) { if ((int)b >= buffs.Length) Array.Resize(ref buffs, Math.Max(BuffCatalog.buffCount, (int)b + 1)); return (int)b; }
@@ -194,6 +193,8 @@ namespace RoR2
         void FixedUpdate()
         {
             if (!alive || !body) return;
+            // A maximum lowered since the last step (an item sold, a buff ended) caps the health now.
+            health = Mathf.Min(health, fullHealth);
             float dt = Time.fixedDeltaTime;
             if (barrier > 0f) barrier = Mathf.Max(0f, barrier - fullBarrier / 30f * dt);
             if (body.regen > 0f && health < fullHealth) Heal(body.regen * dt, default, false);

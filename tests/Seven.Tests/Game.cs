@@ -34,6 +34,8 @@ public sealed class Game
         Object.DontDestroyOnLoad(manager);
         manager.AddComponent<R2API.PrefabPlugin>();
         manager.AddComponent<R2API.LanguagePlugin>();
+        // An item-sharing plug-in beside it, so the shop's ItemShare guard is on.
+        manager.AddComponent<ItemShare.ItemSharePlugin>();
         manager.AddComponent<SevenPlugin>();
         RoR2Application.Boot();
         for (int i = 0; i < 600 && !RoR2Application.loaded; i++) Engine.Frame();
