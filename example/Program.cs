@@ -71,6 +71,7 @@ static class Program
   skin <index>               pick the picked survivor's skin in the loadout (0 = default)
   run                        start a run with the picked survivor (the Ready button)
   spawn <body> [metres]      spawn a monster (e.g. LemurianBody) ahead of the player
+  ally <body> [metres]       spawn an ally (e.g. CommandoBody) ahead of the player
   click <object> / rightclick <object> / hover <object>   click or hover a UI object by name
   type <object> <text>       type into an input field (and submit it)
   share <item>               share a held item as ItemShare does (start with the argument ItemShare)
@@ -107,11 +108,13 @@ Anything else goes to the game's console (e.g. deadlock_store_buy extra_health, 
                 Console.WriteLine("Run started as " + user.cachedBody?.GetDisplayName() + ".");
                 break;
             case "spawn":
+            case "ally":
                 if (!Run.instance || !user.cachedBody) { Console.WriteLine("No run."); break; }
                 float distance = parts.Length > 2 ? float.Parse(parts[2], System.Globalization.CultureInfo.InvariantCulture) : 8f;
                 var at = user.cachedBody.transform.position + Flat(user.cameraRigController.aimDirection) * distance;
-                var monster = Run.instance.SpawnMonster(parts[1], at);
-                Console.WriteLine(monster ? "Spawned " + monster.GetDisplayName() + " at " + at + "." : "No body named " + parts[1] + ".");
+                bool ally = parts[0].ToLowerInvariant() == "ally";
+                var spawned = ally ? Run.instance.SpawnAlly(parts[1], at) : Run.instance.SpawnMonster(parts[1], at);
+                Console.WriteLine(spawned ? (ally ? "Ally " : "Spawned ") + spawned.GetDisplayName() + " at " + at + "." : "No body named " + parts[1] + ".");
                 break;
             case "click": Click(rest, PointerEventData.InputButton.Left); break;
             case "rightclick": Click(rest, PointerEventData.InputButton.Right); break;
@@ -174,14 +177,17 @@ Anything else goes to the game's console (e.g. deadlock_store_buy extra_health, 
 
     static void Show(LocalUser user)
     {
-        foreach (var text in UnityEngine.Object.FindObjectsOfType<TMP_Text>().Where(t => t.isActiveAndEnabled && !string.IsNullOrWhiteSpace(t.text)))
+        // Texts faded out by a canvas group are not seen; the settings rows print as rows, in panel order.
+        foreach (var text in UnityEngine.Object.FindObjectsOfType<TMP_Text>().Where(t => t.isActiveAndEnabled && !string.IsNullOrWhiteSpace(t.text)
+                     && !t.GetComponentInParent<BaseSettingsControl>() && t.GetComponentsInParent<CanvasGroup>().All(g => g.alpha > 0f)))
             Console.WriteLine("  [" + Path(text.transform) + "] " + text.text.Replace("\n", " | "));
-        foreach (var control in UnityEngine.Object.FindObjectsOfType<BaseSettingsControl>())
-            Console.WriteLine("  setting " + control.settingName + " = " + control.GetCurrentValue());
+        foreach (var control in UnityEngine.Object.FindObjectsOfType<SettingsPanelController>().SelectMany(p => p.GetComponentsInChildren<BaseSettingsControl>()))
+            Console.WriteLine($"  setting {control.GetComponentsInParent<Transform>().First(t => t.name.StartsWith("SettingsSubPanel, ")).name.Substring(18)} / "
+                + $"{Language.GetString(control.nameToken)}: {control.valueText?.text}  ({control.settingName} {control.GetCurrentValue()})");
         var body = user.cachedBody;
         if (!body) return;
         var hc = body.healthComponent;
-        Console.WriteLine($"  body {body.name}: health {hc.health:0.#}/{hc.fullHealth:0.#}, shield {hc.shield:0.#}, barrier {hc.barrier:0.#}, position {body.transform.position}, level {body.level}");
+        Console.WriteLine($"  body {body.name}: health {hc.health:0.#}/{hc.fullHealth:0.#}, shield {hc.shield:0.#}, barrier {hc.barrier:0.#}, position {body.transform.position}, level {body.level}" + (body.isSprinting ? ", sprinting" : ""));
         Console.WriteLine($"  stats damage {body.damage:0.##}, attack speed {body.attackSpeed:0.##}, crit {body.crit:0.#}%, armor {body.armor:0.#}, move speed {body.moveSpeed:0.##}, regen {body.regen:0.##}/s, jumps {body.maxJumpCount}");
         Buffs(body, "  buff ");
         foreach (var skill in body.GetComponents<GenericSkill>())

@@ -275,7 +275,10 @@ namespace RoR2
         }
 
         /// <summary>Spawns a monster of the given body at the place given, on the monster team.</summary>
-        public CharacterBody SpawnMonster(string bodyName, Vector3 position)
+        public CharacterBody SpawnMonster(string bodyName, Vector3 position) => Spawn(bodyName, position, TeamIndex.Monster);
+        /// <summary>Spawns an AI ally of the given body at the place given, on the player team.</summary>
+        public CharacterBody SpawnAlly(string bodyName, Vector3 position) => Spawn(bodyName, position, TeamIndex.Player);
+        CharacterBody Spawn(string bodyName, Vector3 position, TeamIndex team)
         {
             var bodyPrefab = BodyCatalog.FindBodyPrefab(bodyName);
             if (!bodyPrefab) return null;
@@ -284,7 +287,7 @@ namespace RoR2
             var masterObject = Instantiate(masterPrefab);
             masterObject.transform.SetParent(sceneRoot.transform);
             var master = masterObject.GetComponent<CharacterMaster>();
-            master.bodyPrefab = bodyPrefab; master.teamIndex = TeamIndex.Monster;
+            master.bodyPrefab = bodyPrefab; master.teamIndex = team;
             return master.SpawnBody(position, Quaternion.LookRotation(-position.normalized == Vector3.zero ? Vector3.back : -new Vector3(position.x, 0, position.z).normalized));
         }
     }
