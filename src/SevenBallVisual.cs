@@ -275,8 +275,9 @@ namespace GalbeZa
             // own ground rather than with the ball.
             ground = Quad("SevenBallGround", groundMat, Dome * 2f, out groundMesh);
             // Passing true keeps the world pose. Because the decal is no longer a child, OnDestroy
-            // has to remove it separately.
+            // has to remove it separately, and the ball's SevenSkinFx does not reach it.
             ground.SetParent(null, true);
+            SevenSkinFx.Attach(ground.gameObject, ball ? ball.skin : 0, 0.55f);
             // The decal stays hidden until Ground finds a surface.
             ground.gameObject.SetActive(false);
 
@@ -472,6 +473,9 @@ namespace GalbeZa
                 }
 
             float fade = ball ? ball.Fade : 1f;
+            // Cameras cull after SevenSkinFx's LateUpdate, so the colours written here take the
+            // skin themselves.
+            int skin = ball ? ball.skin : 0;
             for (int i = 0; i < dome.normals.Length; i++)
             {
                 Vector3 n = dome.normals[i];
@@ -495,7 +499,7 @@ namespace GalbeZa
                 Color c = Color.Lerp(new Color(1f, 0.56f, 0.24f),
                                      new Color(0.30f, 0.10f, 0.025f), h);
                 c.a = (0.035f + t * 0.22f + h * h * 0.5f) * fade;
-                dome.colors[i] = c;
+                dome.colors[i] = SevenSkins.Map(c, skin, 0.55f);
             }
             dome.mesh.colors = dome.colors;
 
@@ -505,7 +509,7 @@ namespace GalbeZa
                 // A single view direction from the centre is used for the whole core. The rim runs
                 // from alpha 0.45 face-on to 1.0 at the edge.
                 float f = 1f - Mathf.Abs(Vector3.Dot(core.normals[i], viewDir));
-                core.colors[i] = new Color(1f, 0.62f, 0.30f, (0.45f + f * 0.55f) * fade);
+                core.colors[i] = SevenSkins.Map(new Color(1f, 0.62f, 0.30f, (0.45f + f * 0.55f) * fade), skin, 0.55f);
             }
             core.mesh.colors = core.colors;
         }

@@ -236,6 +236,16 @@ namespace GalbeZa
             return go.transform;
         }
 
+        /// <summary>
+        /// Unparents a part into world space. The SevenSkinFx on this object reaches only its
+        /// children, so the part gets its own.
+        /// </summary>
+        private void Detach(Transform part)
+        {
+            part.SetParent(null, true);
+            SevenSkinFx.Attach(part.gameObject, SevenSkins.SkinOf(body), 0f);
+        }
+
         private LineRenderer Line(string name, Material mat, int points, bool loop)
         {
             GameObject go = new GameObject(name);
@@ -316,7 +326,7 @@ namespace GalbeZa
             halo = Quad("SevenStormHalo", haloMat, 1f, out haloMesh);
             // Unparented so the halo is not carried along by this transform; Cleanup destroys it
             // explicitly.
-            halo.SetParent(null, true); // orientation is driven in world space
+            Detach(halo); // orientation is driven in world space
 
             skyBolt = Line("SevenStormSkyBolt", boltMat, 6, false);
             skyBolt.widthMultiplier = 0.5f;
@@ -326,7 +336,7 @@ namespace GalbeZa
             {
                 // The 12 slots cycle through the four arc textures, three slots per texture.
                 Transform t = Quad("SevenStormRingArc" + i, arcWhite[i % 4], 1f, out Mesh mesh);
-                t.SetParent(null, true);
+                Detach(t);
                 t.gameObject.SetActive(false);
                 ringArcs[i] = new Spark { t = t, mesh = mesh, life = -1f, index = i % 4 };
             }
@@ -538,7 +548,7 @@ namespace GalbeZa
             {
                 Tether t = new Tether { line = Line("SevenStormDraw" + tethers.Count, boltMat, 6, false) };
                 t.end = Quad("SevenStormDrawEnd", glowMat, 0.5f, out t.endMesh, null);
-                t.end.SetParent(null, true);
+                Detach(t.end);
                 tethers.Add(t);
             }
             // Beams from the chest to each target, pulsing brighter at every tick.
