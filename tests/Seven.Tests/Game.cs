@@ -53,18 +53,34 @@ public sealed class Game
         return LocalUserManager.GetFirstLocalUser().cachedBody;
     }
 
-    public static CharacterBody PlaySeven(uint skin = 0, Dictionary<string, int> variants = null) => Play(SevenPrefab, skin, variants);
+    /// <summary>Seven as above; crits are rolled, so this Seven never crits unless a test raises its crit.</summary>
+    public static CharacterBody PlaySeven(uint skin = 0, Dictionary<string, int> variants = null)
+    {
+        var body = Play(SevenPrefab, skin, variants);
+        body.baseCrit = 0f;
+        body.RecalculateStats();
+        return body;
+    }
 
-    /// <summary>A Lemurian the given distance straight ahead of the player.</summary>
-    public static CharacterBody Monster(float distance = 8f, float sideways = 0f)
+    /// <summary>A Lemurian the given distance straight ahead of the player, with the given health if any.</summary>
+    public static CharacterBody Monster(float distance = 8f, float sideways = 0f, float health = 0f)
     {
         var monster = Run.instance.SpawnMonster("LemurianBody", new Vector3(sideways, 0f, distance));
         // No regeneration, so the damage a test deals stays readable in its health.
         monster.baseRegen = monster.levelRegen = 0f;
+        if (health > 0f) monster.baseMaxHealth = health;
         monster.RecalculateStats();
+        monster.healthComponent.health = monster.maxHealth;
         Engine.Frames(2);
         return monster;
     }
+
+    /// <summary>A key pressed for a moment: long enough for the physics step that reads skill keys.</summary>
+    public static void Tap(KeyCode key) { Input.Press(key); Engine.Frames(3); }
+
+    public static void Console(string line) { RoR2.Console.instance.SubmitCmd(LocalUserManager.GetFirstLocalUser().currentNetworkUser, line); Engine.Frame(); }
+
+    public static float Hue(Color c) { Color.RGBToHSV(c, out float h, out _, out _); return h; }
 }
 
 [CollectionDefinition("Game")]

@@ -13,7 +13,6 @@ namespace Seven.Tests;
 [Collection("Game")]
 public class HudTests
 {
-    static void Console(string line) { RoR2.Console.instance.SubmitCmd(null, line); Engine.Frame(); }
 
     static Transform HealthHud => GameObject.Find("SevenHealthHud").transform;
 
@@ -39,13 +38,13 @@ public class HudTests
         Assert.StartsWith(Mathf.CeilToInt(hc.health) + "/ ", Number);
         Assert.EndsWith("hud/portrait_card_critical.png", Portrait);
 
-        Console("seven_deadlock_health_bar 0");
+        Game.Console("seven_deadlock_health_bar 0");
         try
         {
             Assert.True(hud.healthBar.gameObject.activeSelf);
             Assert.False(root.gameObject.activeSelf);
         }
-        finally { Console("seven_deadlock_health_bar 1"); }
+        finally { Game.Console("seven_deadlock_health_bar 1"); }
     }
 
     [Fact]
@@ -87,13 +86,13 @@ public class HudTests
         Engine.Frames(2);
         Assert.True(row.Find("Critical").gameObject.activeSelf);
 
-        Console("seven_deadlock_cards 0");
+        Game.Console("seven_deadlock_cards 0");
         try
         {
             Assert.False(row.parent.gameObject.activeSelf);
             Assert.Equal(1f, vanilla.GetComponent<CanvasGroup>().alpha);
         }
-        finally { Console("seven_deadlock_cards 1"); }
+        finally { Game.Console("seven_deadlock_cards 1"); }
     }
 
     [Fact]
@@ -137,14 +136,14 @@ public class HudTests
             Assert.Contains("Enabled = false", File.ReadAllText(voiceCfg));
             Assert.Equal(0f, VoiceActingSettings.EffectiveVolume);
 
-            Console("voice_acting_enabled 1");
-            Console("voice_acting_volume 50");
+            Game.Console("voice_acting_enabled 1");
+            Game.Console("voice_acting_volume 50");
             Assert.Equal(0.5f, VoiceActingSettings.EffectiveVolume);
         }
         finally
         {
-            foreach (var convar in new[] { "seven_deadlock_health_bar", "seven_deadlock_cards", "seven_auto_sprint", "voice_acting_enabled" }) Console(convar + " 1");
-            Console("voice_acting_volume 100");
+            foreach (var convar in new[] { "seven_deadlock_health_bar", "seven_deadlock_cards", "seven_auto_sprint", "voice_acting_enabled" }) Game.Console(convar + " 1");
+            Game.Console("voice_acting_volume 100");
             SettingsPanelController.Close();
         }
     }

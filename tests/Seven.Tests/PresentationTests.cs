@@ -34,10 +34,8 @@ public class PresentationTests
         return length;
     }
 
-    static void Tap(KeyCode key) { Input.Press(key); Engine.Frames(3); }
     static GalbeZaelAnimator Animator(CharacterBody body) => body.modelLocator.modelTransform.GetComponentInChildren<GalbeZaelAnimator>();
     static Transform Node(GalbeZaelAnimator animator, string name) => animator.nodes.Single(n => n.name == name);
-    static float Hue(Color c) { Color.RGBToHSV(c, out float h, out _, out _); return h; }
 
     /// <summary>Every light and vertex colour of the effect has taken the skin's hue.</summary>
     static void AssertViolet(Component effect)
@@ -46,7 +44,7 @@ public class PresentationTests
         var colours = effect.GetComponentsInChildren<Light>().Select(l => l.color)
             .Concat(effect.GetComponentsInChildren<MeshFilter>().SelectMany(m => m.sharedMesh.colors)).ToArray();
         Assert.NotEmpty(colours);
-        Assert.All(colours, c => Assert.Equal(Violet, Hue(c), 2));
+        Assert.All(colours, c => Assert.Equal(Violet, Game.Hue(c), 2));
     }
 
     [Fact]
@@ -71,7 +69,7 @@ public class PresentationTests
         Engine.Seconds(0.4f);
         Assert.True(pelvis.localPosition.y > 0.96f, "run " + pelvis.localPosition.y);
         Input.Release(KeyCode.W);
-        Tap(KeyCode.LeftShift);
+        Game.Tap(KeyCode.LeftShift);
         Engine.Seconds(0.2f);
         Assert.True(pelvis.localPosition.y < 0.92f, "dash " + pelvis.localPosition.y);
 
@@ -114,9 +112,9 @@ public class PresentationTests
         var flash = new ParticleSystem.Particle[8];
         int puffs = muzzle.GetComponentInChildren<ParticleSystem>().GetParticles(flash, 8);
         Assert.True(puffs > 0);
-        Assert.All(flash.Take(puffs), p => Assert.Equal(Violet, Hue(p.startColor), 2));
+        Assert.All(flash.Take(puffs), p => Assert.Equal(Violet, Game.Hue(p.startColor), 2));
 
-        Tap(KeyCode.Mouse1);
+        Game.Tap(KeyCode.Mouse1);
         AssertViolet(Object.FindObjectOfType<SevenBallVisual>());
         Engine.Seconds(5f);
         Input.Hold(KeyCode.R);
@@ -126,7 +124,7 @@ public class PresentationTests
         AssertViolet(GameObject.Find("SevenStormHalo").transform);
         Input.Release(KeyCode.R);
         Engine.Frames(2);
-        Tap(KeyCode.R);
+        Game.Tap(KeyCode.R);
         Input.Hold(KeyCode.W);
         Engine.Frames(3);
         Input.Hold(KeyCode.LeftShift);
@@ -134,9 +132,9 @@ public class PresentationTests
         AssertViolet(Object.FindObjectOfType<SevenSlideEffects>());
         Input.ReleaseAll();
         Engine.Seconds(1f);
-        Tap(KeyCode.Space);
+        Game.Tap(KeyCode.Space);
         Engine.Seconds(0.2f);
-        Tap(KeyCode.Space);
+        Game.Tap(KeyCode.Space);
         AssertViolet(Object.FindObjectOfType<SevenAirJumpEffect>());
         Engine.Seconds(1f);
         Input.Hold(KeyCode.Q);
@@ -194,9 +192,9 @@ public class PresentationTests
     public void SoundsReachTheDeviceAndALoopStreamsUntilItsObjectGoes()
     {
         Game.PlaySeven();
-        Assert.Equal(3 * Pcm, Written(() => { Tap(KeyCode.Mouse0); Engine.Seconds(0.5f); }));
+        Assert.Equal(3 * Pcm, Written(() => { Game.Tap(KeyCode.Mouse0); Engine.Seconds(0.5f); }));
         // The Lightning Ball hums for as long as it flies.
-        Tap(KeyCode.Mouse1);
+        Game.Tap(KeyCode.Mouse1);
         Assert.True(Written(() => { Thread.Sleep(120); Engine.Frame(); }) > 0);
         Engine.Seconds(5f);
         Assert.Empty(Object.FindObjectsOfType<SevenLightningBall>());

@@ -9,28 +9,11 @@ using Xunit;
 
 namespace Seven.Tests;
 
-/// <summary>Seven's jobs in a run: the content the plug-in registers, then each skill from its key.</summary>
+/// <summary>Seven's jobs in a run: the content the plug-in registers, then each skill and its state from its key.</summary>
 [Collection("Game")]
 public class SevenJobTests
 {
-    static CharacterBody Seven(Dictionary<string, int> variants = null)
-    {
-        var body = Game.PlaySeven(0, variants);
-        body.baseCrit = 0f;
-        body.RecalculateStats();
-        return body;
-    }
 
-    static void Tap(KeyCode key) { Input.Press(key); Engine.Frames(3); }
-
-    static CharacterBody Tank(float distance, float sideways = 0f)
-    {
-        var monster = Game.Monster(distance, sideways);
-        monster.baseMaxHealth = 5000f;
-        monster.RecalculateStats();
-        monster.healthComponent.health = 5000f;
-        return monster;
-    }
 
     [Fact]
     public void ContentRegistersSeven()
@@ -54,8 +37,8 @@ public class SevenJobTests
     [Fact]
     public void BurstFireShootsThreeRoundsOfEightyPercentABurst()
     {
-        var body = Seven();
-        var monster = Tank(10f);
+        var body = Game.PlaySeven();
+        var monster = Game.Monster(10f, 0f, 5000f);
         Input.Hold(KeyCode.Mouse0);
         Engine.Seconds(0.5f);
         Input.Release(KeyCode.Mouse0);
@@ -67,7 +50,7 @@ public class SevenJobTests
     [Fact]
     public void SlideSpeedsUpAndAJumpKeepsItsMomentum()
     {
-        var body = Seven(new Dictionary<string, int> { ["UTILITY"] = 2 });
+        var body = Game.PlaySeven(0, new Dictionary<string, int> { ["UTILITY"] = 2 });
         Input.Hold(KeyCode.W);
         Engine.Frames(3);
         Input.Hold(KeyCode.LeftShift);
@@ -75,7 +58,7 @@ public class SevenJobTests
         Assert.IsType<SevenSlide>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state);
         float sprint = body.moveSpeed * body.sprintingSpeedMultiplier;
         Assert.True(body.characterMotor.velocity.magnitude > 2f * sprint);
-        Tap(KeyCode.Space);
+        Game.Tap(KeyCode.Space);
         Assert.NotNull(body.GetComponent<SevenSlideMomentum>());
         var v = body.characterMotor.velocity;
         Assert.True(v.y > 0f && new Vector3(v.x, 0f, v.z).magnitude > 1.5f * sprint);
@@ -85,10 +68,10 @@ public class SevenJobTests
     [Fact]
     public void ElectricPunchHitsLightAndHeavyOnItsOwnCooldownAndTakesTheEquipmentKey()
     {
-        var body = Seven(new Dictionary<string, int> { [SevenPunch.SlotName] = 1 });
+        var body = Game.PlaySeven(0, new Dictionary<string, int> { [SevenPunch.SlotName] = 1 });
         body.equipmentSlot.equipmentIndex = 0;
-        var monster = Tank(1.8f);
-        Tap(KeyCode.Q);
+        var monster = Game.Monster(1.8f, 0f, 5000f);
+        Game.Tap(KeyCode.Q);
         Engine.Seconds(0.4f);
         Assert.Equal(5000f - 3.5f * body.damage, monster.healthComponent.health, 2);
         Assert.True(body.GetComponent<SevenPunchInput>().Remaining > 1f);
@@ -108,9 +91,9 @@ public class SevenJobTests
     [Fact]
     public void PowerSurgeAddsDamageAndCritChainsPrimaryHitsAndEndsAfterThirtySeconds()
     {
-        var body = Seven();
-        var target = Tank(10f);
-        var other = Tank(10f, 3f);
+        var body = Game.PlaySeven();
+        var target = Game.Monster(10f, 0f, 5000f);
+        var other = Game.Monster(10f, 3f, 5000f);
         float damage = body.damage;
         // 240 electrical ability damage fills the meter at a damage stat of 12.
         for (int i = 0; i < 2; i++) Electricity.Strike(body, body.corePosition, target.mainHurtBox, 120f, 0f, DamageSource.Secondary);
@@ -132,15 +115,94 @@ public class SevenJobTests
     [Fact]
     public void TheSecondJumpIsPresentedAsAnAirJump()
     {
-        var body = Seven();
+        var body = Game.PlaySeven();
         Assert.Equal(2, body.maxJumpCount);
-        Tap(KeyCode.Space);
+        Game.Tap(KeyCode.Space);
         Engine.Seconds(0.2f);
-        Tap(KeyCode.Space);
+        Game.Tap(KeyCode.Space);
         Engine.Frames(2);
         Assert.Equal(2, body.characterMotor.jumpCount);
         Assert.NotNull(Object.FindObjectOfType<SevenAirJumpEffect>());
-        Tap(KeyCode.Space);
+        Game.Tap(KeyCode.Space);
         Assert.Equal(2, body.characterMotor.jumpCount);
+    }
+
+    [Fact]
+    public void LightningBallLaunchesAndZapsAnEnemyInItsZone()
+    {
+        var body = Game.PlaySeven();
+        var monster = Game.Monster(10f);
+        float before = monster.healthComponent.health;
+        Game.Tap(KeyCode.Mouse1);
+        Assert.Single(Object.FindObjectsOfType<SevenLightningBall>());
+        Assert.Equal(1, body.skillLocator.secondary.stock);
+        Engine.Seconds(1.5f);
+        // Each zap is the owner's damage (12), four a second once the ball reaches the enemy.
+        float dealt = before - monster.healthComponent.health;
+        Assert.True(dealt >= 24f && dealt % 12f < 0.01f, "dealt " + dealt);
+    }
+
+    [Fact]
+    public void StaticChargeRefundsAMissAndDetonatesAHitAfterTwoSeconds()
+    {
+        var body = Game.PlaySeven(0, new Dictionary<string, int> { ["UTILITY"] = 1 });
+        Assert.IsType<StaticCharge>(EntityStates.EntityState.Instantiate(body.skillLocator.utility.skillDef.activationState));
+        Game.Tap(KeyCode.LeftShift);
+        Engine.Frames(2);
+        Assert.Equal(1, body.skillLocator.utility.stock);
+
+        var monster = Game.Monster(20f);
+        Game.Tap(KeyCode.LeftShift);
+        Assert.Equal(0, body.skillLocator.utility.stock);
+        Engine.Seconds(1.8f);
+        Assert.Equal(monster.healthComponent.fullHealth, monster.healthComponent.health);
+        Engine.Seconds(0.4f);
+        Assert.Equal(monster.healthComponent.fullHealth - 4f * body.damage, monster.healthComponent.health, 2);
+    }
+
+    [Fact]
+    public void VoltDashMovesAlongTheInputAndAvoidsDamageAtItsStart()
+    {
+        var body = Game.PlaySeven();
+        Input.Hold(KeyCode.D);
+        Engine.Frames(2);
+        var start = body.transform.position;
+        Game.Tap(KeyCode.LeftShift);
+        Assert.Equal(2, body.skillLocator.utility.stock);
+        body.healthComponent.TakeDamage(new DamageInfo { damage = 10f, position = start });
+        Assert.Equal(body.healthComponent.fullHealth, body.healthComponent.health);
+        Engine.Seconds(0.3f);
+        Input.Release(KeyCode.D);
+        var moved = body.transform.position - start;
+        Assert.True(moved.x > 6f && Mathf.Abs(moved.z) < 0.5f, "moved " + moved);
+        body.healthComponent.TakeDamage(new DamageInfo { damage = 10f, position = start });
+        Assert.True(body.healthComponent.health < body.healthComponent.fullHealth);
+    }
+
+    [Fact]
+    public void StormCloudShocksEveryHalfSecondLocksTheOtherSkillsAndEndsOnSpecialAgain()
+    {
+        var body = Game.PlaySeven();
+        var monster = Game.Monster(12f, 0f, 1000f);
+        Input.Hold(KeyCode.R);
+        Engine.Frames(2);
+        Assert.IsType<StormCloud>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state);
+        Assert.Equal(SevenChannelLock.Def, body.skillLocator.primary.skillDef);
+        Assert.False(body.skillLocator.primary.ExecuteIfReady());
+        Engine.Seconds(1.1f);
+        // Shocks at 0, 0.5 and 1.0 s, each 150% of the damage stat.
+        Assert.Equal(1000f - 3f * 1.5f * body.damage, monster.healthComponent.health, 2);
+        body.healthComponent.TakeDamage(new DamageInfo { damage = 50f });
+        Assert.Equal(body.healthComponent.fullHealth, body.healthComponent.health);
+        // Held from the start, the key does not cancel; released and pressed again, it does.
+        Input.Release(KeyCode.R);
+        Engine.Frames(2);
+        Game.Tap(KeyCode.R);
+        Engine.Frames(2);
+        Assert.IsNotType<StormCloud>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state);
+        Assert.NotEqual(SevenChannelLock.Def, body.skillLocator.primary.skillDef);
+        Assert.Equal(0, body.skillLocator.special.stock);
+        Engine.Seconds(0.5f);
+        Assert.True(body.skillLocator.special.rechargeStopwatch > 0.4f);
     }
 }

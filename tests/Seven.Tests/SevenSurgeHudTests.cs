@@ -14,21 +14,13 @@ public class SevenSurgeHudTests
     static Transform Meter(HUD hud) => hud.GetComponentsInChildren<Transform>().SingleOrDefault(t => t.name == "SevenSurgeHud");
     static string Value(Transform meter) => meter.Find("Value").GetComponent<TextMeshProUGUI>().text;
 
-    /// <summary>A Lemurian with room for the whole meter, so all damage dealt is depleted health, not overkill.</summary>
-    static CharacterBody Target()
-    {
-        var monster = Game.Monster();
-        monster.baseMaxHealth = 10000f;
-        monster.RecalculateStats();
-        return monster;
-    }
 
     [Fact]
     public void ElectricalAbilityDamageShowsTheFillThenTheSecondsLeft()
     {
         var body = Game.PlaySeven();
         var hud = HUD.readOnlyInstanceList.Single();
-        var monster = Target();
+        var monster = Game.Monster(8f, 0f, 10000f);
         Assert.Null(Meter(hud));
         float health = monster.healthComponent.health;
         Electricity.Strike(body, monster.corePosition, monster.mainHurtBox, 60f, 1f, DamageSource.Secondary);
@@ -54,7 +46,7 @@ public class SevenSurgeHudTests
     {
         var body = Game.PlaySeven();
         var hud = HUD.readOnlyInstanceList.Single();
-        var monster = Target();
+        var monster = Game.Monster(8f, 0f, 10000f);
         Electricity.Strike(body, monster.corePosition, monster.mainHurtBox, 60f, 1f, DamageSource.Secondary);
         Engine.Frame();
         Assert.NotNull(Meter(hud));

@@ -21,8 +21,6 @@ public class ShopJobTests
     static void GiveSouls(CharacterBody body, int souls) => body.inventory.GiveItem(DeadlockStore.Souls.itemIndex, souls);
     static void Give(CharacterBody body, params string[] ids) { foreach (var id in ids) body.inventory.GiveItem(DeadlockStore.Find(id).def.itemIndex); Engine.Frames(2); }
     static bool Owns(CharacterBody body, string id) => DeadlockStore.Owns(body.inventory, DeadlockStore.Find(id));
-    static void Submit(string line) => RoR2.Console.instance.SubmitCmd(LocalUserManager.GetFirstLocalUser().currentNetworkUser, line);
-    static void Press(KeyCode key) { Input.Press(key); Engine.Frame(); }
     static string Shown(string path) => GameObject.Find("CuriosityShop/" + path).GetComponent<TMP_Text>().text;
     static CarouselController Row(string setting) => Object.FindObjectsOfType<CarouselController>().Single(c => c.settingName == setting);
     static string HudSouls => Ui.Find("SoulsRoot").GetComponentsInChildren<TMP_Text>().Single(t => t.name == "ValueText").text;
@@ -31,14 +29,6 @@ public class ShopJobTests
     /// <summary>Runs frames until the body's sounds have played out, which takes real time.</summary>
     static void Quiet(CharacterBody body) { for (int i = 0; i < 200 && Voices(body) > 0; i++) { System.Threading.Thread.Sleep(5); Engine.Frame(); } }
 
-    static CharacterBody Tank(float distance, float sideways = 0f)
-    {
-        var monster = Game.Monster(distance, sideways);
-        monster.baseMaxHealth = 5000f;
-        monster.RecalculateStats();
-        monster.healthComponent.health = 5000f;
-        return monster;
-    }
 
     /// <summary>A hit as the attacker's skill of that source lands it; returns the health it took.</summary>
     static float Hit(CharacterBody attacker, CharacterBody victim, float damage, DamageSource source, bool crit = false)
@@ -75,15 +65,15 @@ public class ShopJobTests
     {
         var seven = Game.PlaySeven();
         GiveSouls(seven, 799);
-        Submit("deadlock_store_buy extra_health");
+        Game.Console("deadlock_store_buy extra_health");
         Assert.Equal(799, Souls(seven));
         Assert.False(Owns(seven, "extra_health"));
         GiveSouls(seven, 801);
-        Submit("deadlock_store_buy extra_health");
-        Submit("deadlock_store_buy extra_health");
+        Game.Console("deadlock_store_buy extra_health");
+        Game.Console("deadlock_store_buy extra_health");
         Assert.Equal(800, Souls(seven));
         Assert.Equal(1, seven.inventory.GetItemCount(DeadlockStore.Find("extra_health").def));
-        Submit("deadlock_store_sell extra_health");
+        Game.Console("deadlock_store_sell extra_health");
         Assert.Equal(1200, Souls(seven));
         Assert.False(Owns(seven, "extra_health"));
     }
@@ -93,19 +83,19 @@ public class ShopJobTests
     {
         var commando = Game.Play(BodyCatalog.FindBodyPrefab("CommandoBody"));
         GiveSouls(commando, 800);
-        Press(KeyCode.B);
+        Game.Tap(KeyCode.B);
         Assert.False(DeadlockStoreUI.IsOpen);
-        Submit("deadlock_store_buy sprint_boots");
+        Game.Console("deadlock_store_buy sprint_boots");
         Assert.False(Owns(commando, "sprint_boots"));
         DeadlockStore.EnableForBody("CommandoBody");
         string error = null;
         void Log(LogLevel level, string source, string message) { if (level == LogLevel.Error) error = message; }
         ManualLogSource.LogEvent += Log;
-        try { Press(KeyCode.B); }
+        try { Game.Tap(KeyCode.B); }
         finally { ManualLogSource.LogEvent -= Log; }
         Assert.True(DeadlockStoreUI.IsOpen);
         Assert.Null(error);
-        Submit("deadlock_store_buy sprint_boots");
+        Game.Console("deadlock_store_buy sprint_boots");
         Assert.True(Owns(commando, "sprint_boots"));
     }
 
@@ -114,7 +104,7 @@ public class ShopJobTests
     {
         var seven = Game.PlaySeven();
         GiveSouls(seven, 1600);
-        Press(KeyCode.B);
+        Game.Tap(KeyCode.B);
         Ui.Click("Tab_Vitality");
         Ui.Hover("Card_sprint_boots");
         Assert.Equal("Sprint Boots", Shown("Book/RightPage/Header/Name"));
@@ -151,11 +141,11 @@ public class ShopJobTests
         Engine.Frame();
         Assert.Equal(0, Voices(seven));
         // Tier 2 keeps its chance through the wait, then spends it in silence while the window is open.
-        Press(KeyCode.B);
+        Game.Tap(KeyCode.B);
         Quiet(seven);
         int heard = 0;
         for (int i = 0; i < 25 * 60; i++) { Engine.Frame(); heard = System.Math.Max(heard, Voices(seven)); }
-        Press(KeyCode.B);
+        Game.Tap(KeyCode.B);
         Assert.Equal(0, System.Math.Max(heard, Voices(seven)));
     }
 
@@ -167,7 +157,7 @@ public class ShopJobTests
         seven.RecalculateStats();
         float speed = seven.moveSpeed, health = seven.maxHealth;
         int jumps = seven.maxJumpCount;
-        var tank = Tank(10f);
+        var tank = Game.Monster(10f, 0f, 5000f);
         Give(seven, "sprint_boots", "extra_health", "extra_stamina", "improved_cooldown", "extended_magazine");
         Assert.Equal(speed * 1.15f, seven.moveSpeed, 3);
         Assert.Equal(health * 1.15f, seven.maxHealth, 2);
@@ -189,7 +179,7 @@ public class ShopJobTests
         Ui.Click("Card_extended_magazine");
         Ui.Click("Card_hollow_point");
         Assert.Contains("1. Extended Magazine", Ui.Text("AutoBuyList"));
-        Press(KeyCode.Escape);
+        Game.Tap(KeyCode.Escape);
         try
         {
             Assert.Contains("AutoBuyList = extended_magazine,hollow_point", File.ReadAllText(Path.Combine(Game.ConfigFolder, SevenPlugin.Guid + ".cfg")));
@@ -206,12 +196,12 @@ public class ShopJobTests
             GiveSouls(seven, 1400);
             Engine.Seconds(1f);
             Assert.False(Owns(seven, "hollow_point"));
-            Submit(AutoBuy.ConVarName + " 1");
+            Game.Console(AutoBuy.ConVarName + " 1");
             Engine.Seconds(1f);
             Assert.True(Owns(seven, "hollow_point"));
             Assert.Equal(0, Souls(seven));
         }
-        finally { AutoBuy.Clear(); Submit(AutoBuy.ConVarName + " 1"); SettingsPanelController.Close(); }
+        finally { AutoBuy.Clear(); Game.Console(AutoBuy.ConVarName + " 1"); SettingsPanelController.Close(); }
     }
 
     [Fact]
@@ -237,10 +227,10 @@ public class ShopJobTests
             Assert.Equal(1, Voices(seven));
             Assert.Equal("0", RoR2.Console.instance.FindConVar(BenefactorVO.ConVarName).GetString());
             Quiet(seven);
-            Submit(BenefactorVO.ConVarName + " 0");
+            Game.Console(BenefactorVO.ConVarName + " 0");
             Assert.Equal(0, Voices(seven));
         }
-        finally { Submit(BenefactorVO.ConVarName + " 1"); SettingsPanelController.Close(); }
+        finally { Game.Console(BenefactorVO.ConVarName + " 1"); SettingsPanelController.Close(); }
     }
 
     [Fact]
@@ -260,8 +250,8 @@ public class ShopJobTests
     public void GunAndAbilityBonusesKeepToTheirOwnHitsAndConditions()
     {
         var seven = Game.PlaySeven();
-        var near = Tank(5f);
-        var far = Tank(25f, 3f);
+        var near = Game.Monster(5f, 0f, 5000f);
+        var far = Game.Monster(25f, 3f, 5000f);
         Give(seven, "opening_rounds", "long_range", "mystic_vulnerability");
         Assert.Equal(12.5f, Hit(seven, near, 10f, DamageSource.Primary), 3);
         Assert.Equal(15.625f, Hit(seven, far, 10f, DamageSource.Primary), 3);
@@ -276,8 +266,8 @@ public class ShopJobTests
     public void OnHitItemsWeakenTheTargetAndRicochetToTwoOthers()
     {
         var seven = Game.PlaySeven();
-        var target = Tank(8f);
-        var others = new[] { Tank(8f, 3f), Tank(8f, -3f), Tank(11f) };
+        var target = Game.Monster(8f, 0f, 5000f);
+        var others = new[] { Game.Monster(8f, 3f, 5000f), Game.Monster(8f, -3f, 5000f), Game.Monster(11f, 0f, 5000f) };
         Give(seven, "weakening_headshot", "inhibitor", "ricochet");
         for (int i = 0; i < 4; i++) Hit(seven, target, 10f, DamageSource.Primary, crit: i == 0);
         Assert.True(target.HasBuff(RoR2Content.Buffs.Cripple));
@@ -290,7 +280,7 @@ public class ShopJobTests
     public void LifestealHealsMoreWithTheBoosterAndDebuffsOnTheHolderRunShort()
     {
         var seven = Game.PlaySeven();
-        var tank = Tank(8f);
+        var tank = Game.Monster(8f, 0f, 5000f);
         Give(seven, "bullet_lifesteal", "healing_booster", "debuff_reducer");
         seven.healthComponent.health = 20f;
         float dealt = Hit(seven, tank, 50f, DamageSource.Primary);
@@ -304,7 +294,7 @@ public class ShopJobTests
     public void AbilityBlastsReachFartherWithMysticExpansionAndEchoWithReverb()
     {
         var seven = Game.PlaySeven();
-        var tank = Tank(11.5f);
+        var tank = Game.Monster(11.5f, 0f, 5000f);
         BlastAttack Blast(DamageSource source) => new BlastAttack { attacker = seven.gameObject, teamIndex = TeamIndex.Player, position = seven.corePosition, radius = 10f,
             baseDamage = 10f, falloffModel = BlastAttack.FalloffModel.None, damageType = new DamageTypeCombo { damageSource = source } };
         Assert.Equal(0, Blast(DamageSource.Secondary).Fire().hitCount);

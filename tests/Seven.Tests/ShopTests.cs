@@ -14,7 +14,6 @@ public class ShopTests
 {
     static string Prompt => GameObject.Find("CuriosityShopPrompt")?.GetComponent<TextMeshProUGUI>().text;
     static SevenAudioPlayback Music => GameObject.Find("SevenShopMusic")?.GetComponent<SevenAudioPlayback>();
-    static void Press(KeyCode key) { Input.Press(key); Engine.Frame(); }
 
     [Fact]
     public void TheKeyOpensTheWindowWithItsMusicAndClosesBoth()
@@ -22,12 +21,12 @@ public class ShopTests
         // Game's config lists another survivor in EnabledSurvivors; Seven's body still uses the shop.
         Game.PlaySeven();
         Assert.Equal("Press <b>B</b> to open the Curiosity Shop", Prompt);
-        Press(KeyCode.B);
+        Game.Tap(KeyCode.B);
         Assert.True(DeadlockStoreUI.IsOpen);
         Assert.Null(Prompt);
         Engine.Seconds(2f);
         Assert.True(Music);
-        Press(KeyCode.B);
+        Game.Tap(KeyCode.B);
         Assert.False(DeadlockStoreUI.IsOpen);
         Assert.Null(Music);
         Assert.NotNull(Prompt);
@@ -41,9 +40,9 @@ public class ShopTests
         key.Value = KeyCode.Alpha5;
         try
         {
-            Press(KeyCode.B);
+            Game.Tap(KeyCode.B);
             Assert.False(DeadlockStoreUI.IsOpen);
-            Press(KeyCode.Alpha5);
+            Game.Tap(KeyCode.Alpha5);
             Assert.True(DeadlockStoreUI.IsOpen);
             Assert.EndsWith("·  5 to close", GameObject.Find("CuriosityShop/Book/RightPage/Hint").GetComponent<TextMeshProUGUI>().text);
         }
@@ -64,7 +63,7 @@ public class ShopTests
         try
         {
             Game.PlaySeven();
-            Press(KeyCode.B);
+            Game.Tap(KeyCode.B);
             Engine.Seconds(1f);
             Assert.True(DeadlockStoreUI.IsOpen);
             Assert.Null(Music);

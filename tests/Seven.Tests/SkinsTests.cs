@@ -16,7 +16,6 @@ public class SkinsTests
 
     static SevenSkinModel Parts(CharacterBody body) => body.modelLocator.modelTransform.GetComponentInChildren<SevenSkinModel>();
 
-    static float Hue(Color c) { Color.RGBToHSV(c, out float h, out _, out _); return h; }
 
     [Fact]
     public void SkinRecoloursSevensPartsAndEffects()
@@ -34,7 +33,7 @@ public class SkinsTests
         Engine.Seconds(0.1f);
         Input.Release(KeyCode.Mouse0);
         var tracer = Object.FindObjectsOfType<LineRenderer>().First(l => l.name.StartsWith("SevenBarrelTracer"));
-        Assert.Equal(Hue(SevenSkins.Map(Orange, 1, 0f)), Hue(tracer.startColor), 3);
+        Assert.Equal(Game.Hue(SevenSkins.Map(Orange, 1, 0f)), Game.Hue(tracer.startColor), 3);
 
         // Effects poll the skin after the body is gone.
         Object.Destroy(body.gameObject);
