@@ -119,8 +119,11 @@ Anything else goes to the game's console (e.g. deadlock_store_buy extra_health, 
             case "click": Click(rest, PointerEventData.InputButton.Left); break;
             case "rightclick": Click(rest, PointerEventData.InputButton.Right); break;
             case "hover":
+                // As the input module does: the pointer leaves what it was over, then enters the new object and its parents.
                 var target = Find(rest);
+                for (var t = hovered ? hovered.transform : null; t; t = t.parent) ExecuteEvents.Execute(t.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerExitHandler);
                 for (var t = target ? target.transform : null; t; t = t.parent) ExecuteEvents.Execute(t.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerEnterHandler);
+                hovered = target;
                 break;
             case "type":
                 var field = Find(parts[1])?.GetComponentInParent<TMP_InputField>();
@@ -138,6 +141,8 @@ Anything else goes to the game's console (e.g. deadlock_store_buy extra_health, 
                 break;
         }
     }
+
+    static GameObject hovered;
 
     static KeyCode Key(string name) => (KeyCode)Enum.Parse(typeof(KeyCode), name, true);
     static Vector3 Flat(Vector3 v) { v.y = 0f; return v.sqrMagnitude > 1e-6f ? v.normalized : Vector3.forward; }

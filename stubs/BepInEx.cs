@@ -40,7 +40,6 @@ namespace BepInEx
     public sealed class PluginInfo
     {
         public BepInPlugin Metadata { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public static class Paths
@@ -69,7 +68,6 @@ namespace BepInEx
                 ?? throw new InvalidOperationException("Plugin type " + GetType().FullName + " has no [BepInPlugin] attribute.");
             if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out var info))
                 Chainloader.PluginInfos[metadata.GUID] = info = new PluginInfo { Metadata = metadata };
-            info.Instance = this;
             Info = info;
             Logger = new ManualLogSource(metadata.Name);
         }
@@ -87,7 +85,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    [Flags] public enum LogLevel { Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32 }
+    [Flags] public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     public class ManualLogSource
     {
@@ -102,12 +100,9 @@ namespace BepInEx.Logging
             Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {text}");
             LogEvent?.Invoke(level, SourceName, text);
         }
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 

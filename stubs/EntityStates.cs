@@ -7,7 +7,7 @@ using UnityEngine.Networking;
 
 namespace EntityStates
 {
-    public enum InterruptPriority { Any, Skill, PrioritySkill, Pain, Stun, Frozen, Vehicle, Death }
+    public enum InterruptPriority { Any, Skill, PrioritySkill, Frozen = 5, Death = 7 }
 
     [Serializable]
     public struct SerializableEntityStateType
@@ -19,7 +19,7 @@ namespace EntityStates
     public class EntityState
     {
         public EntityStateMachine outer;
-        public float fixedAge, age;
+        public float fixedAge;
         public GameObject gameObject => outer ? outer.gameObject : null;
         public Transform transform => outer ? outer.transform : null;
         public CharacterBody characterBody => outer ? outer.GetComponent<CharacterBody>() : null;
@@ -27,22 +27,17 @@ namespace EntityStates
         public CharacterDirection characterDirection => outer ? outer.GetComponent<CharacterDirection>() : null;
         public InputBankTest inputBank => outer ? outer.GetComponent<InputBankTest>() : null;
         public SkillLocator skillLocator => outer ? outer.GetComponent<SkillLocator>() : null;
-        public HealthComponent healthComponent => outer ? outer.GetComponent<HealthComponent>() : null;
-        public TeamComponent teamComponent => outer ? outer.GetComponent<TeamComponent>() : null;
-        public ModelLocator modelLocator => outer ? outer.GetComponent<ModelLocator>() : null;
-        public Rigidbody rigidbody => outer ? outer.GetComponent<Rigidbody>() : null;
         public bool isAuthority => true;
         public T GetComponent<T>() => outer ? outer.GetComponent<T>() : default;
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public virtual void OnEnter() { }
         public virtual void OnExit() { }
         public virtual void FixedUpdate() { fixedAge += Time.fixedDeltaTime; }
-        public virtual void Update() { age += Time.deltaTime; }
+        public virtual void Update() { }
         public virtual void OnSerialize(NetworkWriter writer) { }
         public virtual void OnDeserialize(NetworkReader reader) { }
         public virtual InterruptPriority GetMinimumInterruptPriority() => InterruptPriority.Any;
         public static EntityState Instantiate(SerializableEntityStateType type) => type.stateType == null ? null : (EntityState)Activator.CreateInstance(type.stateType);
-        protected static void Destroy(UnityEngine.Object obj) => UnityEngine.Object.Destroy(obj);
     }
 
     public class Idle : EntityState { }
@@ -64,15 +59,6 @@ namespace EntityStates
     public class BaseSkillState : BaseState
     {
         public GenericSkill activatorSkillSlot { get; set; }
-        protected bool IsKeyDownAuthority()
-        {
-            var skills = skillLocator; var input = inputBank;
-            if (!skills || !input || !activatorSkillSlot) return false;
-            if (activatorSkillSlot == skills.primary) return input.skill1.down;
-            if (activatorSkillSlot == skills.secondary) return input.skill2.down;
-            if (activatorSkillSlot == skills.utility) return input.skill3.down;
-            return activatorSkillSlot == skills.special && input.skill4.down;
-        }
     }
 
     /// <summary>The body's main state: moves and jumps from the input bank and fires each skill whose button is held.</summary>
@@ -126,8 +112,6 @@ namespace EntityStates
             characterMotor.Launch();
         }
     }
-
-    public class GenericCharacterDeath : BaseState { }
 }
 
 namespace RoR2

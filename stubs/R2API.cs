@@ -17,7 +17,7 @@ namespace R2API
         {
             if (!holder)
             {
-                holder = new GameObject("PrefabAPI Holder") { hideFlags = HideFlags.HideAndDontSave };
+                holder = new GameObject("PrefabAPI Holder");
                 holder.SetActive(false);
                 UnityEngine.Object.DontDestroyOnLoad(holder);
             }
@@ -47,11 +47,6 @@ namespace R2API.Utils
     [AttributeUsage(AttributeTargets.Class | AttributeTargets.Assembly)]
     public sealed class NetworkCompatibility : Attribute
     {
-        public CompatibilityLevel CompatibilityLevel { get; }
-        public VersionStrictness VersionStrictness { get; }
-        public NetworkCompatibility(CompatibilityLevel compatibility, VersionStrictness versionStrictness)
-        {
-            CompatibilityLevel = compatibility; VersionStrictness = versionStrictness;
-        }
+        public NetworkCompatibility(CompatibilityLevel compatibility, VersionStrictness versionStrictness) { }
     }
 }

@@ -26,7 +26,7 @@ namespace RoR2
         [NonSerialized] bool statsDirty = true, sprinting;
         [NonSerialized] int[] buffs = new int[0];
         [NonSerialized] readonly List<TimedBuff> timedBuffs = new List<TimedBuff>();
-        [NonSerialized] float aimTimer, outOfDangerStopwatch = 99f, outOfCombatStopwatch = 99f;
+        [NonSerialized] float outOfDangerStopwatch = 99f;
         struct TimedBuff { internal BuffIndex index; internal float timer; }
 
         public float maxHealth { get; set; }
@@ -49,27 +49,22 @@ namespace RoR2
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
         public CharacterMotor characterMotor => GetComponent<CharacterMotor>();
-        public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public SkillLocator skillLocator => GetComponent<SkillLocator>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
         public EquipmentSlot equipmentSlot => GetComponent<EquipmentSlot>();
         public Rigidbody rigidbody => GetComponent<Rigidbody>();
         public bool hasEffectiveAuthority => true;
-        public bool isPlayerControlled => masterField && masterField.playerCharacterMasterController;
         public bool isBoss => isChampion;
         public bool isSprinting { get => sprinting; set { if (sprinting == value) return; sprinting = value; MarkAllStatsDirty(); } }
         public bool outOfDanger => outOfDangerStopwatch >= 7f;
-        public bool outOfCombat => outOfCombatStopwatch >= 5f;
         public Vector3 corePosition => coreTransform ? coreTransform.position : transform.position + Vector3.up;
         public Vector3 footPosition => transform.position;
         public Vector3 aimOrigin => transform.position + Vector3.up * 1.5f;
-        public float radius => 0.5f;
         public TeamIndex teamIndex => teamComponent ? teamComponent.teamIndex : TeamIndex.None;
 
-        public CharacterMaster GetMaster() => masterField;
         public string GetUserName() => Util.GetBestMasterName(masterField);
         public string GetDisplayName() => Language.GetString(baseNameToken);
-        public void SetAimTimer(float duration) => aimTimer = Mathf.Max(aimTimer, duration);
+        public void SetAimTimer(float duration) { }
         public void MarkAllStatsDirty() => statsDirty = true;
 
         void Awake() { if (buffs.Length < BuffCatalog.buffCount) Array.Resize(ref buffs, BuffCatalog.buffCount); }
@@ -78,7 +73,7 @@ namespace RoR2
         void FixedUpdate()
         {
             float dt = Time.fixedDeltaTime;
-            aimTimer -= dt; outOfDangerStopwatch += dt; outOfCombatStopwatch += dt;
+            outOfDangerStopwatch += dt;
             for (int i = timedBuffs.Count - 1; i >= 0; i--)
             {
                 var t = timedBuffs[i]; t.timer -= dt; timedBuffs[i] = t;
@@ -87,7 +82,6 @@ namespace RoR2
             if (statsDirty) RecalculateStats();
         }
         internal void OnTakeDamage() { outOfDangerStopwatch = 0f; }
-        internal void OnDealDamage() { outOfCombatStopwatch = 0f; }
         /// <summary>Fires on the peer with authority when one of the body's skills starts.</summary>
         public event Action<GenericSkill> onSkillActivatedAuthority;
         public void OnSkillActivated(GenericSkill skill) => onSkillActivatedAuthority?.Invoke(skill);
@@ -158,17 +152,11 @@ namespace RoR2
             timedBuffs.Add(new TimedBuff { index = index, timer = duration });
             AddBuff(index);
         }
-        public void ClearTimedBuffs(BuffDef buffDef)
-        {
-            for (int i = timedBuffs.Count - 1; i >= 0; i--)
-                if (timedBuffs[i].index == buffDef.buffIndex) { timedBuffs.RemoveAt(i); RemoveBuff(buffDef); }
-        }
     }
 
     public class TeamComponent : MonoBehaviour
     {
         public TeamIndex teamIndex = TeamIndex.None;
-        public CharacterBody body => GetComponent<CharacterBody>();
     }
 
     public static class TeamManager
@@ -188,7 +176,6 @@ namespace RoR2
         public float fullCombinedHealth => fullHealth + fullShield;
         public float combinedHealth => health + shield + barrier;
         public float combinedHealthFraction => fullCombinedHealth > 0f ? combinedHealth / fullCombinedHealth : 0f;
-        public bool isHealthLow => (health + shield) / Mathf.Max(1f, fullCombinedHealth) <= 0.25f;
 
         void FixedUpdate()
         {
@@ -224,11 +211,9 @@ namespace RoR2
             if (health < 0f) health = 0f;
             float dealt = before - combinedHealth;
             if (victimBody) victimBody.OnTakeDamage();
-            var attackerBody = damageInfo.attacker ? damageInfo.attacker.GetComponent<CharacterBody>() : null;
-            if (attackerBody) attackerBody.OnDealDamage();
             var report = new DamageReport(damageInfo, this, dealt, before);
             GlobalEventManager.ServerDamageDealt(report);
-            GlobalEventManager.ClientDamageNotified(new DamageDealtMessage { victim = gameObject, attacker = damageInfo.attacker, damage = dealt, crit = damageInfo.crit, position = damageInfo.position, damageType = damageInfo.damageType });
+            GlobalEventManager.ClientDamageNotified(new DamageDealtMessage { victim = gameObject, attacker = damageInfo.attacker });
             if (!alive) GlobalEventManager.OnCharacterDeath(report);
         }
 
@@ -252,7 +237,7 @@ namespace RoR2
     {
         public HealthComponent healthComponent;
         public HurtBoxGroup hurtBoxGroup;
-        public bool isBullseye = true, isSniperTarget;
+        public bool isBullseye = true;
         public float radius = 0.8f;
         static readonly List<HurtBox> bullseyes = new List<HurtBox>();
         public static IReadOnlyList<HurtBox> readOnlyBullseyesList => bullseyes;
@@ -290,7 +275,6 @@ namespace RoR2
     public class HurtBoxGroup : MonoBehaviour
     {
         public HurtBox[] hurtBoxes = new HurtBox[0];
-        public HurtBox mainHurtBox;
     }
 
     public struct CharacterGravityParameters
@@ -305,7 +289,7 @@ namespace RoR2
         public Vector3 velocity;
         public Vector3 moveDirection;
         public int jumpCount;
-        public float mass = 100f, airControl = 0.25f;
+        public float airControl = 0.25f;
         public bool useGravity = true;
         [NonSerialized] bool grounded = true;
         public CharacterGravityParameters gravityParameters { get; set; }
@@ -333,7 +317,6 @@ namespace RoR2
             else if (p.y > 0.001f) grounded = false;
             transform.position = p;
         }
-        public void ApplyForce(Vector3 force, bool alwaysApply = false) { velocity += force / Mathf.Max(1f, mass); if (force.y > 0f) grounded = false; }
         internal void Launch() => grounded = false;
     }
 
@@ -366,20 +349,19 @@ namespace RoR2
         {
             public bool down, wasDown, hasPressBeenClaimed;
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
             public void PushState(bool newState) { hasPressBeenClaimed &= newState; wasDown = down; down = newState; }
         }
         public Vector3 moveVector;
         [NonSerialized] Vector3 aim = Vector3.forward;
         public Vector3 aimDirection { get => aim; set => aim = value.sqrMagnitude > 0f ? value.normalized : Vector3.forward; }
         public Vector3 aimOrigin => GetComponent<CharacterBody>() is CharacterBody b ? b.aimOrigin : transform.position;
-        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, activateEquipment, interact, ping;
+        public ButtonState skill1, skill2, skill3, skill4, jump, sprint, activateEquipment, interact;
         public Ray GetAimRay() => new Ray(aimOrigin, aimDirection);
     }
 
     public class ModelLocator : MonoBehaviour
     {
-        public Transform modelTransform, modelBaseTransform;
+        public Transform modelTransform;
     }
 
     public class ChildLocator : MonoBehaviour
@@ -387,7 +369,6 @@ namespace RoR2
         [Serializable] public struct NameTransformPair { public string name; public Transform transform; }
         public NameTransformPair[] transformPairs = new NameTransformPair[0];
         public Transform FindChild(string childName) => transformPairs.FirstOrDefault(p => p.name == childName).transform;
-        public int FindChildIndex(string childName) => Array.FindIndex(transformPairs, p => p.name == childName);
         public void AddChild(string childName, Transform transform)
         {
             Array.Resize(ref transformPairs, transformPairs.Length + 1);
@@ -403,39 +384,33 @@ namespace RoR2
             public Renderer renderer;
             public Material defaultMaterial;
             public UnityEngine.Rendering.ShadowCastingMode defaultShadowCastingMode;
-            public bool ignoreOverlays, hideOnDeath;
+            public bool ignoreOverlays;
         }
         public CharacterBody body;
         public RendererInfo[] baseRendererInfos = new RendererInfo[0];
         public ItemDisplayRuleSet itemDisplayRuleSet;
-        public int invisibilityCount;
     }
 
-    public enum ItemDisplayRuleType { ParentedPrefab, LimbMask }
     [Serializable]
     public struct ItemDisplayRule
     {
-        public ItemDisplayRuleType ruleType;
-        public GameObject followerPrefab;
         public string childName;
-        public Vector3 localPos, localAngles, localScale;
+        public Vector3 localPos;
     }
     [Serializable] public struct DisplayRuleGroup { public ItemDisplayRule[] rules; }
     public class ItemDisplayRuleSet : ScriptableObject
     {
-        [Serializable] public struct KeyAssetRuleGroup { public UnityEngine.Object keyAsset; public DisplayRuleGroup displayRuleGroup; }
+        [Serializable] public struct KeyAssetRuleGroup { public DisplayRuleGroup displayRuleGroup; }
         public KeyAssetRuleGroup[] keyAssetRuleGroups = new KeyAssetRuleGroup[0];
     }
 
     public class ModelSkinController : MonoBehaviour
     {
         public SkinDef[] skins = new SkinDef[0];
-        [NonSerialized] public int currentSkinIndex = -1;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ApplySkin(int skinIndex)
         {
             if (skinIndex < 0 || skinIndex >= skins.Length) return;
-            currentSkinIndex = skinIndex;
             skins[skinIndex].Apply(gameObject);
         }
     }
@@ -451,12 +426,11 @@ namespace RoR2
 
     public class SkinDef : ScriptableObject
     {
-        [Serializable] public struct MeshReplacement { public Renderer renderer; public Mesh mesh; }
-        [Serializable] public struct GameObjectActivation { public GameObject gameObject; public bool shouldActivate; }
-        [Serializable] public struct ProjectileGhostReplacement { public GameObject projectilePrefab, projectileGhostReplacementPrefab; }
-        [Serializable] public struct MinionSkinReplacement { public GameObject minionBodyPrefab; public SkinDef minionSkin; }
+        [Serializable] public struct MeshReplacement { }
+        [Serializable] public struct GameObjectActivation { }
+        [Serializable] public struct ProjectileGhostReplacement { }
+        [Serializable] public struct MinionSkinReplacement { }
         public string nameToken, unlockableName;
-        public Sprite icon;
         public UnlockableDef unlockableDef;
         public SkinDef[] baseSkins;
         public GameObject rootObject;
@@ -491,7 +465,7 @@ namespace RoR2
         }
     }
 
-    public class UnlockableDef : ScriptableObject { public string cachedName, nameToken; }
+    public class UnlockableDef : ScriptableObject { }
 
     public class Inventory : MonoBehaviour
     {
@@ -506,7 +480,6 @@ namespace RoR2
             items[(int)itemIndex] += count;
             Changed();
         }
-        public void GiveItem(ItemDef itemDef, int count = 1) { if (itemDef) GiveItem(itemDef.itemIndex, count); }
         public void RemoveItem(ItemIndex itemIndex, int count = 1)
         {
             if (itemIndex < 0 || count <= 0 || (int)itemIndex >= items.Length) return;
@@ -524,7 +497,6 @@ namespace RoR2
     public class DeathRewards : MonoBehaviour
     {
         public uint goldReward;
-        public uint expReward;
     }
 
     public class EquipmentSlot : MonoBehaviour

@@ -12,7 +12,7 @@ namespace RoR2
         public float damage;
         public bool crit;
         public GameObject attacker, inflictor;
-        public Vector3 position, force;
+        public Vector3 position;
         public float procCoefficient = 1f;
         public ProcChainMask procChainMask;
         public DamageTypeCombo damageType;
@@ -29,29 +29,21 @@ namespace RoR2
             attackerBody = attacker ? attacker.GetComponent<CharacterBody>() : null;
             attackerMaster = attackerBody ? attackerBody.master : null;
             attackerOwnerMaster = attackerMaster && attackerMaster.minionOwnership ? attackerMaster.minionOwnership.ownerMaster : null;
-            attackerTeamIndex = attackerBody ? attackerBody.teamIndex : TeamIndex.None;
             victimBody = victim ? victim.body : null;
-            victimMaster = victimBody ? victimBody.master : null;
             victimTeamIndex = victimBody ? victimBody.teamIndex : TeamIndex.None;
-            victimIsBoss = victimBody && victimBody.isBoss;
         }
         public readonly DamageInfo damageInfo;
         public readonly HealthComponent victim;
         public readonly CharacterBody victimBody, attackerBody;
-        public readonly CharacterMaster victimMaster, attackerMaster, attackerOwnerMaster;
+        public readonly CharacterMaster attackerMaster, attackerOwnerMaster;
         public readonly GameObject attacker;
-        public readonly TeamIndex victimTeamIndex, attackerTeamIndex;
+        public readonly TeamIndex victimTeamIndex;
         public readonly float damageDealt, combinedHealthBeforeDamage;
-        public readonly bool victimIsBoss;
     }
 
     public class DamageDealtMessage
     {
         public GameObject victim, attacker;
-        public float damage;
-        public bool crit;
-        public Vector3 position;
-        public DamageTypeCombo damageType;
     }
 
     public class GlobalEventManager : MonoBehaviour
@@ -112,11 +104,11 @@ namespace RoR2
 
     public class BulletAttack
     {
-        public enum FalloffModel { None, DefaultBullet, Buckshot }
+        public enum FalloffModel { DefaultBullet = 1, Buckshot }
         public GameObject owner, weapon, tracerEffectPrefab, hitEffectPrefab;
         public Vector3 origin, aimVector;
         public uint bulletCount = 1;
-        public float damage = 1f, force, procCoefficient = 1f, maxDistance = 200f, radius, minSpread, maxSpread;
+        public float damage = 1f, force, procCoefficient = 1f, maxDistance = 200f, radius;
         public bool isCrit, smartCollision;
         public string muzzleName = "";
         public DamageTypeCombo damageType;
@@ -148,7 +140,7 @@ namespace RoR2
                 var point = origin + dir * bestDistance;
                 if (hitEffectPrefab) EffectManager.SpawnEffect(hitEffectPrefab, new EffectData { origin = point }, true);
                 Hits.Deal(best.healthComponent, new DamageInfo { damage = damage * scale, crit = isCrit, attacker = owner, inflictor = weapon ? weapon : owner, position = point,
-                    force = dir * force, procCoefficient = procCoefficient, procChainMask = procChainMask, damageType = damageType, damageColorIndex = damageColorIndex });
+                    procCoefficient = procCoefficient, procChainMask = procChainMask, damageType = damageType, damageColorIndex = damageColorIndex });
             }
         }
     }
@@ -183,8 +175,7 @@ namespace RoR2
                 float scale = falloffModel == FalloffModel.Linear ? 1f - t * 0.75f : falloffModel == FalloffModel.SweetSpot ? (t < 0.25f ? 1f : 0.5f) : 1f;
                 if (impactEffect != EffectIndex.Invalid) EffectManager.SpawnEffect(impactEffect, new EffectData { origin = h.transform.position }, true);
                 Hits.Deal(h.healthComponent, new DamageInfo { damage = baseDamage * scale, crit = crit, attacker = attacker, inflictor = inflictor, position = h.transform.position,
-                    force = (h.transform.position - position).normalized * baseForce + bonusForce, procCoefficient = procCoefficient, procChainMask = procChainMask,
-                    damageType = damageType, damageColorIndex = damageColorIndex });
+                    procCoefficient = procCoefficient, procChainMask = procChainMask, damageType = damageType, damageColorIndex = damageColorIndex });
                 hits++;
             }
             return new Result { hitCount = hits };
@@ -193,13 +184,12 @@ namespace RoR2
 
     public class BullseyeSearch
     {
-        public enum SortMode { None, Distance, Angle, DistanceAndAngle }
+        public enum SortMode { Distance = 1, Angle, DistanceAndAngle }
         public Vector3 searchOrigin, searchDirection;
         public float minDistanceFilter, maxDistanceFilter = float.PositiveInfinity, minAngleFilter, maxAngleFilter = 180f;
         public TeamMask teamMaskFilter;
         public bool filterByLoS = true, filterByDistinctEntity;
         public SortMode sortMode = SortMode.Distance;
-        public CharacterBody viewer;
         List<HurtBox> candidates = new List<HurtBox>();
 
         /// <summary>Gathers the hurtboxes of the teams in the mask within the distance and angle limits; with no world geometry every one is in sight.</summary>
@@ -225,8 +215,8 @@ namespace RoR2
     /// <summary>Damage over time on a victim: ticks a share of the attacker's damage until the duration ends.</summary>
     public class DotController : MonoBehaviour
     {
-        public enum DotIndex { None = -1, Bleed, Burn }
-        sealed class Dot { internal GameObject attacker; internal DotIndex index; internal float remaining, tickTimer, damagePerTick; }
+        public enum DotIndex { Bleed }
+        sealed class Dot { internal GameObject attacker; internal float remaining, tickTimer, damagePerTick; }
         readonly List<Dot> dots = new List<Dot>();
         const float Interval = 0.25f;
 
@@ -236,7 +226,7 @@ namespace RoR2
             var attackerBody = attackerObject ? attackerObject.GetComponent<CharacterBody>() : null;
             var controller = victimObject.GetComponent<DotController>() ?? victimObject.AddComponent<DotController>();
             float perSecond = (dotIndex == DotIndex.Bleed ? 0.8f : 0.5f) * (attackerBody ? attackerBody.damage : 0f) * damageMultiplier;
-            controller.dots.Add(new Dot { attacker = attackerObject, index = dotIndex, remaining = duration, tickTimer = Interval, damagePerTick = perSecond * Interval });
+            controller.dots.Add(new Dot { attacker = attackerObject, remaining = duration, tickTimer = Interval, damagePerTick = perSecond * Interval });
             var body = victimObject.GetComponent<CharacterBody>();
             if (body && dotIndex == DotIndex.Bleed) body.AddTimedBuff(RoR2Content.Buffs.Bleeding, duration);
         }
@@ -294,7 +284,7 @@ namespace RoR2.Orbs
 
     public class LightningOrb : Orb
     {
-        public enum LightningType { Ukulele, Tesla, BFG, Loader, RazorWire, CrocoDisease, MageLightning }
+        public enum LightningType { Ukulele }
         public GameObject attacker, inflictor;
         public float damageValue, procCoefficient = 1f, range = 20f, damageCoefficientPerBounce = 1f, speed = 100f;
         public bool isCrit;

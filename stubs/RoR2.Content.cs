@@ -14,8 +14,6 @@ namespace RoR2.ContentManagement
     {
         readonly List<T> items = new List<T>();
         public void Add(T[] assets) => items.AddRange(assets);
-        public int Length => items.Count;
-        public T this[int i] => items[i];
         public IEnumerator<T> GetEnumerator() => items.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => items.GetEnumerator();
     }
@@ -47,9 +45,9 @@ namespace RoR2.ContentManagement
         IEnumerator GenerateContentPackAsync(GetContentPackAsyncArgs args);
         IEnumerator FinalizeAsync(FinalizeAsyncArgs args);
     }
-    public class ProgressArgs { public float progress; public void ReportProgress(float value) => progress = value; }
+    public class ProgressArgs { public void ReportProgress(float value) { } }
     public class LoadStaticContentAsyncArgs : ProgressArgs { }
-    public class GetContentPackAsyncArgs : ProgressArgs { public ContentPack output = new ContentPack(); public int retriesRemaining; }
+    public class GetContentPackAsyncArgs : ProgressArgs { public ContentPack output = new ContentPack(); }
     public class FinalizeAsyncArgs : ProgressArgs { }
 
     /// <summary>Collects the providers, runs their three steps in order, and fills the catalogs from the base content and every pack.</summary>
@@ -86,8 +84,7 @@ namespace RoR2
     public class BuffDef : ScriptableObject
     {
         public Color buffColor = Color.white;
-        public bool canStack, isDebuff, isHidden, isCooldown, ignoreGrowthNectar;
-        public Sprite iconSprite;
+        public bool canStack, isDebuff, isHidden, ignoreGrowthNectar;
         public BuffIndex buffIndex { get; internal set; } = BuffIndex.None;
     }
 
@@ -98,7 +95,6 @@ namespace RoR2
         public bool hidden, canRemove = true;
         public ItemTag[] tags = new ItemTag[0];
         public Sprite pickupIconSprite;
-        public GameObject pickupModelPrefab;
         public ItemIndex itemIndex { get; internal set; } = ItemIndex.None;
     }
 
@@ -108,7 +104,6 @@ namespace RoR2
         public string cachedName, displayNameToken, descriptionToken, outroFlavorToken, mainEndingEscapeFailureFlavorToken;
         public float desiredSortPosition;
         public Color primaryColor;
-        public bool hidden;
         public UnlockableDef unlockableDef;
         public SurvivorIndex survivorIndex { get; internal set; } = SurvivorIndex.None;
     }
@@ -124,7 +119,6 @@ namespace RoR2
     public static class BodyCatalog
     {
         internal static GameObject[] bodies = new GameObject[0];
-        public static int bodyCount => bodies.Length;
         public static string GetBodyName(BodyIndex bodyIndex) => bodyIndex >= 0 && (int)bodyIndex < bodies.Length ? bodies[(int)bodyIndex].name : null;
         public static GameObject GetBodyPrefab(BodyIndex bodyIndex) => bodyIndex >= 0 && (int)bodyIndex < bodies.Length ? bodies[(int)bodyIndex] : null;
         public static BodyIndex FindBodyIndex(string bodyName) => (BodyIndex)Array.FindIndex(bodies, b => b.name == bodyName);
@@ -145,7 +139,6 @@ namespace RoR2
         public static IEnumerable<SurvivorDef> orderedSurvivorDefs => survivors.OrderBy(s => s.desiredSortPosition);
         public static SurvivorDef GetSurvivorDef(SurvivorIndex survivorIndex) => survivorIndex >= 0 && (int)survivorIndex < survivors.Length ? survivors[(int)survivorIndex] : null;
         public static SurvivorDef FindSurvivorDefFromBody(GameObject body) => survivors.FirstOrDefault(s => s.bodyPrefab == body);
-        public static SurvivorIndex GetSurvivorIndexFromBodyIndex(BodyIndex bodyIndex) => (SurvivorIndex)Array.FindIndex(survivors, s => s.bodyPrefab && BodyCatalog.FindBodyIndex(s.bodyPrefab.name) == bodyIndex);
         /// <summary>A survivor without an unlockable is unlocked.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool SurvivorIsUnlockedOnThisClient(SurvivorIndex survivorIndex)
@@ -168,7 +161,6 @@ namespace RoR2
         internal static BuffDef[] buffs = new BuffDef[0];
         public static int buffCount => buffs.Length;
         public static BuffDef GetBuffDef(BuffIndex buffIndex) => buffIndex >= 0 && (int)buffIndex < buffs.Length ? buffs[(int)buffIndex] : null;
-        public static BuffIndex FindBuffIndex(string name) => (BuffIndex)Array.FindIndex(buffs, b => b.name == name);
     }
 
     public struct PickupIndex : IEquatable<PickupIndex>
@@ -176,7 +168,6 @@ namespace RoR2
         public readonly int value;
         public PickupIndex(int value) { this.value = value; }
         public static readonly PickupIndex none = new PickupIndex(-1);
-        public bool isValid => value >= 0;
         public bool Equals(PickupIndex other) => value == other.value;
         public override bool Equals(object obj) => obj is PickupIndex p && Equals(p);
         public override int GetHashCode() => value;
@@ -205,9 +196,6 @@ namespace RoR2
             SurvivorCatalog.survivors = packs.SelectMany(p => p.survivorDefs).ToArray();
             for (int i = 0; i < SurvivorCatalog.survivors.Length; i++) SurvivorCatalog.survivors[i].survivorIndex = (SurvivorIndex)i;
             SurvivorCatalog.defaultSurvivor = SurvivorCatalog.survivors.FirstOrDefault(s => s.cachedName == "Commando");
-            int skill = 0, family = 0;
-            foreach (var s in packs.SelectMany(p => p.skillDefs)) s.skillIndex = skill++;
-            foreach (var f in packs.SelectMany(p => p.skillFamilies)) f.catalogIndex = family++;
         }
     }
 
@@ -312,8 +300,8 @@ namespace RoR2
             rules.name = "idrs" + name;
             rules.keyAssetRuleGroups = new[]
             {
-                new ItemDisplayRuleSet.KeyAssetRuleGroup { displayRuleGroup = new DisplayRuleGroup { rules = new[] { new ItemDisplayRule { childName = "Head", localPos = new Vector3(0f, 0.3f, 0f), localScale = Vector3.one } } } },
-                new ItemDisplayRuleSet.KeyAssetRuleGroup { displayRuleGroup = new DisplayRuleGroup { rules = new[] { new ItemDisplayRule { childName = "Chest", localScale = Vector3.one }, new ItemDisplayRule { childName = "HandR", localScale = Vector3.one } } } },
+                new ItemDisplayRuleSet.KeyAssetRuleGroup { displayRuleGroup = new DisplayRuleGroup { rules = new[] { new ItemDisplayRule { childName = "Head", localPos = new Vector3(0f, 0.3f, 0f) } } } },
+                new ItemDisplayRuleSet.KeyAssetRuleGroup { displayRuleGroup = new DisplayRuleGroup { rules = new[] { new ItemDisplayRule { childName = "Chest" }, new ItemDisplayRule { childName = "HandR" } } } },
             };
             characterModel.itemDisplayRuleSet = rules;
             var skin = ScriptableObject.CreateInstance<SkinDef>();
@@ -351,13 +339,12 @@ namespace RoR2
             var model = Model(modelBase, "mdl" + name.Replace("Body", ""));
             model.GetComponent<CharacterModel>().body = b;
             body.AddComponent<ModelLocator>().modelTransform = model.transform;
-            body.GetComponent<ModelLocator>().modelBaseTransform = modelBase.transform;
             var hurtBoxObject = Child(model, "HurtBox");
             hurtBoxObject.transform.localPosition = Vector3.up;
             var hurtBox = hurtBoxObject.AddComponent<HurtBox>();
             hurtBox.healthComponent = body.GetComponent<HealthComponent>();
             var group = model.AddComponent<HurtBoxGroup>();
-            group.hurtBoxes = new[] { hurtBox }; group.mainHurtBox = hurtBox; hurtBox.hurtBoxGroup = group;
+            group.hurtBoxes = new[] { hurtBox }; hurtBox.hurtBoxGroup = group;
             b.mainHurtBox = hurtBox;
             b.coreTransform = hurtBoxObject.transform;
             return body;

@@ -6,31 +6,29 @@ using UnityEngine;
 
 namespace RoR2
 {
-    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Lunar = 3, Void = 4, Count = 5 }
+    public enum TeamIndex : sbyte { None = -1, Neutral = 0, Player = 1, Monster = 2, Count = 5 }
     public enum ItemIndex { None = -1 }
     public enum BuffIndex { None = -1 }
     public enum BodyIndex { None = -1 }
     public enum SurvivorIndex { None = -1 }
     public enum EquipmentIndex { None = -1 }
     public enum EffectIndex { Invalid = -1 }
-    public enum ItemTier { Tier1, Tier2, Tier3, Lunar, Boss, NoTier, VoidTier1, VoidTier2, VoidTier3, VoidBoss }
+    public enum ItemTier { NoTier = 5 }
     public enum ItemTag
     {
-        Any, Damage, Healing, Utility, OnKillEffect, EquipmentRelated, SprintRelated, AIBlacklist, Scrap, WorldUnique,
-        BrotherBlacklist, CannotSteal, CannotCopy, CannotDuplicate, CannotSacrifice, HoldoutZoneRelated, InteractableRelated,
-        OnStageBeginEffect, CommandArtifactBlacklist, IgnoreForDropList, CannotTransform, AlchemyBlacklist, SacrificeBlacklist,
-        RebirthBlacklist, DevotionBlacklist, ExtractorUnitBlacklist, CannotMagnify
+        AIBlacklist = 7, WorldUnique = 9, BrotherBlacklist, CannotSteal, CannotCopy, CannotDuplicate,
+        CommandArtifactBlacklist = 18, IgnoreForDropList, CannotTransform, AlchemyBlacklist, SacrificeBlacklist, RebirthBlacklist,
+        DevotionBlacklist, ExtractorUnitBlacklist, CannotMagnify
     }
 
     [Flags]
     public enum DamageType : uint
     {
-        Generic = 0, NonLethal = 1, BypassArmor = 2, ResetCooldownsOnKill = 4, SlowOnHit = 8, WeakPointHit = 16, Stun1s = 32,
-        Freeze2s = 64, IgniteOnHit = 128, BypassBlock = 256, BleedOnHit = 1024, DoT = 2048, Shock5s = 16777216
+        Generic = 0, NonLethal = 1, BypassArmor = 2, SlowOnHit = 8, DoT = 2048, Shock5s = 16777216
     }
     [Flags] public enum DamageTypeExtended : uint { Generic = 0, Electrical = 8192 }
-    [Flags] public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Equipment = 16, Hazard = 32, DOT = 64 }
-    public enum DamageColorIndex : byte { Default, Poison, Bleed, Heal, WeakPoint, Item, Fragile }
+    [Flags] public enum DamageSource : uint { NoneSpecified = 0, Primary = 1, Secondary = 2, Utility = 4, Special = 8, Hazard = 32, DOT = 64 }
+    public enum DamageColorIndex : byte { Default, Bleed = 2, WeakPoint = 4, Item }
 
     [Serializable]
     public struct DamageTypeCombo
@@ -41,12 +39,10 @@ namespace RoR2
         public static implicit operator DamageTypeCombo(DamageType type) => new DamageTypeCombo { damageType = type };
     }
 
-    public enum ProcType { Behemoth, ChainLightning, Count }
+    public enum ProcType { ChainLightning = 1 }
     public struct ProcChainMask
     {
-        uint mask;
-        public void AddProc(ProcType procType) => mask |= 1u << (int)procType;
-        public bool HasProc(ProcType procType) => (mask & 1u << (int)procType) != 0;
+        public void AddProc(ProcType procType) { }
     }
 
     public struct TeamMask
@@ -62,7 +58,7 @@ namespace RoR2
         }
     }
 
-    public enum AttackerFiltering { Default, AlwaysHit, NeverHitSelf, AlwaysHitSelf }
+    public enum AttackerFiltering { AlwaysHit = 1, NeverHitSelf, AlwaysHitSelf }
 
     public struct LayerIndex
     {
@@ -70,7 +66,6 @@ namespace RoR2
         public LayerMask mask => 1 << intVal;
         public static readonly LayerIndex world = new LayerIndex { intVal = 11 };
         public static readonly LayerIndex ragdoll = new LayerIndex { intVal = 8 };
-        public static readonly LayerIndex entityPrecise = new LayerIndex { intVal = 12 };
         public static class CommonMasks { public static readonly LayerMask bullet = 1 << 11 | 1 << 12; }
     }
 
@@ -91,7 +86,6 @@ namespace RoR2
             var body = master.GetBody();
             return body ? Language.GetString(body.baseNameToken) : master.name;
         }
-        public static string GetBestBodyName(GameObject bodyObject) => bodyObject && bodyObject.GetComponent<CharacterBody>() is CharacterBody b ? Language.GetString(b.baseNameToken) : "";
     }
 
     /// <summary>Tokens added by mods win over the game's own English strings; an unknown token reads as itself.</summary>
@@ -104,7 +98,6 @@ namespace RoR2
             if (R2API.LanguageAPI.tokens.TryGetValue(token, out var text)) return text;
             return english.TryGetValue(token, out text) ? text : token;
         }
-        public static string GetStringFormatted(string token, params object[] args) => string.Format(GetString(token), args);
     }
 
     /// <summary>The game's resource folders: assets registered by path when the game builds its base content.</summary>
@@ -123,15 +116,12 @@ namespace RoR2
         public Vector3 origin;
         public Quaternion rotation = Quaternion.identity;
         public float scale = 1f;
-        public Color32 color = new Color32(255, 255, 255, 255);
         public Vector3 start;
-        public GameObject rootObject;
     }
 
     public class EffectComponent : MonoBehaviour
     {
         public float duration = 1f;
-        [NonSerialized] public EffectData effectData;
         void Start() { Destroy(gameObject, duration); }
     }
 
@@ -143,9 +133,7 @@ namespace RoR2
             if (!effectPrefab || effectData == null) return;
             var effect = UnityEngine.Object.Instantiate(effectPrefab, effectData.origin, effectData.rotation);
             effect.transform.localScale = Vector3.one * effectData.scale;
-            var component = effect.GetComponent<EffectComponent>();
-            if (component) component.effectData = effectData;
-            else UnityEngine.Object.Destroy(effect, 1f);
+            if (!effect.GetComponent<EffectComponent>()) UnityEngine.Object.Destroy(effect, 1f);
         }
         public static void SpawnEffect(EffectIndex effectIndex, EffectData effectData, bool transmit) => SpawnEffect(EffectCatalog.GetEffectPrefab(effectIndex), effectData, transmit);
     }

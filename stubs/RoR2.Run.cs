@@ -53,7 +53,6 @@ namespace RoR2
         public float level => Run.instance ? Run.instance.level : 1f;
         public CharacterBody GetBody() => bodyInstance ? bodyInstance.GetComponent<CharacterBody>() : null;
         public GameObject GetBodyObject() => bodyInstance;
-        public bool hasBody => bodyInstance;
         public static event Action<CharacterBody> onStartGlobal;
 
         /// <summary>Makes the body from bodyPrefab at the place given, on this master's team, with skin and loadout choices.</summary>
@@ -82,7 +81,6 @@ namespace RoR2
     {
         [NonSerialized] public NetworkUser networkUser;
         public CharacterMaster master => GetComponent<CharacterMaster>();
-        public static IReadOnlyList<PlayerCharacterMasterController> instances => UnityEngine.Object.FindObjectsOfType<PlayerCharacterMasterController>();
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         void FixedUpdate()
@@ -156,13 +154,11 @@ namespace RoR2
         public CameraRigController cameraRigController;
         public CharacterMaster cachedMaster => currentNetworkUser ? currentNetworkUser.master : null;
         public CharacterBody cachedBody => cachedMaster ? cachedMaster.GetBody() : null;
-        public GameObject cachedBodyObject => cachedBody ? cachedBody.gameObject : null;
     }
 
     public static class LocalUserManager
     {
         static readonly List<LocalUser> users = new List<LocalUser>();
-        public static IReadOnlyList<LocalUser> readOnlyLocalUsersList => users;
         public static LocalUser GetFirstLocalUser() => users.Count > 0 ? users[0] : null;
         /// <summary>Signs in the one local player: a network user for it and its event system.</summary>
         internal static LocalUser AddUser()
@@ -177,7 +173,6 @@ namespace RoR2
             var events = new GameObject("MPEventSystem");
             UnityEngine.Object.DontDestroyOnLoad(events);
             user.eventSystem = events.AddComponent<UI.MPEventSystem>();
-            user.eventSystem.localUser = user;
             UnityEngine.EventSystems.EventSystem.current = user.eventSystem;
             return user;
         }
@@ -185,16 +180,10 @@ namespace RoR2
 
     public class NetworkUser : UnityEngine.Networking.NetworkBehaviour
     {
-        static readonly List<NetworkUser> instances = new List<NetworkUser>();
-        public static IReadOnlyList<NetworkUser> readOnlyInstancesList => instances;
-        public static IReadOnlyList<NetworkUser> readOnlyLocalPlayersList => instances.Where(u => u.isLocalPlayer).ToList();
         [NonSerialized] public LocalUser localUser;
         [NonSerialized] public string userName = "";
         [NonSerialized] public CharacterMaster master;
         [NonSerialized] public BodyIndex bodyIndexPreference = BodyIndex.None;
-        void OnEnable() => instances.Add(this);
-        void OnDisable() => instances.Remove(this);
-        public CharacterBody GetCurrentBody() => master ? master.GetBody() : null;
         /// <summary>The survivor this player picked in the lobby.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void SetSurvivorPreferenceClient(SurvivorDef survivorDef)
@@ -270,7 +259,7 @@ namespace RoR2
             rig.sceneCam = sceneCam.GetComponent<Camera>();
             rig.localUserViewer = user; rig.target = body.gameObject;
             user.cameraRigController = rig;
-            HUD.Create(user, master);
+            HUD.Create(master);
             return body;
         }
 
@@ -294,7 +283,7 @@ namespace RoR2
 
     public class GenericPickupController : MonoBehaviour
     {
-        public struct CreatePickupInfo { public PickupIndex pickupIndex; public Vector3 position; public Quaternion rotation; }
+        public struct CreatePickupInfo { public PickupIndex pickupIndex; public Vector3 position; }
         [NonSerialized] public PickupIndex pickupIndex = PickupIndex.none;
         static readonly List<GenericPickupController> instances = new List<GenericPickupController>();
         public static IReadOnlyList<GenericPickupController> readOnlyInstancesList => instances;
@@ -317,7 +306,7 @@ namespace RoR2
         /// <summary>A droplet lands at once: it becomes a pickup where it was thrown.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void CreatePickupDroplet(PickupIndex pickupIndex, Vector3 position, Vector3 velocity)
-            => GenericPickupController.CreatePickup(new GenericPickupController.CreatePickupInfo { pickupIndex = pickupIndex, position = position, rotation = Quaternion.identity });
+            => GenericPickupController.CreatePickup(new GenericPickupController.CreatePickupInfo { pickupIndex = pickupIndex, position = position });
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void CreatePickupDroplet(GenericPickupController.CreatePickupInfo pickupInfo, Vector3 position, Vector3 velocity)
         {
@@ -330,12 +319,9 @@ namespace RoR2
     {
         public List<string> userArgs;
         public NetworkUser sender;
-        public string commandName;
         public int Count => userArgs?.Count ?? 0;
         public string this[int i] => userArgs[i];
         public CharacterMaster senderMaster => sender ? sender.master : null;
-        public CharacterBody senderBody => senderMaster ? senderMaster.GetBody() : null;
-        public string GetArgString(int index) => userArgs[index];
     }
 
     /// <summary>The game's console: commands by name, convars by name, and the lines players submit.</summary>
@@ -376,7 +362,7 @@ namespace RoR2
             if (parts.Length == 0) return;
             var name = parts[0].ToLowerInvariant();
             var args = parts.Skip(1).ToList();
-            if (concommandCatalog.TryGetValue(name, out var command)) command.action(new ConCommandArgs { userArgs = args, sender = sender, commandName = name });
+            if (concommandCatalog.TryGetValue(name, out var command)) command.action(new ConCommandArgs { userArgs = args, sender = sender });
             else if (allConVars.TryGetValue(name, out var convar))
             {
                 if (args.Count > 0) convar.SetString(string.Join(" ", args));
@@ -389,16 +375,15 @@ namespace RoR2
 
 namespace RoR2
 {
-    [Flags] public enum ConVarFlags { None = 0, ExecuteOnServer = 1, SenderMustBeServer = 2, Cheat = 4, Engine = 8, Archive = 16 }
+    [Flags] public enum ConVarFlags { None = 0, ExecuteOnServer = 1, Archive = 16 }
 }
 
 namespace RoR2.ConVar
 {
     public abstract class BaseConVar
     {
-        public string name, helpText, defaultValue;
-        public ConVarFlags flags;
-        protected BaseConVar(string name, ConVarFlags flags, string defaultValue, string helpText) { this.name = name; this.flags = flags; this.defaultValue = defaultValue; this.helpText = helpText; }
+        public string name;
+        protected BaseConVar(string name, ConVarFlags flags, string defaultValue, string helpText) { this.name = name; }
         public abstract void SetString(string newValue);
         public abstract string GetString();
     }

@@ -17,10 +17,8 @@ namespace RoR2.Skills
         public InterruptPriority interruptPriority = InterruptPriority.Skill;
         public float baseRechargeInterval = 1f;
         public int baseMaxStock = 1, rechargeStock = 1, requiredStock = 1, stockToConsume = 1;
-        public bool fullRestockOnAssign = true, mustKeyPress, isCombatSkill = true, cancelSprintingOnActivation = true, canceledFromSprinting, beginSkillCooldownOnSkillEnd, resetCooldownTimerOnUse, dontAllowPastMaxStocks;
-        public int skillIndex { get; internal set; } = -1;
+        public bool fullRestockOnAssign = true, mustKeyPress, isCombatSkill = true, cancelSprintingOnActivation = true, canceledFromSprinting, beginSkillCooldownOnSkillEnd, resetCooldownTimerOnUse;
         public virtual bool CanExecute(GenericSkill skillSlot) => skillSlot.stock >= requiredStock && skillSlot.stateMachine && skillSlot.stateMachine.CanInterruptState(interruptPriority);
-        public virtual bool IsReady(GenericSkill skillSlot) => skillSlot.stock >= requiredStock;
     }
 
     public class SkillFamily : ScriptableObject
@@ -29,13 +27,11 @@ namespace RoR2.Skills
         public struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
             public ViewablesCatalog.Node viewableNode;
         }
         public Variant[] variants = new Variant[0];
         public uint defaultVariantIndex;
         public SkillDef defaultSkillDef => variants.Length > defaultVariantIndex ? variants[defaultVariantIndex].skillDef : null;
-        public int catalogIndex { get; internal set; } = -1;
     }
 }
 
@@ -45,9 +41,7 @@ namespace RoR2
     {
         public class Node
         {
-            public readonly string name;
-            public readonly bool isFolder;
-            public Node(string name, bool isFolder, Node parent = null) { this.name = name; this.isFolder = isFolder; }
+            public Node(string name, bool isFolder, Node parent = null) { }
         }
     }
 
@@ -63,13 +57,12 @@ namespace RoR2
         public GenericSkill primary, secondary, utility, special;
         public PassiveSkill passiveSkill;
         public GenericSkill FindSkill(string skillName) => GetComponents<GenericSkill>().FirstOrDefault(s => s.skillName == skillName);
-        public GenericSkill[] allSkills => GetComponents<GenericSkill>();
     }
 
     /// <summary>One skill slot: the def chosen in the loadout (or an override), its stocks and its recharge.</summary>
     public class GenericSkill : MonoBehaviour
     {
-        public enum SkillOverridePriority { Default, Loadout, Upgrade, Replacement, Contextual, Network }
+        public enum SkillOverridePriority { Contextual = 4 }
         public string skillName, loadoutTitleToken;
         [SerializeField] SkillFamily _skillFamily;
         [NonSerialized] SkillDef baseSkillField, overrideDef;
@@ -90,7 +83,6 @@ namespace RoR2
         public float finalRechargeInterval => Mathf.Min(baseRechargeInterval, Mathf.Max(0.5f, baseRechargeInterval * cooldownScale));
         public float cooldownRemaining => stock >= maxStock ? 0f : finalRechargeInterval - rechargeStopwatch;
         public bool mustKeyPress => skillDef && skillDef.mustKeyPress;
-        public bool IsReady() => skillDef && skillDef.IsReady(this);
         public bool CanExecute() => skillDef && skillDef.CanExecute(this);
 
         void Awake() { if (skillDef) stockField = maxStock; }
@@ -143,9 +135,6 @@ namespace RoR2
         }
         [NonSerialized] EntityState runningState;
         public void AddOneStock() => stock = stock + 1;
-        public void DeductStock(int count) => stockField = Mathf.Max(0, stockField - count);
-        public void RemoveAllStocks() { stockField = 0; rechargeStopwatch = 0f; }
-        public void Reset() { rechargeStopwatch = 0f; stockField = maxStock; }
 
         void FixedUpdate()
         {

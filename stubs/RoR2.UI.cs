@@ -14,8 +14,6 @@ namespace RoR2.UI
     public class MPEventSystem : EventSystem
     {
         [NonSerialized] public int cursorOpenerCount;
-        [NonSerialized] public LocalUser localUser;
-        public bool isCursorVisible => cursorOpenerCount > 0;
     }
 
     public class MPEventSystemProvider : MonoBehaviour { public MPEventSystem eventSystem; }
@@ -47,13 +45,12 @@ namespace RoR2.UI
     public class TooltipProvider : MonoBehaviour
     {
         public string titleToken, bodyToken, overrideTitleText, overrideBodyText;
-        public Color titleColor = Color.white, bodyColor = Color.white;
+        public Color titleColor = Color.white;
         public string titleText => string.IsNullOrEmpty(overrideTitleText) ? Language.GetString(titleToken) : overrideTitleText;
-        public string bodyText => string.IsNullOrEmpty(overrideBodyText) ? Language.GetString(bodyToken) : overrideBodyText;
     }
 
     public class SelectableDescriptionUpdater : MonoBehaviour { public string selectableDescriptionToken; }
-    public class ViewableTag : MonoBehaviour { public string viewableName; }
+    public class ViewableTag : MonoBehaviour { }
 
     public class HealthBar : MonoBehaviour
     {
@@ -132,7 +129,6 @@ namespace RoR2.UI
         public MoneyText moneyText, lunarCoinText;
         public AllyCardManager allyCardManager;
         public EquipmentIcon[] equipmentIcons = new EquipmentIcon[0];
-        [NonSerialized] public LocalUser localUserViewer;
         [NonSerialized] CharacterMaster targetMasterField;
         /// <summary>Fires when a HUD gets a new master to watch.</summary>
         public static event Action<HUD> onHudTargetChangedGlobal;
@@ -149,11 +145,11 @@ namespace RoR2.UI
             foreach (var icon in equipmentIcons) if (icon) icon.targetEquipmentSlot = body ? body.equipmentSlot : null;
         }
 
-        internal static HUD Create(LocalUser user, CharacterMaster master)
+        internal static HUD Create(CharacterMaster master)
         {
             var root = UiBuild.Canvas("HUDSimple(Clone)", 0);
             var hud = root.AddComponent<HUD>();
-            hud.localUserViewer = user; hud.targetMaster = master;
+            hud.targetMaster = master;
             var main = UiBuild.Rect(root.transform, "MainContainer");
             hud.mainContainer = main.gameObject;
             var spring = UiBuild.Rect(UiBuild.Rect(main, "MainUIArea"), "SpringCanvas");
@@ -301,15 +297,13 @@ namespace RoR2.UI
             var image = UiBuild.Rect(c.transform, "Image");
             c.optionalImage = image.gameObject.AddComponent<Image>();
             image.gameObject.SetActive(false);
-            c.leftArrowButton = UiBuild.Button(c.transform, "ArrowLeft", "", null);
-            c.rightArrowButton = UiBuild.Button(c.transform, "ArrowRight", "", null);
         }
     }
 
     /// <summary>A settings row bound to a convar: it shows the convar's value and writes the value chosen.</summary>
     public class BaseSettingsControl : MonoBehaviour
     {
-        public enum SettingSource { ConVar, UserProfilePref }
+        public enum SettingSource { ConVar }
         public SettingSource settingSource;
         public string settingName, nameToken;
         public LanguageTextMeshController nameLabel;
@@ -325,11 +319,9 @@ namespace RoR2.UI
     public class SettingsSlider : BaseSettingsControl
     {
         public float minValue, maxValue = 1f;
-        /// <summary>Moves the slider to a value within its range and submits it.</summary>
-        public void OnSliderValueChanged(float newValue) => SubmitSetting(Mathf.Clamp(newValue, minValue, maxValue).ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 
-    /// <summary>A row of choices stepped through with its arrows; each choice writes its convar value.</summary>
+    /// <summary>A row of choices stepped through one at a time; each choice writes its convar value.</summary>
     public class CarouselController : BaseSettingsControl, IPointerClickHandler
     {
         [Serializable] public struct Choice { public string suboptionDisplayToken, convarValue; public Sprite customSprite; }
@@ -338,7 +330,6 @@ namespace RoR2.UI
         public Image optionalImage;
         public bool controlsSubsection, forceValidChoice;
         public MonoBehaviour subsectionHelper;
-        public HGButton leftArrowButton, rightArrowButton;
         int Current => choices == null ? -1 : Array.FindIndex(choices, c => c.convarValue == GetCurrentValue());
         public void MoveCarousel(int direction)
         {
@@ -441,7 +432,7 @@ namespace RoR2.UI.MainMenu
             UiBuild.Button(panel, "GenericMenuButton (Settings)", "TITLE_SETTINGS", () => SettingsPanelController.Open());
             controller.logbookButton = UiBuild.Button(panel, "GenericMenuButton (Logbook)", "TITLE_LOGBOOK", null);
             var tag = UiBuild.Rect(controller.logbookButton.transform, "NewViewableTag");
-            tag.gameObject.AddComponent<ViewableTag>().viewableName = "/Logbook/";
+            tag.gameObject.AddComponent<ViewableTag>();
             UiBuild.Button(panel, "GenericMenuButton (Quit)", "TITLE_QUIT", () => Application.Quit());
         }
         internal static void Hide() { if (root) root.SetActive(false); }

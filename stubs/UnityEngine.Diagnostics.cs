@@ -1,5 +1,5 @@
 // Stand-in for the UnityEngine.Diagnostics namespace, which this plug-in only imports: one small type so the import resolves, in plain form.
 namespace UnityEngine.Diagnostics
 {
-    public enum ForcedCrashCategory { AccessViolation = 0, FatalError = 1, Abort = 2, PureVirtualFunction = 3 }
+    public enum ForcedCrashCategory { }
 }

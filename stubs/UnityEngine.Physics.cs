@@ -1,38 +1,21 @@
 // Stand-in for UnityEngine's physics types (queries, rigidbodies, colliders, joints): only what this plug-in calls, in plain form.
-using System;
-using System.Collections.Generic;
-
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
-    public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    [Flags]
-    public enum RigidbodyConstraints
-    {
-        None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
-        FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126,
-    }
+    public enum QueryTriggerInteraction { Ignore = 1 }
+    public enum CollisionDetectionMode { Discrete = 0, Continuous = 1 }
+    public enum RigidbodyInterpolation { Interpolate = 1 }
 
     public struct RaycastHit
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Collider collider { get; internal set; }
     }
 
     /// <summary>Queries against the enabled colliders of active objects, by their shapes; nothing moves. As in Unity, a ray that starts inside a collider does not hit it; with no colliders on the asked layers nothing is hit.</summary>
     public static class Physics
     {
-        static readonly HashSet<Tuple<Collider, Collider>> ignored = new HashSet<Tuple<Collider, Collider>>();
-
-        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
-        {
-            var pair = collider1.GetInstanceID() < collider2.GetInstanceID() ? Tuple.Create(collider1, collider2) : Tuple.Create(collider2, collider1);
-            if (ignore) ignored.Add(pair); else ignored.Remove(pair);
-        }
+        public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true) { }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
@@ -51,7 +34,7 @@ namespace UnityEngine
                 if (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 if (c.Cast(ray, out float t, out Vector3 normal) && t <= maxDistance && (!any || t < hitInfo.distance))
                 {
-                    hitInfo = new RaycastHit { point = ray.GetPoint(t), normal = normal, distance = t, collider = c };
+                    hitInfo = new RaycastHit { point = ray.GetPoint(t), normal = normal, distance = t };
                     any = true;
                 }
             }
@@ -76,9 +59,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        /// <summary>The world box around the shape.</summary>
-        public Bounds bounds => Renderer.TransformBox(LocalBox(), transform.localToWorldMatrix);
-        internal virtual Bounds LocalBox() => new Bounds(Vector3.zero, Vector3.zero);
         internal virtual bool Cast(Ray ray, out float t, out Vector3 normal) { t = 0f; normal = Vector3.zero; return false; }
         internal float MaxScale { get { var s = transform.lossyScale; return Mathf.Max(Mathf.Abs(s.x), Mathf.Max(Mathf.Abs(s.y), Mathf.Abs(s.z))); } }
     }
@@ -87,7 +67,6 @@ namespace UnityEngine
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
-        internal override Bounds LocalBox() => new Bounds(center, Vector3.one * radius * 2f);
         Vector3 WorldCentre => transform.TransformPoint(center);
         internal override bool Cast(Ray ray, out float t, out Vector3 normal)
         {
@@ -106,11 +85,6 @@ namespace UnityEngine
         /// <summary>0, 1, 2: the capsule lies along local x, y or z.</summary>
         public int direction { get; set; } = 1;
         Vector3 Axis => direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
-        internal override Bounds LocalBox()
-        {
-            var size = Vector3.one * radius * 2f; size[direction] = Mathf.Max(height, radius * 2f);
-            return new Bounds(center, size);
-        }
         void Segment(out Vector3 a, out Vector3 b, out float r)
         {
             var s = transform.lossyScale;
@@ -152,61 +126,15 @@ namespace UnityEngine
         }
     }
 
-    public sealed class BoxCollider : Collider
-    {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-        internal override Bounds LocalBox() => new Bounds(center, size);
-        /// <summary>The slab test in the box's own space.</summary>
-        internal override bool Cast(Ray ray, out float t, out Vector3 normal)
-        {
-            var toLocal = transform.worldToLocalMatrix;
-            Vector3 o = toLocal.MultiplyPoint3x4(ray.origin), d = toLocal.MultiplyVector(ray.direction), lo = center - size / 2f, hi = center + size / 2f;
-            float near = 0f, far = float.MaxValue; int axis = -1; float sign = 0f;
-            for (int i = 0; i < 3; i++)
-            {
-                if (Mathf.Abs(d[i]) < 1e-12f) { if (o[i] < lo[i] || o[i] > hi[i]) { t = 0f; normal = Vector3.zero; return false; } continue; }
-                float t1 = (lo[i] - o[i]) / d[i], t2 = (hi[i] - o[i]) / d[i], s = -1f;
-                if (t1 > t2) { var x = t1; t1 = t2; t2 = x; s = 1f; }
-                if (t1 > near) { near = t1; axis = i; sign = s; }
-                far = Mathf.Min(far, t2);
-                if (near > far) { t = 0f; normal = Vector3.zero; return false; }
-            }
-            if (axis < 0) { t = 0f; normal = Vector3.zero; return false; }
-            var n = Vector3.zero; n[axis] = sign;
-            t = (transform.localToWorldMatrix.MultiplyPoint3x4(o + d * near) - ray.origin).magnitude;
-            normal = transform.TransformDirection(n).normalized;
-            return true;
-        }
-    }
-
     public sealed class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
-        public bool useGravity { get; set; } = true;
-        public bool isKinematic { get; set; }
         public float maxDepenetrationVelocity { get; set; } = 1e32f;
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public RigidbodyConstraints constraints { get; set; }
-
-        /// <summary>The change of velocity one fixed step of the force would give (nothing else integrates it).</summary>
-        Vector3 Change(Vector3 force, ForceMode mode)
-        {
-            switch (mode)
-            {
-                case ForceMode.Force: return force / mass * Time.fixedDeltaTime;
-                case ForceMode.Acceleration: return force * Time.fixedDeltaTime;
-                case ForceMode.Impulse: return force / mass;
-                default: return force;
-            }
-        }
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) velocity += Change(force, mode); }
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += Change(torque, mode); }
     }
 
     public struct SoftJointLimit

@@ -6,25 +6,25 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
-    public enum CullMode { Off = 0, Front = 1, Back = 2 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
+    public enum CullMode { Off = 0 }
     public enum IndexFormat { UInt16 = 0, UInt32 = 1 }
 }
 
 namespace UnityEngine
 {
-    public enum LightType { Spot = 0, Directional = 1, Point = 2 }
-    public enum LightShadows { None = 0, Hard = 1, Soft = 2 }
-    public enum LineAlignment { View = 0, TransformZ = 1 }
-    public enum LineTextureMode { Stretch = 0, Tile = 1, DistributePerSegment = 2, RepeatPerSegment = 3 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
+    public enum LightType { Point = 2 }
+    public enum LightShadows { None = 0 }
+    public enum LineAlignment { View = 0 }
+    public enum LineTextureMode { Stretch = 0 }
+    public enum FilterMode { Bilinear = 1, Trilinear = 2 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
     public enum TextureFormat { RGBA32 = 4 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemSimulationSpace { Local = 0, World = 1 }
+    public enum ParticleSystemRenderMode { Billboard = 0 }
     public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Circle = 10 }
-    public enum ParticleSystemAnimationType { WholeSheet = 0, SingleRow = 1 }
+    public enum ParticleSystemAnimationType { WholeSheet = 0 }
 
     /// <summary>A shader is a name, a render queue and the property names it declares (which Material.HasProperty answers from).</summary>
     public sealed class Shader : Object
@@ -50,7 +50,6 @@ namespace UnityEngine
         internal string[] properties;
         internal int renderQueue;
         internal Shader(string name, int renderQueue, params string[] properties) { this.name = name; this.renderQueue = renderQueue; this.properties = properties; }
-        internal Shader() : this("", 2000, CommonProperties) { }
         internal bool Declares(string property) => Array.IndexOf(properties, property) >= 0;
 
         /// <summary>The same shader object for the same name; the game's shaders and the built-in sprite shader declare their own properties, any other name the common ones.</summary>
@@ -71,8 +70,8 @@ namespace UnityEngine
     /// <summary>A material: a shader and the values set on it. Unset colours read as the shader's default (white for declared colours, clear otherwise).</summary>
     public class Material : Object
     {
-        internal struct Value { public string name; public int kind; public Vector4 vector; public float number; public Texture texture; }
-        const int KindColor = 0, KindFloat = 1, KindTexture = 2;
+        internal struct Value { public string name; public int kind; public Vector4 vector; public Texture texture; }
+        const int KindColor = 0, KindTexture = 2;
         List<Value> values = new List<Value>();
         List<string> keywords = new List<string>();
         int queue = -1;
@@ -84,7 +83,6 @@ namespace UnityEngine
             shader = source.shader; name = source.name; queue = source.queue;
             values = new List<Value>(source.values); keywords = new List<string>(source.keywords);
         }
-        internal Material() : this(Shader.Find("Standard")) { }
 
         int Index(string property, int kind) { for (int i = 0; i < values.Count; i++) if (values[i].name == property && values[i].kind == kind) return i; return -1; }
         void Set(Value v) { int i = Index(v.name, v.kind); if (i >= 0) values[i] = v; else values.Add(v); }
@@ -92,15 +90,12 @@ namespace UnityEngine
         public bool HasProperty(string name) => shader && shader.Declares(name);
         public void SetColor(string name, Color value) => Set(new Value { name = name, kind = KindColor, vector = value });
         public Color GetColor(string name) { int i = Index(name, KindColor); return i >= 0 ? (Color)values[i].vector : HasProperty(name) ? Color.white : Color.clear; }
-        public void SetFloat(string name, float value) => Set(new Value { name = name, kind = KindFloat, number = value });
-        public float GetFloat(string name) { int i = Index(name, KindFloat); return i >= 0 ? values[i].number : 0f; }
+        public void SetFloat(string name, float value) { }
         public void SetInt(string name, int value) => SetFloat(name, value);
         public void SetTexture(string name, Texture value) => Set(new Value { name = name, kind = KindTexture, texture = value });
         public Texture GetTexture(string name) { int i = Index(name, KindTexture); return i >= 0 ? values[i].texture : null; }
         public void EnableKeyword(string keyword) { if (!keywords.Contains(keyword)) keywords.Add(keyword); }
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         /// <summary>-1 until set: reads as the shader's queue.</summary>
         public int renderQueue { get => queue >= 0 ? queue : shader ? shader.renderQueue : 2000; set => queue = value; }
@@ -122,7 +117,6 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { name = ""; Resize(width, height); }
         internal void Resize(int w, int h) { widthField = w; heightField = h; }
-        internal Texture2D() : this(2, 2) { }
         public static Texture2D whiteTexture => white ? white : white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
     }
 
@@ -144,14 +138,12 @@ namespace UnityEngine
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
         Sprite() { }
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
             if (!texture) return null;
-            return new Sprite { texture = texture, rect = rect, name = "" };
+            return new Sprite { name = "" };
         }
     }
 
@@ -164,7 +156,6 @@ namespace UnityEngine
         int[] tris = new int[0];
         BoneWeight[] weights = new BoneWeight[0];
         Matrix4x4[] binds = new Matrix4x4[0];
-        [NonSerialized] bool dynamic;
         public Mesh() { name = ""; }
         static T[] Copy<T>(T[] a) => a == null ? new T[0] : (T[])a.Clone();
 
@@ -190,25 +181,13 @@ namespace UnityEngine
                 tris = t; RecalculateBounds();
             }
         }
-        public void MarkDynamic() => dynamic = true;
-        public void Clear() { verts = new Vector3[0]; norms = new Vector3[0]; uvs = new Vector2[0]; cols = new Color[0]; tris = new int[0]; weights = new BoneWeight[0]; bounds = default; }
+        public void MarkDynamic() { }
         public void RecalculateBounds()
         {
             if (verts.Length == 0) { bounds = default; return; }
             var b = new Bounds(verts[0], Vector3.zero);
             foreach (var v in verts) b.Encapsulate(v);
             bounds = b;
-        }
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[verts.Length];
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                var face = Vector3.Cross(verts[tris[i + 1]] - verts[tris[i]], verts[tris[i + 2]] - verts[tris[i]]);
-                n[tris[i]] += face; n[tris[i + 1]] += face; n[tris[i + 2]] += face;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            norms = n;
         }
     }
 
@@ -217,11 +196,9 @@ namespace UnityEngine
     {
         bool enabledField = true;
         Material[] shared = new Material[0];
-        [NonSerialized] List<Material> instances = new List<Material>();
         public bool enabled { get => enabledField; set => enabledField = value; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -229,21 +206,6 @@ namespace UnityEngine
             set { if (shared.Length == 0) shared = new Material[1]; else shared = (Material[])shared.Clone(); shared[0] = value; }
         }
         public Material[] sharedMaterials { get => (Material[])shared.Clone(); set => shared = value == null ? new Material[0] : (Material[])value.Clone(); }
-        Material Instance(int i)
-        {
-            var m = shared[i];
-            if (!m || instances.Contains(m)) return m;
-            var copy = new Material(m) { name = m.name + " (Instance)" };
-            instances.Add(copy); shared[i] = copy;
-            return copy;
-        }
-        /// <summary>The first material, copied for this renderer on first access as Unity does.</summary>
-        public Material material { get => shared.Length > 0 ? Instance(0) : null; set => sharedMaterial = value; }
-        public Material[] materials
-        {
-            get { for (int i = 0; i < shared.Length; i++) Instance(i); return (Material[])shared.Clone(); }
-            set => sharedMaterials = value;
-        }
 
         /// <summary>The box in the given space (null: the renderer draws nothing of its own) that bounds turns into a world box.</summary>
         internal virtual Bounds? LocalBox(out Matrix4x4 toWorld) { toWorld = transform.localToWorldMatrix; return null; }
@@ -269,18 +231,7 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         Mesh shared;
-        [NonSerialized] Mesh instance;
         public Mesh sharedMesh { get => shared; set => shared = value; }
-        /// <summary>Like Unity: the first read copies the shared mesh for this filter.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (shared && shared != instance) { instance = Instantiate(shared); instance.name = shared.name + " Instance"; shared = instance; }
-                return shared;
-            }
-            set => shared = value;
-        }
     }
 
     public sealed class MeshRenderer : Renderer
@@ -343,10 +294,7 @@ namespace UnityEngine
             points[index] = position;
         }
         public Vector3 GetPosition(int index) => index >= 0 && index < points.Length ? points[index] : Vector3.zero;
-        public void SetPositions(Vector3[] positions) { int n = Math.Min(positions.Length, points.Length); Array.Copy(positions, points, n); }
 
-        public Gradient colorGradient { get => CopyGradient(gradient); set => gradient = CopyGradient(value); }
-        static Gradient CopyGradient(Gradient g) { var c = new Gradient(); c.SetKeys(g.colorKeys, g.alphaKeys); return c; }
         /// <summary>The colour of the gradient's first (start) or last (end) keys; setting it rewrites those keys.</summary>
         public Color startColor { get => gradient.Evaluate(0f); set => SetEnd(value, true); }
         public Color endColor { get => gradient.Evaluate(1f); set => SetEnd(value, false); }
@@ -396,7 +344,6 @@ namespace UnityEngine
                 if (cam && cam.isActiveAndEnabled) onPreCull?.Invoke(cam);
         }
 
-        public float fieldOfView { get; set; } = 60f;
         public bool orthographic { get; set; }
 
         public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
@@ -412,8 +359,7 @@ namespace UnityEngine
 
     public sealed class Animation : Behaviour
     {
-        [NonSerialized] bool playing = true;
-        public void Stop() => playing = false;
+        public void Stop() { }
     }
 
     /// <summary>Particles are what Emit made; one whose lifetime has run out (in game time) is gone when the particles are next read. There is no other simulation.</summary>
@@ -445,7 +391,6 @@ namespace UnityEngine
         SizeData sizeData = new SizeData();
         LimitData limitData = new LimitData();
         SheetData sheetData = new SheetData();
-        bool playing = true, stopping;
         List<Particle> particles = new List<Particle>();
         [NonSerialized] bool rendererChecked;
         [NonSerialized] System.Random random = new System.Random(1);
@@ -469,22 +414,18 @@ namespace UnityEngine
         public LimitVelocityOverLifetimeModule limitVelocityOverLifetime => new LimitVelocityOverLifetimeModule { d = Ready().limitData };
         public TextureSheetAnimationModule textureSheetAnimation => new TextureSheetAnimationModule { d = Ready().sheetData };
 
-        /// <summary>Playing from creation (play on awake) or Play; after Stop only while particles are left, and not at all once cleared by it.</summary>
-        public bool isPlaying => Ready().playing && gameObject.activeInHierarchy && (!stopping || Alive().Count > 0);
         public int particleCount => Ready().Alive().Count;
 
         ParticleSystem[] Family(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
-        public void Play(bool withChildren = true) { foreach (var s in Family(withChildren)) { s.Ready(); s.playing = true; s.stopping = false; } }
+        public void Play(bool withChildren = true) { foreach (var s in Family(withChildren)) s.Ready(); }
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             foreach (var s in Family(withChildren))
             {
                 s.Ready();
-                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { s.particles.Clear(); s.playing = false; }
-                else s.stopping = true;
+                if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) s.particles.Clear();
             }
         }
-        public void Clear(bool withChildren = true) { foreach (var s in Family(withChildren)) s.particles.Clear(); }
 
         List<Particle> Alive()
         {

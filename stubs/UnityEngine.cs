@@ -9,15 +9,8 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideAndDontSave = 61, DontSave = 52 }
-    public enum SendMessageOptions { RequireReceiver, DontRequireReceiver }
-
     [AttributeUsage(AttributeTargets.Class)] public sealed class DefaultExecutionOrder : Attribute { public int order; public DefaultExecutionOrder(int order) { this.order = order; } }
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)] public sealed class RequireComponent : Attribute { public RequireComponent(Type type) { } }
-    [AttributeUsage(AttributeTargets.Class)] public sealed class DisallowMultipleComponent : Attribute { }
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class HideInInspector : Attribute { }
-    [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string text) { } }
 
     public class Object
     {
@@ -26,7 +19,6 @@ namespace UnityEngine
         [NonSerialized] internal bool destroyed;
         [NonSerialized] string objectName = "";
         public virtual string name { get => objectName; set => objectName = value; }
-        public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => instanceId;
         public override string ToString() => name + " (" + GetType().FullName + ")";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !this;
@@ -56,7 +48,6 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
             => (T)Clone(original, parent, instantiateInWorldSpace, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => (T)Clone(original, parent, false, position, rotation);
         public static Object Instantiate(Object original) => Clone(original, null, false, null, null);
 
         static Object Clone(Object original, Transform parent, bool worldStays, Vector3? position, Quaternion? rotation)
@@ -78,8 +69,6 @@ namespace UnityEngine
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object
             => GameObject.Live().Where(g => g.activeInHierarchy).SelectMany(g => g.Objects<T>()).ToArray();
-        public static Object[] FindObjectsOfType(Type type)
-            => GameObject.Live().Where(g => g.activeInHierarchy).SelectMany(g => g.Objects<Object>()).Where(type.IsInstanceOfType).ToArray();
     }
 
     /// <summary>Copies objects the way Instantiate does: engine objects keep all their state, script fields that Unity serializes are copied, and references into the copied hierarchy point at the copy.</summary>
@@ -198,7 +187,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name) : this(name, false, false) { }
         public GameObject(string name, params Type[] components) : this(name, components.Contains(typeof(RectTransform)), false)
         {
@@ -217,11 +205,9 @@ namespace UnityEngine
         internal static GameObject Asset(string name) { var go = new GameObject(name, false, true) { asset = true, sceneHandle = 0 }; return go; }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public Scene scene => new Scene { handle = transform.root.gameObject.sceneHandle };
         public bool activeSelf => activeSelfField;
         public bool activeInHierarchy => !destroyed && activeSelfField && (transform.parent ? transform.parent.gameObject.activeInHierarchy : !asset);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -301,10 +287,8 @@ namespace UnityEngine
         public GameObject gameObject => gameObjectField;
         public Transform transform => gameObjectField?.transform;
         public override string name { get => gameObjectField ? gameObjectField.name : base.name; set { if (gameObjectField) gameObjectField.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public bool CompareTag(string t) => gameObject.tag == t;
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
@@ -337,19 +321,6 @@ namespace UnityEngine
 
     public class Coroutine : YieldInstruction { internal bool done; internal IEnumerator routine; internal MonoBehaviour owner; }
     public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed class WaitForSecondsRealtime : CustomYieldInstruction { readonly float until; public WaitForSecondsRealtime(float seconds) { until = Time.unscaledTime + seconds; } public override bool keepWaiting => Time.unscaledTime < until; }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
-    public sealed class WaitForFixedUpdate : YieldInstruction { }
-    public abstract class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed class WaitUntil : CustomYieldInstruction { readonly Func<bool> p; public WaitUntil(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => !p(); }
-    public sealed class WaitWhile : CustomYieldInstruction { readonly Func<bool> p; public WaitWhile(Func<bool> predicate) { p = predicate; } public override bool keepWaiting => p(); }
 
     public class MonoBehaviour : Behaviour
     {
@@ -358,9 +329,6 @@ namespace UnityEngine
             if (!gameObject.activeInHierarchy) throw new InvalidOperationException("Coroutine couldn't be started because the the game object '" + name + "' is inactive!");
             return Engine.StartCoroutine(this, routine);
         }
-        public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-        public void StopAllCoroutines() => Engine.StopCoroutines(this);
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -381,8 +349,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Unity] " + message);
-        public static void LogWarning(object message) => Console.WriteLine("[Unity warning] " + message);
         public static void LogError(object message) { Engine.Errors.Add(message?.ToString()); Console.WriteLine("[Unity error] " + message); }
         public static void LogException(Exception exception) => LogError(exception);
     }
@@ -405,13 +371,11 @@ namespace UnityEngine
     public struct LayerMask
     {
         int mask;
-        public int value { get => mask; set => mask = value; }
         public static implicit operator int(LayerMask m) => m.mask;
         public static implicit operator LayerMask(int m) => new LayerMask { mask = m };
         static readonly string[] names = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "Ragdoll", "", "", "World", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "" };
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] : "";
         public static int NameToLayer(string layerName) => string.IsNullOrEmpty(layerName) ? -1 : Array.IndexOf(names, layerName);
-        public static int GetMask(params string[] layerNames) => layerNames.Select(NameToLayer).Where(i => i >= 0).Aggregate(0, (m, i) => m | 1 << i);
     }
 
     /// <summary>The engine's player loop for the host and the tests: frames, fixed steps, messages, coroutines and deferred destruction.</summary>
@@ -505,9 +469,8 @@ namespace UnityEngine
             Step(c);
             return c;
         }
-        internal static void StopCoroutines(MonoBehaviour owner) { lock (gate) foreach (var c in coroutines) if (c.owner == owner) c.done = true; }
 
-        // What each running coroutine waits on: a nested routine, a time, a frame or another coroutine.
+        // What each running coroutine waits on: a nested routine, a frame or another coroutine.
         static readonly Dictionary<Coroutine, Stack<IEnumerator>> stacks = new Dictionary<Coroutine, Stack<IEnumerator>>();
         static readonly Dictionary<Coroutine, object> waits = new Dictionary<Coroutine, object>();
         static readonly Dictionary<Coroutine, int> waitFrames = new Dictionary<Coroutine, int>();
@@ -522,37 +485,26 @@ namespace UnityEngine
                 catch (Exception e) { Debug.LogException(e); c.done = true; break; }
                 if (!moved) { stack.Pop(); continue; }
                 var current = top.Current;
-                if (current is IEnumerator nested && !(current is CustomYieldInstruction)) { stack.Push(nested); continue; }
+                if (current is IEnumerator nested) { stack.Push(nested); continue; }
                 waitFrames[c] = Time.frameCount;
-                if (current is CustomYieldInstruction custom) { if (!custom.keepWaiting) continue; waits[c] = custom; return; }
-                if (current is WaitForSeconds w) { waits[c] = Time.timeField + w.seconds; return; }
                 waits[c] = current;
                 return;
             }
             c.done = true;
         }
-        static bool Ready(Coroutine c, string phase)
+        static bool Ready(Coroutine c)
         {
             waits.TryGetValue(c, out var w);
-            if (waitFrames.TryGetValue(c, out var frame) && frame == Time.frameCount && !(w is WaitForEndOfFrame) && !(w is WaitForFixedUpdate)) return false;
-            switch (w)
-            {
-                case null: return phase == "update";
-                case float until: return phase == "update" && Time.timeField >= until;
-                case CustomYieldInstruction custom: return phase == "update" && !custom.keepWaiting;
-                case Coroutine other: return phase == "update" && other.done;
-                case WaitForEndOfFrame _: return phase == "end";
-                case WaitForFixedUpdate _: return phase == "fixed";
-                default: return phase == "update";
-            }
+            if (waitFrames.TryGetValue(c, out var frame) && frame == Time.frameCount) return false;
+            return !(w is Coroutine other) || other.done;
         }
-        static void RunCoroutines(string phase)
+        static void RunCoroutines()
         {
             Coroutine[] list;
             lock (gate) list = coroutines.ToArray();
             foreach (var c in list)
             {
-                if (c.done || !Ready(c, phase)) continue;
+                if (c.done || !Ready(c)) continue;
                 waits.Remove(c);
                 Step(c);
             }
@@ -603,15 +555,14 @@ namespace UnityEngine
                 stepped = true;
                 Time.fixedTimeField += Time.fixedDeltaTime;
                 Time.inFixed = true;
-                try { StartAll(); Call("FixedUpdate"); RunCoroutines("fixed"); }
+                try { StartAll(); Call("FixedUpdate"); }
                 finally { Time.inFixed = false; }
             }
             StartAll();
             Call("Update");
-            RunCoroutines("update");
+            RunCoroutines();
             Call("LateUpdate");
             RenderStep?.Invoke();
-            RunCoroutines("end");
             Input.EndFrame(stepped);
             Tuple<Object, float>[] due;
             lock (gate) { due = doomed.Where(d => d.Item2 <= Time.timeField).ToArray(); foreach (var d in due) doomed.Remove(d); }
@@ -635,25 +586,20 @@ namespace UnityEngine
     /// <summary>Keys pressed or held by the host or a test; a press is seen for one frame.</summary>
     public static class Input
     {
-        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>(), up = new HashSet<KeyCode>();
-        public static Vector3 mousePosition { get; set; }
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>(), down = new HashSet<KeyCode>();
         public static bool GetKey(KeyCode key) => held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
-        public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-        public static bool anyKeyDown => down.Count > 0;
         public static void Hold(KeyCode key) { if (held.Add(key)) down.Add(key); }
-        public static void Release(KeyCode key) { if (held.Remove(key)) up.Add(key); }
+        public static void Release(KeyCode key) => held.Remove(key);
         public static void Press(KeyCode key) { Hold(key); pressed.Add(key); }
         public static void ReleaseAll() { foreach (var k in held.ToArray()) Release(k); }
         static readonly HashSet<KeyCode> pressed = new HashSet<KeyCode>();
         /// <summary>A press is held until a fixed step has seen it, so physics-step input never misses it.</summary>
         internal static void EndFrame(bool fixedStepped)
         {
-            down.Clear(); up.Clear();
+            down.Clear();
             if (!fixedStepped) return;
-            foreach (var k in pressed) if (held.Remove(k)) up.Add(k);
+            foreach (var k in pressed) held.Remove(k);
             pressed.Clear();
         }
     }
@@ -666,6 +612,5 @@ namespace UnityEngine.SceneManagement
         internal const int ActiveHandle = 1, DontDestroyOnLoadHandle = 2;
         internal int handle;
         public bool IsValid() => handle != 0;
-        public string name => handle == ActiveHandle ? "Scene" : handle == DontDestroyOnLoadHandle ? "DontDestroyOnLoad" : "";
     }
 }
