@@ -272,7 +272,7 @@ namespace RoR2
 
         static GameObject Child(GameObject parent, string name)
         {
-            var go = new GameObject(name, false, true);
+            var go = new GameObject(name, false);
             go.transform.AttachTo(parent.transform);
             return go;
         }

@@ -81,7 +81,7 @@ namespace UnityEngine
             var pending = new List<Tuple<Component, Component>>();
             GameObject Make(GameObject src, GameObject dstParent)
             {
-                var go = new GameObject(src.name, src.transform is RectTransform, true) { layer = src.layer, tag = src.tag };
+                var go = new GameObject(src.name, src.transform is RectTransform) { layer = src.layer, tag = src.tag };
                 go.activeSelfField = src.activeSelf;
                 map[src] = go; map[src.transform] = go.transform; components[src.transform] = go.transform;
                 pending.Add(Tuple.Create((Component)src.transform, (Component)go.transform));
@@ -187,22 +187,21 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
-        public GameObject(string name) : this(name, false, false) { }
-        public GameObject(string name, params Type[] components) : this(name, components.Contains(typeof(RectTransform)), false)
+        public GameObject(string name) : this(name, false) { }
+        public GameObject(string name, params Type[] components) : this(name, components.Contains(typeof(RectTransform)))
         {
             foreach (var t in components) if (t != typeof(RectTransform) && t != typeof(Transform)) AddComponent(t);
         }
-        internal GameObject(string name, bool rect, bool quiet)
+        internal GameObject(string name, bool rect)
         {
             this.name = name;
             var t = rect ? new RectTransform() : new Transform();
             t.gameObjectField = this;
             components.Add(t);
             lock (all) all.Add(this);
-            if (!quiet) Engine.Created(this);
         }
         /// <summary>A prefab the game ships: never in a scene, so nothing on it wakes.</summary>
-        internal static GameObject Asset(string name) { var go = new GameObject(name, false, true) { asset = true, sceneHandle = 0 }; return go; }
+        internal static GameObject Asset(string name) { var go = new GameObject(name, false) { asset = true, sceneHandle = 0 }; return go; }
 
         public Transform transform => (Transform)components[0];
         public Scene scene => new Scene { handle = transform.root.gameObject.sceneHandle };
@@ -418,7 +417,6 @@ namespace UnityEngine
             catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
         }
 
-        internal static void Created(GameObject go) { }
         internal static void Register(Behaviour b) { lock (gate) behaviours.Add(b); }
         internal static void Added(Behaviour b)
         {
