@@ -37,10 +37,22 @@ public class DeadlockLinkTests
         Assert.Equal("Not connected — characters locked", Ui.Text("ConnectionSummary"));
         Assert.False(DeadlockInstallation.Linked);
         Assert.Equal("", DeadlockInstallation.SavedPath);
+        // Nothing is linked or being checked, so there is nothing to disconnect.
+        Assert.False(Ui.Find("Disconnect").GetComponent<HGButton>().interactable);
+        Ui.Click("Close");
+        Assert.False(Ui.Find("ConnectionModal"));
+        Ui.Click("ConnectDeadlock");
         Input.Press(KeyCode.Escape);
         Engine.Frames(2);
         Assert.False(Ui.Find("ConnectionModal"));
-        // The button hides over the settings and in a run.
+        // The button hides while the shop's planner is open.
+        Ui.Click("GenericMenuButton (Curiosity Shop)");
+        Engine.Frames(2);
+        Assert.False(Ui.Find("ConnectDeadlock"));
+        Input.Press(KeyCode.Escape);
+        Engine.Seconds(0.5f);
+        Assert.True(Ui.Find("ConnectDeadlock"));
+        // And over the settings and in a run.
         SettingsPanelController.Open();
         Engine.Frames(2);
         Assert.False(Ui.Find("ConnectDeadlock"));
