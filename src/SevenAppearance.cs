@@ -17,7 +17,7 @@ namespace GalbeZa
             CharacterModel.RendererInfo[] baseRenderers = characterModel ? characterModel.baseRendererInfos : Array.Empty<CharacterModel.RendererInfo>();
             // Captured before any new renderer exists, so the disable loop further down reaches
             // only the original renderers and never the replacement parts.
-            Renderer[] hiddenRenderers = model.GetComponentsInChildren<Renderer>();
+            Renderer[] hiddenRenderers = model.GetComponentsInChildren<Renderer>(true);
 
             GameObject visual = new GameObject("SevenVisual");
             visual.transform.SetParent(model.transform, false);

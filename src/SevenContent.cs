@@ -167,7 +167,7 @@ internal sealed class SevenContent : IContentPackProvider
                         string n = c.GetType().Name;
                         if (n == "CharacterSelectSurvivorPreviewDisplayController" || n == "AkEvent" || n == "AkAmbient") c.enabled = false;
                     }
-                    var cm = display.GetComponentInChildren<CharacterModel>();
+                    var cm = display.GetComponentInChildren<CharacterModel>(true);
                     // Attaches to the CharacterModel's object, or to the display root when there
                     // is none.
                     GameObject m = SevenAppearance.Attach(cm ? cm.gameObject : display, null);

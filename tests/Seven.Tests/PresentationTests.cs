@@ -54,6 +54,7 @@ public class PresentationTests
         var model = body.modelLocator.modelTransform;
         var characterModel = model.GetComponent<CharacterModel>();
         Assert.Equal(new[] { "Seven_body", "Seven_headgear_hood" }, characterModel.baseRendererInfos.Select(r => r.renderer.name));
+        Assert.False(model.GetComponentsInChildren<Renderer>().Single(r => r.name == "mdlCommandoMesh").enabled);
         var animator = Animator(body);
         var locator = model.GetComponent<ChildLocator>();
         Assert.Same(animator.muzzle, locator.FindChild("SevenMuzzle"));
@@ -162,6 +163,9 @@ public class PresentationTests
         GameObject display = null;
         Assert.Equal(Pcm, Written(() => { display = Object.Instantiate(prefab); Engine.Frames(2); }));
         var animator = display.GetComponentInChildren<GalbeZaelAnimator>();
+        var characterModel = display.GetComponentInChildren<CharacterModel>();
+        Assert.Equal(new[] { "Seven_body", "Seven_headgear_hood" }, characterModel.baseRendererInfos.Select(r => r.renderer.name));
+        Assert.Contains(characterModel.itemDisplayRuleSet.keyAssetRuleGroups.SelectMany(g => g.displayRuleGroup.rules), r => r.childName == "SevenItem_Chest");
         Transform ankle = Node(animator, "ankle_L"), toe = Node(animator, "ball_end_L");
         Assert.True(Vector3.Angle(Vector3.right, Vector3.ProjectOnPlane(toe.position - ankle.position, Vector3.up)) < 1f);
         Assert.Equal(0.015f, Mathf.Min(toe.position.y, Node(animator, "ball_end_R").position.y), 3);
