@@ -1,4 +1,3 @@
-using System;
 using EntityStates;
 using RoR2;
 using UnityEngine;
@@ -19,7 +18,7 @@ namespace GalbeZa
         SevenAudioPlayback loop;
         float radius, nextShock;
 
-        GenericSkill[] Locked => new[] { skillLocator.primary, skillLocator.secondary, skillLocator.utility, skillLocator.FindSkill(SevenPunch.SlotName) };
+        GenericSkill[] Locked => new[] { skillLocator.primary, skillLocator.secondary, skillLocator.utility };
 
         public override void OnEnter()
         {

@@ -182,13 +182,17 @@ public class SevenJobTests
     [Fact]
     public void StormCloudShocksEveryHalfSecondLocksTheOtherSkillsAndEndsOnSpecialAgain()
     {
-        var body = Game.PlaySeven();
+        var body = Game.PlaySeven(0, new Dictionary<string, int> { [SevenPunch.SlotName] = 1 });
+        body.equipmentSlot.equipmentIndex = 0;
         var monster = Game.Monster(12f, 0f, 1000f);
         Input.Hold(KeyCode.R);
         Engine.Frames(2);
         Assert.IsType<StormCloud>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state);
         Assert.Equal(SevenChannelLock.Def, body.skillLocator.primary.skillDef);
         Assert.False(body.skillLocator.primary.ExecuteIfReady());
+        // The Equipment key stays the punch's: the held equipment is not used.
+        Game.Tap(KeyCode.Q);
+        Assert.Equal(0f, body.equipmentSlot.cooldownTimer);
         Engine.Seconds(1.1f);
         // Shocks at 0, 0.5 and 1.0 s, each 150% of the damage stat.
         Assert.Equal(1000f - 3f * 1.5f * body.damage, monster.healthComponent.health, 2);
