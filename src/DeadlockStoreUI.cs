@@ -390,9 +390,8 @@ namespace GalbeZa
             Refresh();
             Play("open_" + R(6), -3f);
             Play("page_" + R(6), -9f);
-            // A 3600-second cast that Close ends explicitly rather than letting it run out. Only
-            // Seven's model has the pose; another enabled survivor shops as it stands.
-            if (body && GalbeZaelAccess.Find(body.gameObject)) GalbeZaelAnimator.Cast(body.gameObject, "shopping_idle", 3600f);
+            // A 3600-second cast that Close ends explicitly rather than letting it run out.
+            if (body) GalbeZaelAnimator.Cast(body.gameObject, "shopping_idle", 3600f);
             if (UnityEngine.Random.value < ShopkeeperChance)
             {
                 // Range's upper bound is exclusive, so this picks 1 to 26.

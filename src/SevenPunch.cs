@@ -99,10 +99,10 @@ internal static class SevenPunch
             if (heavy)
             {
                 Sound(Shock, first.healthComponent ? first.healthComponent.gameObject : body.gameObject, 0f);
-                SevenPunchShock.Spawn(center, first.transform.position, SevenSkins.SkinOf(body));
+                SevenPunchShock.Spawn(center, first.transform.position);
             }
         }
-        else if (heavy) SevenPunchShock.Spawn(center, center + Forward(body) * 1.2f, SevenSkins.SkinOf(body));
+        else if (heavy) SevenPunchShock.Spawn(center, center + Forward(body) * 1.2f);
         if (!authority) return;
         DamageTypeCombo type = heavy
             ? new DamageTypeCombo { damageType = DamageType.Shock5s, damageTypeExtended = DamageTypeExtended.Electrical, damageSource = DamageSource.Hazard }

@@ -16,10 +16,9 @@ namespace GalbeZa
         /// <summary>
         /// The host destroys itself 0.05 s after Life, so the fade reaches zero before it goes.
         /// </summary>
-        internal static void Spawn(Vector3 from, Vector3 to, int skin)
+        internal static void Spawn(Vector3 from, Vector3 to)
         {
             var host = new GameObject("SevenPunchShock");
-            SevenSkinFx.Attach(host, skin, 0f);
             var shock = host.AddComponent<SevenPunchShock>();
             shock.from = from;
             shock.to = to;

@@ -76,17 +76,12 @@ internal static class SevenVoice
     internal static void PlaySelection(GameObject display) => Play("select", display);
 
     /// <summary>
-    /// A random line of the group, not placed in space: it is the player's own voice. A failure is
-    /// only logged, since the callers are skills and effects that must go on.
+    /// A random line of the group, not placed in space: it is the player's own voice.
     /// </summary>
     static void Play(string group, GameObject target)
     {
-        try
-        {
-            float volume = VoiceActingSettings.EffectiveVolume;
-            if (volume <= 0f || !groups.TryGetValue(group, out var lines)) return;
-            SevenAssets.Play(Key(lines[UnityEngine.Random.Range(0, lines.Length)]), target, false, volume, false);
-        }
-        catch (Exception e) { SevenAssets.Log.LogWarning("Seven voice line " + group + ": " + e.Message); }
+        float volume = VoiceActingSettings.EffectiveVolume;
+        if (volume <= 0f || !groups.TryGetValue(group, out var lines)) return;
+        SevenAssets.Play(Key(lines[UnityEngine.Random.Range(0, lines.Length)]), target, false, volume, false);
     }
 }

@@ -89,8 +89,6 @@ namespace BepInEx.Logging
 
     public class ManualLogSource
     {
-        /// <summary>Raised for every line logged by any source: level, source name, message.</summary>
-        public static event Action<LogLevel, string, string> LogEvent;
         public string SourceName { get; }
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
@@ -98,7 +96,6 @@ namespace BepInEx.Logging
         {
             string text = data?.ToString() ?? "";
             Console.Out.WriteLine($"[{level,-7}:{SourceName,10}] {text}");
-            LogEvent?.Invoke(level, SourceName, text);
         }
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
@@ -144,10 +141,9 @@ namespace BepInEx.Configuration
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
         T value;
-        public event EventHandler SettingChanged;
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
             : base(file, definition, typeof(T), defaultValue, description) { value = defaultValue; }
-        /// <summary>Setting a different value raises SettingChanged and saves the file when SaveOnConfigSet is on.</summary>
+        /// <summary>Setting a different value saves the file when SaveOnConfigSet is on.</summary>
         public T Value
         {
             get => value;
@@ -155,7 +151,6 @@ namespace BepInEx.Configuration
             {
                 if (EqualityComparer<T>.Default.Equals(this.value, value)) return;
                 this.value = value;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }

@@ -167,7 +167,6 @@ namespace RoR2
     public class HealthComponent : MonoBehaviour
     {
         [NonSerialized] public float health, shield, barrier;
-        public bool godMode;
         public CharacterBody body => GetComponent<CharacterBody>();
         public bool alive => health > 0f;
         public float fullHealth => body ? body.maxHealth : 0f;
@@ -192,7 +191,7 @@ namespace RoR2
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void TakeDamage(DamageInfo damageInfo)
         {
-            if (damageInfo == null || !alive || godMode) return;
+            if (damageInfo == null || !alive) return;
             var victimBody = body;
             if (victimBody && (victimBody.HasBuff(RoR2Content.Buffs.HiddenInvincibility) || victimBody.HasBuff(RoR2Content.Buffs.Immune))) damageInfo.rejected = true;
             if (damageInfo.rejected) return;
@@ -501,7 +500,6 @@ namespace RoR2
 
     public class EquipmentSlot : MonoBehaviour
     {
-        [NonSerialized] public int activations;
         public CharacterBody characterBody => GetComponent<CharacterBody>();
         public EquipmentIndex equipmentIndex { get; set; } = EquipmentIndex.None;
         public float cooldownTimer { get; internal set; }
@@ -513,7 +511,7 @@ namespace RoR2
         {
             var body = characterBody;
             cooldownTimer = Mathf.Max(0f, cooldownTimer - deltaTime);
-            if (body && body.inputBank && body.inputBank.activateEquipment.justPressed && equipmentIndex != EquipmentIndex.None && cooldownTimer <= 0f) { activations++; cooldownTimer = 1f; }
+            if (body && body.inputBank && body.inputBank.activateEquipment.justPressed && equipmentIndex != EquipmentIndex.None && cooldownTimer <= 0f) cooldownTimer = 1f;
         }
     }
 }

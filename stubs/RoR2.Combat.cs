@@ -52,7 +52,6 @@ namespace RoR2
         public static event Action<DamageReport> onServerDamageDealt;
         public static event Action<DamageDealtMessage> onClientDamageNotified;
         public static event Action<DamageReport> onCharacterDeathGlobal;
-        public static event Action<DamageInfo, GameObject> onHitEnemy;
         void OnEnable() => instance = this;
         void OnDisable() { if (instance == this) instance = null; }
         internal static void ServerDamageDealt(DamageReport report) => onServerDamageDealt?.Invoke(report);
@@ -69,7 +68,6 @@ namespace RoR2
             var body = victim.GetComponent<CharacterBody>();
             if (body && (damageInfo.damageType.damageType & DamageType.Shock5s) != 0) body.AddTimedBuff(RoR2Content.Buffs.Shocked, 5f);
             if (body && (damageInfo.damageType.damageType & DamageType.SlowOnHit) != 0) body.AddTimedBuff(RoR2Content.Buffs.Slow50, 2f);
-            onHitEnemy?.Invoke(damageInfo, victim);
         }
         public void OnHitAll(DamageInfo damageInfo, GameObject hitObject) { }
     }

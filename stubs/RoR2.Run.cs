@@ -53,7 +53,6 @@ namespace RoR2
         public float level => Run.instance ? Run.instance.level : 1f;
         public CharacterBody GetBody() => bodyInstance ? bodyInstance.GetComponent<CharacterBody>() : null;
         public GameObject GetBodyObject() => bodyInstance;
-        public static event Action<CharacterBody> onStartGlobal;
 
         /// <summary>Makes the body from bodyPrefab at the place given, on this master's team, with skin and loadout choices.</summary>
         public CharacterBody SpawnBody(Vector3 position, Quaternion rotation, uint skinIndex = 0, Dictionary<string, int> variants = null)
@@ -70,7 +69,6 @@ namespace RoR2
             if (skins) skins.ApplySkin((int)skinIndex);
             bodyInstance = go;
             body.RecalculateStats();
-            onStartGlobal?.Invoke(body);
             return body;
         }
         internal void OnBodyDeath(CharacterBody body) { }
@@ -201,7 +199,6 @@ namespace RoR2
         public static Run instance;
         [NonSerialized] public float level = 1f;
         [NonSerialized] public GameObject sceneRoot;
-        public static event Action<Run> onRunStartGlobal;
         void OnEnable() => instance = this;
         void OnDisable() { if (instance == this) instance = null; }
         void OnDestroy() { if (sceneRoot) DestroyImmediate(sceneRoot); }
@@ -224,7 +221,6 @@ namespace RoR2
             run.sceneRoot = new GameObject("SceneObjects");
             new GameObject("GlobalEventManager").AddComponent<GlobalEventManager>().transform.SetParent(run.sceneRoot.transform);
             new GameObject("OrbManager").AddComponent<Orbs.OrbManager>().transform.SetParent(run.sceneRoot.transform);
-            onRunStartGlobal?.Invoke(run);
             run.SpawnPlayer(bodyPrefab, skinIndex, variants);
             return run;
         }
@@ -337,7 +333,6 @@ namespace RoR2
         }
         readonly Dictionary<string, ConCommand> concommandCatalog = new Dictionary<string, ConCommand>();
         readonly Dictionary<string, BaseConVar> allConVars = new Dictionary<string, BaseConVar>();
-        public static event Action<string> onLogReceived;
 
         void Awake()
         {
@@ -353,7 +348,7 @@ namespace RoR2
             if (conVar != null) allConVars[conVar.name] = conVar;
         }
         public BaseConVar FindConVar(string name) => allConVars.TryGetValue(name, out var c) ? c : null;
-        internal static void Log(string text) { System.Console.WriteLine(text); onLogReceived?.Invoke(text); }
+        internal static void Log(string text) => System.Console.WriteLine(text);
 
         /// <summary>Runs a command line: a registered command gets its arguments; a convar is set by one argument or printed by none.</summary>
         public void SubmitCmd(NetworkUser sender, string cmd, bool recordSubmit = false)

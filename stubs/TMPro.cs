@@ -41,15 +41,14 @@ namespace TMPro
 
     /// <summary>
     /// The text entry: setting text (cut to characterLimit, one line for SingleLine) shows it in textComponent, hides the
-    /// placeholder when there is text and fires onValueChanged. Selecting or clicking the field focuses it from the next
-    /// LateUpdate; Return pressed while focused submits (onSubmit, onEndEdit) unless the line type keeps newlines; losing
-    /// the selection ends editing (onEndEdit).
+    /// placeholder when there is text. Selecting or clicking the field focuses it from the next
+    /// LateUpdate; Return pressed while focused submits (onSubmit) unless the line type keeps newlines; losing
+    /// the selection ends editing.
     /// </summary>
     public class TMP_InputField : Selectable, IPointerClickHandler
     {
         public enum LineType { SingleLine = 0, MultiLineNewline = 2 }
         public class SubmitEvent : UnityEvent<string> { }
-        public class OnChangeEvent : UnityEvent<string> { }
 
         string textField = "";
         [NonSerialized] bool focused, activating;
@@ -59,8 +58,6 @@ namespace TMPro
         public LineType lineType { get; set; }
         public int characterLimit { get; set; }
         public SubmitEvent onSubmit { get; set; } = new SubmitEvent();
-        public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
-        public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
 
         public string text
         {
@@ -74,17 +71,13 @@ namespace TMPro
                 textField = v;
                 if (textComponent) textComponent.text = v;
                 if (placeholder) placeholder.enabled = v.Length == 0;
-                onValueChanged.Invoke(v);
             }
         }
 
         public void ActivateInputField() { if (IsActive() && IsInteractable()) activating = true; }
         public void DeactivateInputField(bool clearSelection = false)
         {
-            activating = false;
-            if (!focused) return;
-            focused = false;
-            onEndEdit.Invoke(textField);
+            activating = focused = false;
         }
 
         public override void OnSelect(BaseEventData eventData) { base.OnSelect(eventData); ActivateInputField(); }

@@ -13,7 +13,6 @@ namespace Seven.Tests;
 [Collection("Game")]
 public class HudTests
 {
-
     static Transform HealthHud => GameObject.Find("SevenHealthHud").transform;
 
     /// <summary>The number tag as drawn: the glyph images' characters in order.</summary>

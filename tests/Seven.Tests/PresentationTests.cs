@@ -104,7 +104,7 @@ public class PresentationTests
     [Fact]
     public void EffectsStartAtTheirSourcesTakeTheSkinsColourAndEnd()
     {
-        var body = Game.PlaySeven(1, new Dictionary<string, int> { ["UTILITY"] = 2, [SevenPunch.SlotName] = 1 });
+        var body = Game.PlaySeven(1, new Dictionary<string, int> { ["UTILITY"] = 2 });
         var muzzle = Animator(body).muzzle;
         Input.Press(KeyCode.Mouse0);
         Engine.Frames(2);
@@ -137,18 +137,12 @@ public class PresentationTests
         Engine.Seconds(0.2f);
         Game.Tap(KeyCode.Space);
         AssertViolet(Object.FindObjectOfType<SevenAirJumpEffect>());
-        Engine.Seconds(1f);
-        Input.Hold(KeyCode.Q);
-        Engine.Seconds(1f);
-        Input.Release(KeyCode.Q);
-        Engine.Frames(3);
-        AssertViolet(Object.FindObjectOfType<SevenPunchShock>());
 
         Engine.Seconds(2f);
         // Inactive parts too: the ball's ground decal and the storm's sparks live outside their effect.
         Assert.DoesNotContain(Resources.FindObjectsOfTypeAll<Transform>(), t => !t.IsChildOf(body.transform)
             && (t.name.StartsWith("SevenBall") || t.name.StartsWith("SevenStorm") || t.GetComponent<SevenBarrelTracer>()
-                || t.GetComponent<SevenSlideEffects>() || t.GetComponent<SevenAirJumpEffect>() || t.GetComponent<SevenPunchShock>()));
+                || t.GetComponent<SevenSlideEffects>() || t.GetComponent<SevenAirJumpEffect>()));
         Assert.Equal(0, muzzle.GetComponentInChildren<ParticleSystem>().particleCount);
         Assert.Empty(Engine.Errors);
     }

@@ -13,8 +13,6 @@ namespace Seven.Tests;
 [Collection("Game")]
 public class SevenJobTests
 {
-
-
     [Fact]
     public void ContentRegistersSeven()
     {
@@ -75,7 +73,7 @@ public class SevenJobTests
         Engine.Seconds(0.4f);
         Assert.Equal(5000f - 3.5f * body.damage, monster.healthComponent.health, 2);
         Assert.True(body.GetComponent<SevenPunchInput>().Remaining > 1f);
-        Assert.Equal(0, body.equipmentSlot.activations);
+        Assert.Equal(0f, body.equipmentSlot.cooldownTimer);
         var overlay = Object.FindObjectsOfType<SevenPunchHudOverlay>().Single();
         Assert.Equal("2", overlay.GetComponent<EquipmentIcon>().cooldownText.text);
 

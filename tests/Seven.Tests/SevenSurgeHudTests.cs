@@ -14,7 +14,6 @@ public class SevenSurgeHudTests
     static Transform Meter(HUD hud) => hud.GetComponentsInChildren<Transform>().SingleOrDefault(t => t.name == "SevenSurgeHud");
     static string Value(Transform meter) => meter.Find("Value").GetComponent<TextMeshProUGUI>().text;
 
-
     [Fact]
     public void ElectricalAbilityDamageShowsTheFillThenTheSecondsLeft()
     {

@@ -53,7 +53,6 @@ public class SevenVoiceTests
             SevenPlugin.VoiceLineChance = 1f;
             Assert.Equal(1, Spoken("surge", body));
             Assert.Equal(0, Spoken("surge", monster));
-            Assert.Equal(0, Spoken(null, body));
             RoR2.Console.instance.SubmitCmd(null, "volume_master 0");
             Assert.Equal(0, Spoken("surge", body));
             RoR2.Console.instance.SubmitCmd(null, "volume_master 100");

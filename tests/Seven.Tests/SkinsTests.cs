@@ -16,7 +16,6 @@ public class SkinsTests
 
     static SevenSkinModel Parts(CharacterBody body) => body.modelLocator.modelTransform.GetComponentInChildren<SevenSkinModel>();
 
-
     [Fact]
     public void SkinRecoloursSevensPartsAndEffects()
     {
