@@ -6,8 +6,9 @@ namespace GalbeZa;
 
 /// <summary>
 /// Puts a skin on Seven's own parts: each renderer gets its base material mapped by SevenSkins,
-/// or the base material itself for skin 0. SevenSkinFx leaves these renderers to it. The fields
-/// are set once on the prefab by SevenAppearance and are public so that copies keep them.
+/// holding its part's colour and emission textures mapped too, or the base material itself for
+/// skin 0. SevenSkinFx leaves these renderers to it. The fields are set once on the prefab by
+/// SevenAppearance and are public so that copies keep them.
 /// </summary>
 public sealed class SevenSkinModel : MonoBehaviour
 {
@@ -35,6 +36,14 @@ public sealed class SevenSkinModel : MonoBehaviour
         for (int i = 0; i < renderers.Length; i++)
         {
             materials[i] = SevenSkins.MapMaterial(baseMaterials[i], skin, 0f);
+            if (skin > 0 && materials[i])
+            {
+                // The textures SevenAppearance put on the base material, in the same slots.
+                Texture2D color = SevenSkins.MapTexture(SevenAssets.Texture(colorNames[i]), skin);
+                if (color) materials[i].mainTexture = color;
+                Texture2D emission = SevenSkins.MapTexture(SevenAssets.Texture(emissionNames[i]), skin);
+                if (emission && materials[i].HasProperty("_EmTex")) materials[i].SetTexture("_EmTex", emission);
+            }
             if (renderers[i]) renderers[i].sharedMaterial = materials[i];
         }
         if (!model) return;

@@ -19,6 +19,7 @@ internal static class SevenSkins
     static readonly (string token, string name, float hue)[] Recolours = { ("BRILAVIK_SEVEN_SKIN_VIOLET", "Violet", 0.76f) };
     static readonly string[] ColorProperties = { "_Color", "_TintColor", "_EmColor" };
     static readonly Dictionary<(int, int, float), Material> materials = new();
+    static readonly Dictionary<(int, int), Texture2D> textures = new();
     /// <summary>Instance ids of the mapped copies, which SevenSkinFx must not map again.</summary>
     internal static readonly HashSet<int> fxMaterialsSet = new();
 
@@ -64,6 +65,20 @@ internal static class SevenSkins
             if (m.HasProperty(property)) copy.SetColor(property, Map(m.GetColor(property), skin, minSat));
         fxMaterialsSet.Add(copy.GetInstanceID());
         return materials[key] = copy;
+    }
+
+    /// <summary>One copy per texture and skin, every pixel mapped as Map maps a colour.</summary>
+    internal static Texture2D MapTexture(Texture2D t, int skin)
+    {
+        if (!t || skin <= 0) return t;
+        var key = (t.GetInstanceID(), skin);
+        if (textures.TryGetValue(key, out var copy) && copy) return copy;
+        copy = new Texture2D(t.width, t.height) { name = t.name + " (skin " + skin + ")", wrapMode = t.wrapMode };
+        Color[] pixels = t.GetPixels();
+        for (int i = 0; i < pixels.Length; i++) pixels[i] = Map(pixels[i], skin, 0f);
+        copy.SetPixels(pixels);
+        copy.Apply();
+        return textures[key] = copy;
     }
 
     internal static void Install(string harmonyId)

@@ -111,18 +111,24 @@ namespace UnityEngine
         public int anisoLevel { get; set; } = 1;
     }
 
+    /// <summary>Pixels as plain data; a new or resized texture holds clear pixels.</summary>
     public sealed class Texture2D : Texture
     {
         static Texture2D white;
+        Color[] pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) { name = ""; Resize(width, height); }
-        internal void Resize(int w, int h) { widthField = w; heightField = h; }
+        internal void Resize(int w, int h) { widthField = w; heightField = h; pixels = new Color[w * h]; }
+        public Color[] GetPixels() => (Color[])pixels.Clone();
+        public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, pixels.Length);
+        /// <summary>Uploads to the graphics card: nothing to do here.</summary>
+        public void Apply() { }
         public static Texture2D whiteTexture => white ? white : white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
     }
 
     public static class ImageConversion
     {
-        /// <summary>Reads the size from a PNG's IHDR chunk and resizes the texture to it; anything that is not a PNG fails and leaves the texture as it was.</summary>
+        /// <summary>Reads the size from a PNG's IHDR chunk and resizes the texture to it, leaving its pixels clear (they are not decoded); anything that is not a PNG fails and leaves the texture as it was.</summary>
         public static bool LoadImage(this Texture2D tex, byte[] data)
         {
             byte[] signature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };

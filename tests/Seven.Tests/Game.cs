@@ -40,6 +40,12 @@ public sealed class Game
         RoR2Application.Boot();
         for (int i = 0; i < 600 && !RoR2Application.loaded; i++) Engine.Frame();
         Engine.Seconds(5f);
+        // The placeholder art is blank: one coloured pixel on Seven's body lets a recolour show.
+        var art = SevenAssets.Texture(GalbeZaelData.Load().parts[0].color);
+        var pixels = art.GetPixels();
+        pixels[0] = new Color(1f, 0.5f, 0.08f);
+        art.SetPixels(pixels);
+        art.Apply();
     }
 
     public static GameObject SevenPrefab => BodyCatalog.FindBodyPrefab("BrilavikSevenBody");

@@ -27,6 +27,12 @@ public class SkinsTests
         Assert.NotEqual(glow, shown);
         Assert.Equal(SevenSkins.Map(glow, 1, 0f), shown);
         Assert.Same(parts.renderers[0].sharedMaterial, parts.model.baseRendererInfos[0].defaultMaterial);
+        var source = (Texture2D)parts.baseMaterials[0].mainTexture;
+        var texture = (Texture2D)parts.renderers[0].sharedMaterial.mainTexture;
+        Assert.NotSame(source, texture);
+        Assert.Equal(source.GetPixels().Select(c => SevenSkins.Map(c, 1, 0f)), texture.GetPixels());
+        Assert.Equal(Game.Hue(SevenSkins.Map(Orange, 1, 0f)), Game.Hue(texture.GetPixels()[0]), 3);
+        Assert.NotSame(parts.baseMaterials[0].GetTexture("_EmTex"), parts.renderers[0].sharedMaterial.GetTexture("_EmTex"));
 
         Input.Hold(KeyCode.Mouse0);
         Engine.Seconds(0.1f);
@@ -38,6 +44,7 @@ public class SkinsTests
         Object.Destroy(body.gameObject);
         Engine.Frame();
         Assert.Equal(0, SevenSkins.SkinOf(body));
+        Assert.Same(source, Parts(Game.PlaySeven(0)).renderers[0].sharedMaterial.mainTexture);
         Assert.Empty(Engine.Errors);
     }
 
