@@ -100,6 +100,23 @@ namespace RoR2
         }
     }
 
+    /// <summary>An AI character's attack: about once a second it bites the nearest living enemy within reach for its damage stat.</summary>
+    class Bite : MonoBehaviour
+    {
+        const float Reach = 4f, Interval = 1f;
+        float cooldown = Interval;
+        void FixedUpdate()
+        {
+            var body = GetComponent<CharacterBody>();
+            if (!body.healthComponent.alive || (cooldown -= Time.fixedDeltaTime) > 0f) return;
+            float Distance(HurtBox h) => Vector3.Distance(h.transform.position, body.corePosition);
+            var target = Hits.Targets(body.teamIndex, gameObject, false).Where(h => Distance(h) <= Reach + h.radius).OrderBy(Distance).FirstOrDefault();
+            if (!target) return;
+            cooldown = Interval;
+            Hits.Deal(target.healthComponent, new DamageInfo { damage = body.damage, attacker = gameObject, inflictor = gameObject, position = target.transform.position });
+        }
+    }
+
     public class BulletAttack
     {
         public enum FalloffModel { DefaultBullet = 1, Buckshot }

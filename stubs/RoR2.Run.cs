@@ -259,9 +259,9 @@ namespace RoR2
             return body;
         }
 
-        /// <summary>Spawns a monster of the given body at the place given, on the monster team.</summary>
+        /// <summary>Spawns a monster of the given body at the place given, on the monster team; it bites enemies within reach.</summary>
         public CharacterBody SpawnMonster(string bodyName, Vector3 position) => Spawn(bodyName, position, TeamIndex.Monster);
-        /// <summary>Spawns an AI ally of the given body at the place given, on the player team.</summary>
+        /// <summary>Spawns an AI ally of the given body at the place given, on the player team; it bites enemies within reach.</summary>
         public CharacterBody SpawnAlly(string bodyName, Vector3 position) => Spawn(bodyName, position, TeamIndex.Player);
         CharacterBody Spawn(string bodyName, Vector3 position, TeamIndex team)
         {
@@ -273,7 +273,9 @@ namespace RoR2
             masterObject.transform.SetParent(sceneRoot.transform);
             var master = masterObject.GetComponent<CharacterMaster>();
             master.bodyPrefab = bodyPrefab; master.teamIndex = team;
-            return master.SpawnBody(position, Quaternion.LookRotation(-position.normalized == Vector3.zero ? Vector3.back : -new Vector3(position.x, 0, position.z).normalized));
+            var body = master.SpawnBody(position, Quaternion.LookRotation(-position.normalized == Vector3.zero ? Vector3.back : -new Vector3(position.x, 0, position.z).normalized));
+            body.gameObject.AddComponent<Bite>();
+            return body;
         }
     }
 

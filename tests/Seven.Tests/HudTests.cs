@@ -32,10 +32,17 @@ public class HudTests
         Assert.Equal(Mathf.CeilToInt(hc.health) + "/ " + Mathf.CeilToInt(hc.fullCombinedHealth), Number);
         Assert.EndsWith("hud/portrait_card.png", Portrait);
 
-        hc.health = hc.fullHealth * 0.2f;
-        Engine.Frames(2);
+        // Two Lemurians within reach bite 12 each a second: four bites each leave 18 of 110.
+        Game.Monster(3f);
+        Game.Monster(4f);
+        Engine.Seconds(4.5f);
+        Assert.InRange(hc.health, 1f, hc.fullHealth * 0.3f);
         Assert.StartsWith(Mathf.CeilToInt(hc.health) + "/ ", Number);
+        Assert.True(root.Find("HealthBar/Bar/RecentDamage").GetComponent<RawImage>().enabled);
         Assert.EndsWith("hud/portrait_card_critical.png", Portrait);
+        Engine.Seconds(1f);
+        Assert.False(hc.alive);
+        Assert.EndsWith("hud/portrait_card_dead.png", Portrait);
 
         Game.Console("seven_deadlock_health_bar 0");
         try
@@ -73,17 +80,29 @@ public class HudTests
     public void AlliesGetTeammateCardsInPlaceOfTheVanillaOnes()
     {
         Game.Play(BodyCatalog.FindBodyPrefab("CommandoBody"));
-        var ally = Run.instance.SpawnAlly("CommandoBody", new Vector3(3f, 0f, 0f));
+        var ally = Run.instance.SpawnAlly(Game.SevenPrefab.name, new Vector3(0f, 0f, 10f));
         Engine.Frames(3);
         var vanilla = Object.FindObjectsOfType<AllyCardController>().Single();
         var row = GameObject.Find("SevenPartyHud").transform.GetChild(0);
+        string Portrait() => row.GetComponentsInChildren<RawImage>().Single(i => i.name == "Portrait").texture.name;
         Assert.Equal(Util.GetBestMasterName(ally.master), row.Find("Name").GetComponent<TMPro.TMP_Text>().text);
         Assert.Equal(0f, vanilla.GetComponent<CanvasGroup>().alpha);
         Assert.False(row.Find("Critical").gameObject.activeSelf);
+        Assert.EndsWith("hud/badge_gigawatt.png", Portrait());
 
-        ally.healthComponent.health = ally.healthComponent.fullHealth * 0.2f;
-        Engine.Frames(2);
+        // The ally bites each weak Lemurian that comes within reach before it can bite back: five kills set it on fire.
+        for (int i = 0; i < 5; i++) { Game.Monster(12f, 0f, 1f); Engine.Seconds(1f); }
+        Assert.Equal(ally.healthComponent.fullHealth, ally.healthComponent.health);
+        Assert.EndsWith("hud/portrait_card_gloat.png", Portrait());
+        // Two that outlast its bites bring it low, then down.
+        Game.Monster(12f, 0f, 5000f);
+        Game.Monster(12f, 1f, 5000f);
+        Engine.Seconds(4.5f);
         Assert.True(row.Find("Critical").gameObject.activeSelf);
+        Assert.EndsWith("hud/portrait_card_critical.png", Portrait());
+        Engine.Seconds(1f);
+        Assert.False(row.Find("Critical").gameObject.activeSelf);
+        Assert.EndsWith("hud/portrait_card_dead.png", Portrait());
 
         Game.Console("seven_deadlock_cards 0");
         try

@@ -182,19 +182,19 @@ public class SevenJobTests
     {
         var body = Game.PlaySeven(0, new Dictionary<string, int> { [SevenPunch.SlotName] = 1 });
         body.equipmentSlot.equipmentIndex = 0;
-        var monster = Game.Monster(12f, 0f, 1000f);
+        var monster = Game.Monster(2f, 0f, 1000f);
         Input.Hold(KeyCode.R);
         Engine.Frames(2);
         Assert.IsType<StormCloud>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state);
         Assert.Equal(SevenChannelLock.Def, body.skillLocator.primary.skillDef);
         Assert.False(body.skillLocator.primary.ExecuteIfReady());
-        // The Equipment key stays the punch's: the held equipment is not used.
+        // The Equipment key stays the punch's: it punches, and the held equipment is not used.
         Game.Tap(KeyCode.Q);
         Assert.Equal(0f, body.equipmentSlot.cooldownTimer);
         Engine.Seconds(1.1f);
-        // Shocks at 0, 0.5 and 1.0 s, each 150% of the damage stat.
-        Assert.Equal(1000f - 3f * 1.5f * body.damage, monster.healthComponent.health, 2);
-        body.healthComponent.TakeDamage(new DamageInfo { damage = 50f });
+        // Shocks at 0, 0.5 and 1.0 s, each 150% of the damage stat, and a light punch.
+        Assert.Equal(1000f - (3f * 1.5f + SevenPunch.LightDamage) * body.damage, monster.healthComponent.health, 2);
+        // The Lemurian's bite at 1 s found Seven untouchable.
         Assert.Equal(body.healthComponent.fullHealth, body.healthComponent.health);
         // Held from the start, the key does not cancel; released and pressed again, it does.
         Input.Release(KeyCode.R);
@@ -204,7 +204,8 @@ public class SevenJobTests
         Assert.IsNotType<StormCloud>(EntityStateMachine.FindByCustomName(body.gameObject, "Body").state);
         Assert.NotEqual(SevenChannelLock.Def, body.skillLocator.primary.skillDef);
         Assert.Equal(0, body.skillLocator.special.stock);
-        Engine.Seconds(0.5f);
+        Engine.Seconds(1f);
         Assert.True(body.skillLocator.special.rechargeStopwatch > 0.4f);
+        Assert.True(body.healthComponent.health < body.healthComponent.fullHealth);
     }
 }
