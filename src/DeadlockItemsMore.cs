@@ -46,7 +46,7 @@ namespace GalbeZa
             bool any = false;
             foreach (DeadlockItem item in DeadlockStore.Items) if (item.def && inv.GetItemCount(item.def.itemIndex) > 0) { any = true; break; }
             if (!any) return;
-            DeadlockItemRuntime runtime = body.GetComponent<DeadlockItemRuntime>() ?? body.gameObject.AddComponent<DeadlockItemRuntime>();
+            DeadlockItemRuntime runtime = body.GetComponent<DeadlockItemRuntime>(); if (!runtime) runtime = body.gameObject.AddComponent<DeadlockItemRuntime>();
             float hp = body.healthComponent ? body.healthComponent.combinedHealthFraction : 1f;
             float health = 1, armor = 0, attack = 1, move = 1; int jumps = 0;
             if (Has(inv, "frenzy")) { health += .1f; if (hp < .5f) { attack += .4f; move += .3f; } }

@@ -311,8 +311,8 @@ namespace GalbeZa
         private float shownAlpha;
 
         /// <summary>
-        /// After any error, this component disables itself and puts the vanilla bar back. Tick sees
-        /// the component still present, so it is not replaced.
+        /// After any error, this component disables itself, hides its bar and cards and puts the
+        /// vanilla ones back. Tick sees the component still present, so it is not replaced.
         /// </summary>
         private void LateUpdate()
         {
@@ -322,6 +322,8 @@ namespace GalbeZa
                 SevenAssets.Log.LogWarning("Seven health HUD: " + error.Message);
                 enabled = false;
                 Restore();
+                if (root) { root.gameObject.SetActive(false); }
+                party?.Destroy();
             }
         }
 

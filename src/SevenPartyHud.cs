@@ -145,7 +145,7 @@ namespace GalbeZa
         void Hide(AllyCardController card)
         {
             if (hidden.Contains(card) && card) return;
-            var canvas = card.GetComponent<CanvasGroup>() ?? card.gameObject.AddComponent<CanvasGroup>();
+            var canvas = card.GetComponent<CanvasGroup>(); if (!canvas) canvas = card.gameObject.AddComponent<CanvasGroup>();
             canvas.alpha = 0f;
             canvas.blocksRaycasts = false;
             canvas.interactable = false;

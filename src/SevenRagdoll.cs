@@ -39,7 +39,7 @@ namespace GalbeZa
                 twist = 15f, swing1 = 80f, swing2 = 10f },
             new Part { bone = "arm_upper_R", parent = "spine_2", lengthTo = "arm_lower_R", radius = 0.065f, mass = 1.4f,
                 twist = 25f, swing1 = 70f, swing2 = 50f },
-            new Part { bone = "arm_lower_R", parent = "arm_upper_R", lengthTo = "hand_R", radius = 0.055f, mass = 1.6f,
+            new Part { bone = "arm_lower_R", parent = "arm_upper_R", lengthTo = "hand_R", radius = 0.055f, mass = 1f,
                 twist = 15f, swing1 = 80f, swing2 = 10f },
             new Part { bone = "leg_upper_L", parent = "pelvis", lengthTo = "leg_lower_L", radius = 0.09f, mass = 2.5f,
                 twist = 15f, swing1 = 60f, swing2 = 30f },

@@ -32,7 +32,7 @@ public sealed class SevenSkinFx : MonoBehaviour
     {
         // A skin of zero or below means no recolor, so no component is added.
         if (!root || skin <= 0) return;
-        var fx = root.GetComponent<SevenSkinFx>() ?? root.AddComponent<SevenSkinFx>();
+        var fx = root.GetComponent<SevenSkinFx>(); if (!fx) fx = root.AddComponent<SevenSkinFx>();
         fx.fixedSkin = skin; fx.minSat = minSat;
     }
 
@@ -41,7 +41,7 @@ public sealed class SevenSkinFx : MonoBehaviour
     internal static void Attach(GameObject root, Func<int> source)
     {
         if (!root) return;
-        var fx = root.GetComponent<SevenSkinFx>() ?? root.AddComponent<SevenSkinFx>();
+        var fx = root.GetComponent<SevenSkinFx>(); if (!fx) fx = root.AddComponent<SevenSkinFx>();
         fx.skinSource = source;
     }
 
