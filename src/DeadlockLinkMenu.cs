@@ -10,7 +10,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UConfig = UnityEngine.UI;
+using UI = UnityEngine.UI;
 
 namespace GalbeZa
 {
@@ -126,7 +126,7 @@ namespace GalbeZa
             scaler.referenceResolution = new Vector2(1920, 1080);
             // Scale follows height only, so at 2560x1440 everything is scaled by 1440/1080 = 1.33.
             scaler.matchWidthOrHeight = 1f;
-            go.AddComponent<UConfig.GraphicRaycaster>();
+            go.AddComponent<UI.GraphicRaycaster>();
             // Set before any child is made, because Button reads menu and Text reads font.
             instance = go.AddComponent<DeadlockLinkMenu>();
             instance.menu = menu;
@@ -165,10 +165,10 @@ namespace GalbeZa
             var close = instance.Button(panel, "Close", new Vector2(270, -148), new Vector2(208, 55), "SEVEN_LINK_CLOSE", instance.Close);
             // Explicit navigation keeps keyboard and gamepad focus inside the dialog, and up or
             // down from any button returns to the path field.
-            instance.path.navigation = new UConfig.Navigation { mode = UConfig.Navigation.Mode.Explicit, selectOnDown = instance.connect, selectOnUp = close };
-            instance.connect.navigation = new UConfig.Navigation { mode = UConfig.Navigation.Mode.Explicit, selectOnUp = instance.path, selectOnDown = instance.path, selectOnRight = instance.disconnect };
-            instance.disconnect.navigation = new UConfig.Navigation { mode = UConfig.Navigation.Mode.Explicit, selectOnUp = instance.path, selectOnDown = instance.path, selectOnLeft = instance.connect, selectOnRight = close };
-            close.navigation = new UConfig.Navigation { mode = UConfig.Navigation.Mode.Explicit, selectOnUp = instance.path, selectOnDown = instance.path, selectOnLeft = instance.disconnect };
+            instance.path.navigation = new UI.Navigation { mode = UI.Navigation.Mode.Explicit, selectOnDown = instance.connect, selectOnUp = close };
+            instance.connect.navigation = new UI.Navigation { mode = UI.Navigation.Mode.Explicit, selectOnUp = instance.path, selectOnDown = instance.path, selectOnRight = instance.disconnect };
+            instance.disconnect.navigation = new UI.Navigation { mode = UI.Navigation.Mode.Explicit, selectOnUp = instance.path, selectOnDown = instance.path, selectOnLeft = instance.connect, selectOnRight = close };
+            close.navigation = new UI.Navigation { mode = UI.Navigation.Mode.Explicit, selectOnUp = instance.path, selectOnDown = instance.path, selectOnLeft = instance.disconnect };
             // Hidden before the root is shown, so only the entry button and summary appear at
             // first.
             instance.modal.SetActive(false);
@@ -217,7 +217,7 @@ namespace GalbeZa
             var button = go.GetComponent<HGButton>();
             // A fresh event drops the listeners copied from the logbook button, which would
             // otherwise fire as well.
-            button.onClick = new UConfig.Button.ButtonClickedEvent();
+            button.onClick = new UI.Button.ButtonClickedEvent();
             button.onClick.AddListener(action);
             // Every button built here shares this one hover description.
             button.hoverToken = "SEVEN_LINK_OPEN_DESC";
@@ -264,7 +264,7 @@ namespace GalbeZa
             path.lineType = TMP_InputField.LineType.SingleLine;
             path.characterLimit = 4096;
             var clip = Rect(row, "TextArea", Vector2.zero, new Vector2(758, 50));
-            clip.gameObject.AddComponent<UConfig.RectMask2D>();
+            clip.gameObject.AddComponent<UI.RectMask2D>();
             var text = Text(clip, "Value", Vector2.zero, new Vector2(750, 48), 21, "");
             text.alignment = TextAlignmentOptions.Left;
             text.enableWordWrapping = false;

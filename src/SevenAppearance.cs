@@ -41,8 +41,8 @@ namespace GalbeZa
             List<CharacterModel.RendererInfo> renderers = new List<CharacterModel.RendererInfo>();
             foreach (GalbeZaelData.Part part in data.parts)
             {
-                GameObject part_object = new GameObject("Seven_" + part.name);
-                part_object.transform.SetParent(visual.transform, false);
+                GameObject partObject = new GameObject("Seven_" + part.name);
+                partObject.transform.SetParent(visual.transform, false);
                 Renderer renderer;
                 if (part.name.StartsWith("headgear_"))
                 {
@@ -67,13 +67,13 @@ namespace GalbeZa
                     mesh.vertices = vertices;
                     mesh.normals = normals;
                     mesh.RecalculateBounds();
-                    part_object.transform.SetParent(nodes[headNode], false);
-                    part_object.AddComponent<MeshFilter>().sharedMesh = mesh;
-                    renderer = part_object.AddComponent<MeshRenderer>();
+                    partObject.transform.SetParent(nodes[headNode], false);
+                    partObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+                    renderer = partObject.AddComponent<MeshRenderer>();
                 }
                 else
                 {
-                    SkinnedMeshRenderer skinned = part_object.AddComponent<SkinnedMeshRenderer>();
+                    SkinnedMeshRenderer skinned = partObject.AddComponent<SkinnedMeshRenderer>();
                     skinned.sharedMesh = part.mesh;
                     skinned.bones = part.bones.Select(x => nodes[x]).ToArray();
                     // Assumes the node table holds at least one entry.
