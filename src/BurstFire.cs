@@ -47,19 +47,19 @@ namespace GalbeZa
 				// Visuals run on every peer. Only the authority deals damage.
 				if (model) model.QueueShot(end, SevenShotTiming.Gap(duration)); if (!isAuthority) return;
 				Vector3 offset = end - origin, direction = offset.normalized;
-				var damage = new BulletAttack { owner = gameObject, origin = origin, aimVector = direction, bulletCount = 1u, damage = 0.8f * damageStat,
+				var bullet = new BulletAttack { owner = gameObject, origin = origin, aimVector = direction, bulletCount = 1u, damage = 0.8f * damageStat,
 					force = 30f, isCrit = RollCrit(), procCoefficient = 1f, maxDistance = 200f, radius = 0.5f, smartCollision = true };
-				damage.muzzleName = muzzle ? "SevenMuzzle" : "MuzzleLeft";
+				bullet.muzzleName = muzzle ? "SevenMuzzle" : "MuzzleLeft";
 				// During a surge these hits are electrical but Primary. SevenRuntime then only
 				// refreshes activity and chains them, without adding charge.
-				damage.damageType = new DamageTypeCombo { damageType = DamageType.Generic,
+				bullet.damageType = new DamageTypeCombo { damageType = DamageType.Generic,
 					damageTypeExtended = SevenSurgeBuffs.IsActive(characterBody) ? DamageTypeExtended.Electrical : DamageTypeExtended.Generic,
 					damageSource = DamageSource.Primary };
-				damage.falloffModel = BulletAttack.FalloffModel.DefaultBullet; damage.hitMask = LayerIndex.CommonMasks.bullet; damage.stopperMask = LayerIndex.CommonMasks.bullet;
+				bullet.falloffModel = BulletAttack.FalloffModel.DefaultBullet; bullet.hitMask = LayerIndex.CommonMasks.bullet; bullet.stopperMask = LayerIndex.CommonMasks.bullet;
 				// With a model, the shot queued above draws the tracer. The stock tracer is used
 				// only without one.
-				damage.tracerEffectPrefab = model ? null : LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/Tracers/TracerCommandoDefault");
-				damage.hitEffectPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/ImpactEffects/HitsparkCommando"); damage.Fire();
+				bullet.tracerEffectPrefab = model ? null : LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/Tracers/TracerCommandoDefault");
+				bullet.hitEffectPrefab = LegacyResourcesAPI.Load<GameObject>("Prefabs/Effects/ImpactEffects/HitsparkCommando"); bullet.Fire();
 			}
 			if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain();
 		}

@@ -49,12 +49,11 @@ namespace GalbeZa
             .Concat(Names("hover_spirit", 10))
             .Concat(Names("sell", 4))
             .Concat(new[] {1, 2, 3, 4}.SelectMany(t => Names("vo_t" + t + "_shop_reminder", 3)))
-            .Concat(Names("vo_shopkeeper", 26))
+            .Concat(Names("vo_shopkeeper", ShopkeeperLines))
             .Concat(Names("vo_shopkeeper_goodbye", 3))
             .ToArray();
         /// <summary>
-        /// Must equal the count given to Names("vo_shopkeeper", ...) in Sounds, or Show can pick a
-        /// key that was never loaded.
+        /// The number of shopkeeper lines that Sounds loads and Show picks from.
         /// </summary>
         internal const int ShopkeeperLines = 26;
         internal const float ShopkeeperChance = 0.40f;
@@ -268,9 +267,9 @@ namespace GalbeZa
             group = gameObject.AddComponent<CanvasGroup>();
 
             // The run HUD's own font, or at the menu any loaded text's font.
-            var armoryText = hud ? hud.GetComponentInChildren<TextMeshProUGUI>(true)
-                                 : UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(t => t && t.font);
-            font = armoryText ? armoryText.font : null;
+            var hudText = hud ? hud.GetComponentInChildren<TextMeshProUGUI>(true)
+                              : UnityEngine.Object.FindObjectsOfType<TextMeshProUGUI>().FirstOrDefault(t => t && t.font);
+            font = hudText ? hudText.font : null;
 
             // Backdrop and logo
             var backdrop = Panel(root, "Backdrop", null, new Color(0f, 0f, 0f, 0.62f));   // a curtain, not a void
@@ -345,8 +344,7 @@ namespace GalbeZa
                 var glyph = Raw(tab.rectTransform, "Icon", "store/tabicon_" + Cat(c) + ".png", new Vector2(0.5f, 0.5f), new Vector2(64, 64), Vector2.zero);
                 glyph.raycastTarget = false;
                 tab.raycastTarget = true;
-                var cat = c;
-                tab.gameObject.AddComponent<StoreClick>().onLeft = () => SelectCategory(cat, true);
+                tab.gameObject.AddComponent<StoreClick>().onLeft = () => SelectCategory(c, true);
                 tabs.Add((c, tab.rectTransform, tab));
                 slot++;
             }
@@ -998,23 +996,23 @@ namespace GalbeZa
                 ir.anchoredPosition = new Vector2(8, 0);
                 var icon = iconGo.AddComponent<RawImage>();
                 icon.texture = Tex("hud/icon_soul.png");
-                icon.color = new Color(0.55f, 0.9f, 0.52f);
+                icon.color = SoulGreen;
                 icon.raycastTarget = false;
 
                 // RoR2's HUD font and its own text component.
-                var graph = new GameObject("Count", typeof(RectTransform));
-                var tr = (RectTransform)graph.transform;
+                var countGo = new GameObject("Count", typeof(RectTransform));
+                var tr = (RectTransform)countGo.transform;
                 tr.SetParent(root, false);
-                graph.layer = panel.layer;
+                countGo.layer = panel.layer;
                 tr.anchorMax = tr.anchorMin = new Vector2(0f, 0.5f);
                 tr.pivot = new Vector2(0f, 0.5f);
                 tr.sizeDelta = new Vector2(190, 34);
                 tr.anchoredPosition = new Vector2(24, 0);
-                count = graph.AddComponent<HGTextMeshProUGUI>();
-                var armoryText = hud.GetComponentInChildren<TMPro.TextMeshProUGUI>(true);
-                if (armoryText) count.font = armoryText.font;
+                count = countGo.AddComponent<HGTextMeshProUGUI>();
+                var hudText = hud.GetComponentInChildren<TMPro.TextMeshProUGUI>(true);
+                if (hudText) count.font = hudText.font;
                 count.fontSize = 26;
-                count.color = new Color(0.55f, 0.9f, 0.52f);
+                count.color = SoulGreen;
                 count.alignment = TextAlignmentOptions.Left;
                 count.raycastTarget = false;                    // readout only
                 count.enableWordWrapping = false;

@@ -65,12 +65,11 @@ namespace GalbeZa
                 gas = Create("SevenMuzzleGas", SevenGunMaterials.Gas);
                 electric = Create("SevenMuzzleElectric", SevenGunMaterials.Electric);
             }
-            float lifetime = SevenShotTiming.FlashLifetime(shotGap);
             ParticleSystem.EmitParams emit = new ParticleSystem.EmitParams
             {
                 position = Vector3.zero,
                 velocity = Vector3.back * 2f,
-                startLifetime = lifetime,
+                startLifetime = SevenShotTiming.FlashLifetime(shotGap),
                 startSize = 0.45f,
                 startColor = new Color(1f, 0.58f, 0.16f, 0.9f),
                 rotation = Random.Range(0f, 360f)

@@ -27,17 +27,17 @@ internal static class ItemShareCompat {
         if (present.Length == 0) return;
         Active = true;
 
-        Harmony owner = new Harmony(harmonyId);
+        Harmony harmony = new Harmony(harmonyId);
         HarmonyMethod guard = new HarmonyMethod(typeof(ItemShareCompat), nameof(Prefix));
         int patched = 0;
         // Every overload with this name is patched. A failure on one overload is logged and the
         // others are still patched.
         foreach (MethodInfo m in typeof(PickupDropletController).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Where(m => m.Name == "CreatePickupDroplet")) {
-            try { owner.Patch(m, prefix: guard); patched++; }
+            try { harmony.Patch(m, prefix: guard); patched++; }
             catch (Exception e) { SevenAssets.Log.LogWarning("ItemShare patch: " + m + " " + e.Message); }
         }
         foreach (MethodInfo m in typeof(GenericPickupController).GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static).Where(m => m.Name == "CreatePickup")) {
-            try { owner.Patch(m, prefix: guard); patched++; } catch (Exception e) { SevenAssets.Log.LogWarning("ItemShare patch: " + m + " " + e.Message); }
+            try { harmony.Patch(m, prefix: guard); patched++; } catch (Exception e) { SevenAssets.Log.LogWarning("ItemShare patch: " + m + " " + e.Message); }
         }
         SevenAssets.Log.LogInfo("ItemShare compatibility patch ON (" + string.Join(", ", present) + "): Curiosity Shop items can't be dropped as pickups (" + patched + " methods guarded).");
     }
@@ -47,8 +47,8 @@ internal static class ItemShareCompat {
         // the store items are registered return false and are retried on the next call.
         if (blocked == null) {
             HashSet<PickupIndex> set = new HashSet<PickupIndex>();
-            foreach (DeadlockItem item in DeadlockStore.Items) if ((bool)item.def && item.def.itemIndex != ItemIndex.None) set.Add(PickupCatalog.FindPickupIndex(item.def.itemIndex));
-            if ((bool)DeadlockStore.Souls && DeadlockStore.Souls.itemIndex != ItemIndex.None) set.Add(PickupCatalog.FindPickupIndex(DeadlockStore.Souls.itemIndex));
+            foreach (DeadlockItem item in DeadlockStore.Items) if (item.def && item.def.itemIndex != ItemIndex.None) set.Add(PickupCatalog.FindPickupIndex(item.def.itemIndex));
+            if (DeadlockStore.Souls && DeadlockStore.Souls.itemIndex != ItemIndex.None) set.Add(PickupCatalog.FindPickupIndex(DeadlockStore.Souls.itemIndex));
             // Removing PickupIndex.none keeps an item that did not resolve from matching.
             set.Remove(PickupIndex.none);
             if (set.Count == 0) return false;

@@ -12,7 +12,7 @@ internal static class MysticExpansion {
 	/// The multiplier is 1.2 while the item is held and 1 otherwise. For example, a radius of 10
 	/// becomes 12.
 	/// </summary>
-	internal static float Reach(CharacterBody body){return (bool)body&&(bool)body.inventory&&DeadlockItemsMore.Has(body.inventory,Id)?Bonus:1f;}
+	internal static float Reach(CharacterBody body){return body&&body.inventory&&DeadlockItemsMore.Has(body.inventory,Id)?Bonus:1f;}
 	internal static void Install(Harmony harmony){MethodInfo o=AccessTools.Method(typeof(BlastAttack),"Fire");if(o==null){SevenAssets.Log.LogWarning("Mystic Expansion: BlastAttack.Fire not found; explosion radius bonus inactive.");return;}harmony.Patch(o,prefix:new HarmonyMethod(typeof(MysticExpansion),nameof(BlastPrefix)),finalizer:new HarmonyMethod(typeof(MysticExpansion),nameof(BlastFinalizer)));}
 	/// <summary>
 	/// Only blasts tagged with one of these sources are enlarged. Primary or untagged blasts keep

@@ -25,7 +25,7 @@ namespace GalbeZa
 
         const float Core = 0.42f;
         /// <summary>The ball's own radius, not a constant.</summary>
-        float Dome => ball ? ball.radius : 8f;
+        float Dome => ball ? ball.radius : SevenBallRules.Radius;
 
         static Material domeMat, groundMat, coreMat, boltMat, glowMat, flareMat;
         static Mesh quadTemplate;
@@ -277,7 +277,7 @@ namespace GalbeZa
             // Passing true keeps the world pose. Because the decal is no longer a child, OnDestroy
             // has to remove it separately, and the ball's SevenSkinFx does not reach it.
             ground.SetParent(null, true);
-            SevenSkinFx.Attach(ground.gameObject, ball ? ball.skin : 0, 0.55f);
+            SevenSkinFx.Attach(ground.gameObject, ball ? ball.skin : 0, SevenBallRules.SkinMinSaturation);
             // The decal stays hidden until Ground finds a surface.
             ground.gameObject.SetActive(false);
 
@@ -479,8 +479,8 @@ namespace GalbeZa
             for (int i = 0; i < dome.normals.Length; i++)
             {
                 Vector3 n = dome.normals[i];
-                Vector3 vfs = center + n * Dome;
-                Vector3 toCam = camPos - vfs;
+                Vector3 vertex = center + n * Dome;
+                Vector3 toCam = camPos - vertex;
                 float dist = toCam.magnitude;
                 // The Abs makes the inner and outer faces read the same. The distance guard covers
                 // a camera sitting on a vertex.
@@ -499,7 +499,7 @@ namespace GalbeZa
                 Color c = Color.Lerp(new Color(1f, 0.56f, 0.24f),
                                      new Color(0.30f, 0.10f, 0.025f), h);
                 c.a = (0.035f + t * 0.22f + h * h * 0.5f) * fade;
-                dome.colors[i] = SevenSkins.Map(c, skin, 0.55f);
+                dome.colors[i] = SevenSkins.Map(c, skin, SevenBallRules.SkinMinSaturation);
             }
             dome.mesh.colors = dome.colors;
 
@@ -509,7 +509,7 @@ namespace GalbeZa
                 // A single view direction from the centre is used for the whole core. The rim runs
                 // from alpha 0.45 face-on to 1.0 at the edge.
                 float f = 1f - Mathf.Abs(Vector3.Dot(core.normals[i], viewDir));
-                core.colors[i] = SevenSkins.Map(new Color(1f, 0.62f, 0.30f, (0.45f + f * 0.55f) * fade), skin, 0.55f);
+                core.colors[i] = SevenSkins.Map(new Color(1f, 0.62f, 0.30f, (0.45f + f * 0.55f) * fade), skin, SevenBallRules.SkinMinSaturation);
             }
             core.mesh.colors = core.colors;
         }
@@ -522,7 +522,7 @@ namespace GalbeZa
             Materials();
             // Each bolt is a fresh object that destroys itself.
             SevenBallTether b = new GameObject("SevenBallTether").AddComponent<SevenBallTether>();
-            SevenSkinFx.Attach(b.gameObject, skin, 0.55f);
+            SevenSkinFx.Attach(b.gameObject, skin, SevenBallRules.SkinMinSaturation);
             b.Begin(start, end, boltMat, glowMat, flareMat);
         }
     }

@@ -29,13 +29,13 @@ public sealed class SevenBarrelTracer : MonoBehaviour
 	void RefreshRay()
 	{
 		if (!muzzle) return;
-		var source = target - muzzle.position;
+		var toTarget = target - muzzle.position;
 		// When the muzzle sits on the target, the previous direction is kept rather than divided
 		// by a near-zero length.
-		if (source.sqrMagnitude <= 0.0001f) return;
+		if (toTarget.sqrMagnitude <= 0.0001f) return;
 		origin = muzzle.position;
-		distance = source.magnitude;
-		direction = source / distance;
+		distance = toTarget.magnitude;
+		direction = toTarget / distance;
 	}
 
 	void DrawSegment()
@@ -65,11 +65,11 @@ public sealed class SevenBarrelTracer : MonoBehaviour
 		tracer.muzzle = muzzle;
 		tracer.origin = muzzle.position;
 		tracer.target = target;
-		var target2 = target - tracer.origin;
-		tracer.distance = target2.magnitude;
+		var toTarget = target - tracer.origin;
+		tracer.distance = toTarget.magnitude;
 		// A target this close gives no usable direction, so no line is drawn.
 		if (tracer.distance < 0.01f) { Destroy(tracer.gameObject); return; }
-		tracer.direction = target2 / tracer.distance;
+		tracer.direction = toTarget / tracer.distance;
 		tracer.line = go.AddComponent<LineRenderer>();
 		tracer.line.sharedMaterial = SevenGunMaterials.Tracer;
 		tracer.line.useWorldSpace = true;

@@ -102,9 +102,9 @@ internal static class SevenItemDisplays {
     static float Ratio(float value,float divisor){return Mathf.Abs(divisor)>1E-05f?value/divisor:1f;}
 }
 public sealed class SevenLightningBall : MonoBehaviour {
-    RoR2.CharacterBody owner; Vector3 direction; float age, speed=22f, scan, tick, damage, nextZapSound;
+    RoR2.CharacterBody owner; Vector3 direction; float age, speed=SevenBallRules.CruiseSpeed, scan, tick, damage, nextZapSound;
     List<RoR2.HurtBox> targets=new List<RoR2.HurtBox>(); float endAt=-1f; internal const float FadeTime=.3f; bool reportedSlow;
-    internal float radius=8f; internal int skin;
+    internal float radius=SevenBallRules.Radius; internal int skin;
     internal bool Contact { get; private set; }
     /// <summary>
     /// Fade is 1 until End, then drops linearly; 0.15 s after End it is 0.5.
@@ -114,15 +114,15 @@ public sealed class SevenLightningBall : MonoBehaviour {
         var ball=new GameObject("SevenLightningBall").AddComponent<SevenLightningBall>();
         // Damage is taken once, at launch.
         ball.owner=owner; ball.direction=ray.direction.normalized; ball.damage=owner.damage;
-        ball.radius=8f*MysticExpansion.Reach(owner);
+        ball.radius=SevenBallRules.Radius*MysticExpansion.Reach(owner);
         ball.transform.position=ray.origin+ball.direction;
         ball.gameObject.AddComponent<SevenBallVisual>().ball=ball;
-        ball.skin=SevenSkins.SkinOf(owner); SevenSkinFx.Attach(ball.gameObject,ball.skin,.55f);
+        ball.skin=SevenSkins.SkinOf(owner); SevenSkinFx.Attach(ball.gameObject,ball.skin,SevenBallRules.SkinMinSaturation);
     }
     void FixedUpdate() {
         if(endAt>=0f)return;
         if(!owner||!owner.healthComponent||!owner.healthComponent.alive){End();return;}
-        float dt=Time.fixedDeltaTime; age+=dt; scan-=dt; if(age>=4f){End();return;}
+        float dt=Time.fixedDeltaTime; age+=dt; scan-=dt; if(age>=SevenBallRules.Lifetime){End();return;}
         // Between rescans, the list is only pruned of dead or out-of-range targets.
         if(scan<=0f){scan=.05f;targets=Electricity.Targets(owner,transform.position,radius);}
         for(int i=targets.Count-1;i>=0;i--){var h=targets[i];
@@ -133,10 +133,10 @@ public sealed class SevenLightningBall : MonoBehaviour {
         // Hitting world geometry within this step ends the ball before it moves into the wall.
         if(Physics.Raycast(transform.position,direction,step,RoR2.LayerIndex.world.mask,QueryTriggerInteraction.Ignore)){End();return;}
         transform.position+=direction*step;
-        if(Contact&&!reportedSlow&&NetworkServer.active){reportedSlow=true;SevenAssets.Log.LogInfo("Seven Lightning Ball braking to "+1f+" m/s: enemy inside the zap zone.");}
+        if(Contact&&!reportedSlow&&NetworkServer.active){reportedSlow=true;SevenAssets.Log.LogInfo("Seven Lightning Ball braking to "+SevenBallRules.ContactSpeed+" m/s: enemy inside the zap zone.");}
         // Adding 0.25 rather than resetting keeps four zap rounds a second without drift; the
         // first frame zaps at once.
-        tick-=dt;if(tick>0f)return;tick+=.25f;bool zapped=false;
+        tick-=dt;if(tick>0f)return;tick+=SevenBallRules.TickInterval;bool zapped=false;
         foreach(var h in targets)if(h&&h.healthComponent&&h.healthComponent.alive){
             SevenBallVisual.Zap(transform.position,h.transform.position,skin);zapped=true;
             // Beams show on every instance, but only the server deals damage.

@@ -93,7 +93,7 @@ namespace GalbeZa
                 var data = GalbeZaelData.Instance;
                 // Without model data or nodes, no ragdoll is built.
                 if (data == null || nodes == null) return;
-                var part = new Dictionary<string, Rigidbody>();
+                var bodies = new Dictionary<string, Rigidbody>();
                 var colliders = new List<Collider>();
                 int ragdollLayer = RoR2.LayerIndex.ragdoll.intVal;
 
@@ -155,7 +155,7 @@ namespace GalbeZa
                     body.velocity = velocity;
                     // Limits how fast overlapping colliders push apart on the first steps.
                     body.maxDepenetrationVelocity = 4f;
-                    part[p.bone] = body;
+                    bodies[p.bone] = body;
                 }
 
                 // Joints are added in a second pass so both bodies already exist. A joint is
@@ -163,7 +163,7 @@ namespace GalbeZa
                 foreach (var p in Parts)
                 {
                     if (p.parent == null) continue;
-                    if (!part.TryGetValue(p.bone, out var self) || !part.TryGetValue(p.parent, out var parent)) continue;
+                    if (!bodies.TryGetValue(p.bone, out var self) || !bodies.TryGetValue(p.parent, out var parent)) continue;
                     var joint = self.gameObject.AddComponent<CharacterJoint>();
                     joint.connectedBody = parent;
                     joint.axis = Vector3.right;
@@ -177,16 +177,16 @@ namespace GalbeZa
                 }
 
                 // Keep the parts from colliding with each other and with the body's other colliders.
-                var graphic = nodes[0] ? nodes[0].root : null;
+                var root = nodes[0] ? nodes[0].root : null;
                 // Other colliders under the same root, not including the ones just added.
-                var worldColliders = graphic ? graphic.GetComponentsInChildren<Collider>(true).Where(x => !colliders.Contains(x)).ToArray() : new Collider[0];
+                var otherColliders = root ? root.GetComponentsInChildren<Collider>(true).Where(x => !colliders.Contains(x)).ToArray() : new Collider[0];
                 // Pairs with j > i, so each pair of parts is ignored once.
                 for (int i = 0; i < colliders.Count; i++)
                 {
                     for (int j = i + 1; j < colliders.Count; j++)
                         Physics.IgnoreCollision(colliders[i], colliders[j]);
-                    foreach (var wc in worldColliders)
-                        if (wc) Physics.IgnoreCollision(colliders[i], wc);
+                    foreach (var other in otherColliders)
+                        if (other) Physics.IgnoreCollision(colliders[i], other);
                 }
 
                 // Keep the skinned renderers updating once they leave the camera's view.
@@ -195,7 +195,7 @@ namespace GalbeZa
                     foreach (var skinned in player.GetComponentsInChildren<SkinnedMeshRenderer>(true))
                         skinned.updateWhenOffscreen = true;
 
-                SevenAssets.Log.LogInfo("Seven ragdoll: " + part.Count + " bodies, start speed " + velocity.magnitude.ToString("F1") + " m/s.");
+                SevenAssets.Log.LogInfo("Seven ragdoll: " + bodies.Count + " bodies, start speed " + velocity.magnitude.ToString("F1") + " m/s.");
             }
             catch (Exception ex)
             {
