@@ -28,9 +28,9 @@ namespace GalbeZa
         internal static bool Has(Inventory inventory, string id) => DeadlockStore.Owns(inventory, DeadlockStore.Find(id));
         internal static void Install(Harmony harmony)
         {
-            setArmor = cp<float>("armor"); setAttackSpeed = cp<float>("attackSpeed");
-            setMoveSpeed = cp<float>("moveSpeed"); setMaxHealth = cp<float>("maxHealth");
-            setJumps = cp<int>("maxJumpCount"); MysticExpansion.Install(harmony);
+            setArmor = Setter<float>("armor"); setAttackSpeed = Setter<float>("attackSpeed");
+            setMoveSpeed = Setter<float>("moveSpeed"); setMaxHealth = Setter<float>("maxHealth");
+            setJumps = Setter<int>("maxJumpCount"); MysticExpansion.Install(harmony);
             var heal = AccessTools.Method(typeof(HealthComponent), nameof(HealthComponent.Heal), new[] { typeof(float), typeof(ProcChainMask), typeof(bool) });
             if (heal != null) harmony.Patch(heal, prefix: new HarmonyMethod(typeof(DeadlockItemsMore), nameof(HealPrefix)));
             var buff = AccessTools.Method(typeof(CharacterBody), nameof(CharacterBody.AddTimedBuff), new[] { typeof(BuffDef), typeof(float) });
@@ -103,7 +103,7 @@ namespace GalbeZa
                 if (info.crit && runtime && Has(inv, "headhunter") && runtime.headhunterReady <= Time.fixedTime) s *= 1.4f;
             }
             // Passing false means damage scaling never adds entries to the mark table.
-            if (ability && victim) { Mark m = Victim(victim, false); if (m != null) { if (m.vulnerableUntil > Time.fixedTime) s *= 1.12f; if (m.exposureUntil > Time.fixedTime) s *= 1 + .045f * m.exposure; } }
+            if (ability && victim) { Mark m = MarkOf(victim, false); if (m != null) { if (m.vulnerableUntil > Time.fixedTime) s *= 1.12f; if (m.exposureUntil > Time.fixedTime) s *= 1 + .045f * m.exposure; } }
             if (punch && Has(inv, "melee_lifesteal")) s *= 1.12f;
             return s;
         }
@@ -111,7 +111,7 @@ namespace GalbeZa
         /// Pruning runs at most once every 5 seconds, on any lookup. The victim must be non-null
         /// for the lookup.
         /// </summary>
-        internal static Mark Victim(HealthComponent victim, bool create)
+        internal static Mark MarkOf(HealthComponent victim, bool create)
         {
             if (Time.fixedTime >= nextClean)
             {
@@ -165,13 +165,13 @@ namespace GalbeZa
             if (ability && victimBody && report.victim)
             {
                 if (Has(inv, "mystic_slow")) victimBody.AddTimedBuff(RoR2Content.Buffs.Slow50, 2);
-                if (Has(inv, "mystic_vulnerability")) Victim(report.victim, true).vulnerableUntil = Time.fixedTime + 6;
+                if (Has(inv, "mystic_vulnerability")) MarkOf(report.victim, true).vulnerableUntil = Time.fixedTime + 6;
                 if (Has(inv, "escalating_exposure"))
                 {
                     // Exposure resets once lapsed. It gains at most one stack per 0.7 seconds,
                     // capped at 12, but every ability hit refreshes the 8-second window. At 12
                     // stacks, ability damage is ×1.54.
-                    Mark m = Victim(report.victim, true); if (m.exposureUntil < Time.fixedTime) m.exposure = 0;
+                    Mark m = MarkOf(report.victim, true); if (m.exposureUntil < Time.fixedTime) m.exposure = 0;
                     if (Time.fixedTime >= m.nextExposure) { m.exposure = Mathf.Min(12, m.exposure + 1); m.nextExposure = Time.fixedTime + .7f; }
                     m.exposureUntil = Time.fixedTime + 8;
                 }
@@ -206,7 +206,7 @@ namespace GalbeZa
         {
             if (__instance && buffDef && buffDef.isDebuff && __instance.inventory && Has(__instance.inventory, "debuff_reducer")) duration *= .75f;
         }
-        internal static Action<CharacterBody, T> cp<T>(string property)
+        internal static Action<CharacterBody, T> Setter<T>(string property)
         {
             var setter = AccessTools.PropertySetter(typeof(CharacterBody), property);
             if (setter == null) { SevenAssets.Log.LogWarning($"Curiosity Shop: CharacterBody.{property} setter not found."); return null; }

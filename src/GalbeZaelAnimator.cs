@@ -159,8 +159,7 @@ namespace GalbeZa
             // Undo last frame's aim before anything reads the spine, so the blend snapshot and the
             // next aim start from the unaimed pose.
             RestoreAim();
-            bool hide = hiddenRenderers != null;
-            if (hide)
+            if (hiddenRenderers != null)
             {
                 foreach (Renderer renderer in hiddenRenderers)
                 {
@@ -341,7 +340,7 @@ namespace GalbeZa
                 hasPose = true;
             }
             // Aim uses only the oldest queued shot's target.
-            Vector3? bulletTarget = shots.Count > 0 ? (Vector3?)shots.Peek().target : null;
+            Vector3? bulletTarget = shots.Count > 0 ? shots.Peek().target : null;
             AlignAim(bulletTarget);
             // Every queued shot fires this frame. Without a muzzle they are discarded.
             while (shots.Count > 0)
@@ -368,9 +367,8 @@ namespace GalbeZa
             if (hasLastBodyPosition && delta > 0.0001f)
             {
                 Vector3 displacement = (position - lastBodyPosition) / delta;
-                // 3600 is 60 squared, so moves faster than 60 units/s, such as teleports, are
-                // ignored.
-                if (displacement.sqrMagnitude < 3600f)
+                // Moves faster than 60 units/s, such as teleports, are ignored.
+                if (displacement.sqrMagnitude < SevenMotionEstimate.MaxSpeedSqr)
                 {
                     estimatedVelocity = Vector3.Lerp(estimatedVelocity, displacement, SevenMotionEstimate.Blend(delta));
                 }
@@ -398,7 +396,7 @@ namespace GalbeZa
             {
                 // Only counts a jump-count increase after more than 0.05 s airborne and while
                 // already airborne last frame, so the take-off jump from the ground is excluded.
-                jumped = airborne && wasAirborne && airborneTime > 0.05f && motor.jumpCount > lastJumpCount;
+                jumped = airborne && wasAirborne && airborneTime > SevenAirJump.MinAirborneSeconds && motor.jumpCount > lastJumpCount;
                 lastJumpCount = motor.jumpCount;
             }
             else if (airborne)
@@ -408,9 +406,9 @@ namespace GalbeZa
                 // network-visible air-jump equivalent.
                 float now = Time.time;
                 recentVertical.Enqueue(new Vector2(now, motion.y));
-                while (recentVertical.Count > 0 && now - recentVertical.Peek().x > 0.25f) recentVertical.Dequeue();
+                while (recentVertical.Count > 0 && now - recentVertical.Peek().x > SevenAirJump.HistorySeconds) recentVertical.Dequeue();
                 float lowest = recentVertical.Min(v => v.y);
-                jumped = airborneTime > 0.35f && SevenAirJump.LooksLikeAirJump(motion.y, lowest, now - airJumpStarted);
+                jumped = airborneTime > SevenAirJump.MinRemoteAirborneSeconds && SevenAirJump.LooksLikeAirJump(motion.y, lowest, now - airJumpStarted);
             }
             // Updated after the check, so the check sees airborne time up to the previous frame.
             airborneTime = airborne ? airborneTime + Time.deltaTime : 0f;
@@ -666,12 +664,12 @@ namespace GalbeZa
             // barrel from the muzzle. Example: muzzle 0.5 straight down the barrel and target 10
             // away gives 0.25 + 100 - 0.25 = 100, so s = -0.5 + 10 = 9.5.
             float discriminant = along * along + world.sqrMagnitude - muzzleRadius.sqrMagnitude;
-            const float FullGunCredit = 0.05f;
+            const float MinTraverse = 0.05f;
             float traverse = discriminant > 0 ? -along + Mathf.Sqrt(discriminant) : -1f;
             // Only if the target lies more than 0.05 beyond the muzzle along the barrel is the
             // extended barrel point rotated onto it; otherwise the barrel direction is just turned
             // to the aim direction.
-            Quaternion fullAim = traverse > FullGunCredit
+            Quaternion fullAim = traverse > MinTraverse
                 ? Quaternion.FromToRotation(muzzleRadius + barrel * traverse, world)
                 : Quaternion.FromToRotation(barrel, adjustedWorld);
             // After a dash, ramp the aim correction back in over 0.26 s unless

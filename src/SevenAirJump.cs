@@ -36,8 +36,8 @@ internal static class SevenAirJump {
  internal static void Present(RoR2.CharacterBody body){
   if(!body)return;
   // The integer Random.Range excludes its upper bound, so indices run from 0 to 12.
-  string name=Sounds[UnityEngine.Random.Range(0,Sounds.Length)];var target=body.gameObject;
-  SevenAssets.Play(Key(name),target,false,SevenPlugin.SoundVolume*Db(-1f),true);
+  string name=Sounds[UnityEngine.Random.Range(0,Sounds.Length)];
+  SevenAssets.Play(Key(name),body.gameObject,false,SevenPlugin.SoundVolume*Db(-1f),true);
   SevenAirJumpEffect.Spawn(body.footPosition,SevenSkins.SkinOf(body));
  }
 }
@@ -66,9 +66,9 @@ public sealed class SevenAirJumpEffect:MonoBehaviour {
   // The emission rate is 0, so only these explicit bursts appear: 18 of 24 dust particles and 8 of
   // 12 sparks.
   dust.Emit(18);
-  var spark=System("AirJumpSparks",sparkMaterial,12,.08f,.16f,new Color(.38f,.6f,1f,1));var sparks=spark.main;
-  sparks.startSize=new ParticleSystem.MinMaxCurve(.3f,.55f);sparks.startSpeed=new ParticleSystem.MinMaxCurve(0,1f);sparks.startRotation=new ParticleSystem.MinMaxCurve(0,Mathf.PI*2);
-  var ray=spark.shape;ray.enabled=true;ray.shapeType=ParticleSystemShapeType.Sphere;ray.radius=.35f;
+  var spark=System("AirJumpSparks",sparkMaterial,12,.08f,.16f,new Color(.38f,.6f,1f,1));var sparkMain=spark.main;
+  sparkMain.startSize=new ParticleSystem.MinMaxCurve(.3f,.55f);sparkMain.startSpeed=new ParticleSystem.MinMaxCurve(0,1f);sparkMain.startRotation=new ParticleSystem.MinMaxCurve(0,Mathf.PI*2);
+  var sparkShape=spark.shape;sparkShape.enabled=true;sparkShape.shapeType=ParticleSystemShapeType.Sphere;sparkShape.radius=.35f;
   spark.Emit(8);
   var light=new GameObject("AirJumpLight").transform;light.SetParent(transform,false);light.localPosition=Vector3.up*.3f;flash=light.gameObject.AddComponent<Light>();flash.type=LightType.Point;flash.color=new Color(.33333334f,.6666667f,.9607843f);flash.range=3.5f;flash.intensity=2.5f;
  }
@@ -77,9 +77,9 @@ public sealed class SevenAirJumpEffect:MonoBehaviour {
   // end.
   var go=new GameObject(name);go.transform.SetParent(transform,false);var system=go.AddComponent<ParticleSystem>();system.Stop(true,ParticleSystemStopBehavior.StopEmittingAndClear);
   // World simulation space keeps the particles where they were emitted.
-  var main=system.main;main.loop=false;main.playOnAwake=false;main.simulationSpace=ParticleSystemSimulationSpace.World;main.maxParticles=max;main.startLifetime=new ParticleSystem.MinMaxCurve(lifeMin,lifeMax);main.startColor=(ParticleSystem.MinMaxGradient)start;
-  var emit=system.emission;emit.enabled=true;emit.rateOverTime=(ParticleSystem.MinMaxCurve)0;
-  var fade=system.colorOverLifetime;fade.enabled=true;var gradient=new Gradient();gradient.SetKeys(new[]{new GradientColorKey(Color.white,0),new GradientColorKey(Color.white,1)},new[]{new GradientAlphaKey(1,0),new GradientAlphaKey(0,1)});fade.color=(ParticleSystem.MinMaxGradient)gradient;
+  var main=system.main;main.loop=false;main.playOnAwake=false;main.simulationSpace=ParticleSystemSimulationSpace.World;main.maxParticles=max;main.startLifetime=new ParticleSystem.MinMaxCurve(lifeMin,lifeMax);main.startColor=start;
+  var emit=system.emission;emit.enabled=true;emit.rateOverTime=0f;
+  var fade=system.colorOverLifetime;fade.enabled=true;var gradient=new Gradient();gradient.SetKeys(new[]{new GradientColorKey(Color.white,0),new GradientColorKey(Color.white,1)},new[]{new GradientAlphaKey(1,0),new GradientAlphaKey(0,1)});fade.color=gradient;
   var render=system.GetComponent<ParticleSystemRenderer>();render.sharedMaterial=material;render.renderMode=ParticleSystemRenderMode.Billboard;render.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;render.receiveShadows=false;system.Play();return system;
  }
  /// <summary>

@@ -172,8 +172,7 @@ internal sealed class SevenContent : IContentPackProvider
                     // is none.
                     GameObject m = SevenAppearance.Attach(cm ? cm.gameObject : display, null);
                     survivor.displayPrefab = display;
-                    var selectionModelAnimator = m.GetComponent<GalbeZaelAnimator>();
-                    selectionModelAnimator.selectionDisplay = true;
+                    m.GetComponent<GalbeZaelAnimator>().selectionDisplay = true;
                     m.AddComponent<SevenSelectionLightning>();
                     display.AddComponent<SevenSelectionVoice>();
                 }

@@ -243,7 +243,7 @@ namespace GalbeZa
         /// <summary>
         /// Portrait aspect is 14:19, so CardH ≈ 130.3.
         /// </summary>
-        private const float CardH = 96f * 19f / 14f;
+        private const float CardH = CardW * 19f / 14f;
         private const float BarScale = 1.2f;
         private const float FrameW = 68f * BarScale;
         private const float FrameH = 220f * BarScale;
@@ -351,12 +351,12 @@ namespace GalbeZa
             bool deadSeven = !body && master && master.bodyPrefab && IsSevenName(master.bodyPrefab.name) && Run.instance ||
                              (isSeven && body.healthComponent && !body.healthComponent.alive);
             bool active = Enabled && (isSeven || deadSeven) && hud.mainContainer && hud.mainContainer.activeInHierarchy;
-            bool carousel = PartyEnabled && Run.instance && hud.mainContainer && hud.mainContainer.activeInHierarchy;
+            bool showParty = PartyEnabled && Run.instance && hud.mainContainer && hud.mainContainer.activeInHierarchy;
 
             // Cards update before the active check, so they work with any survivor. One failure
             // sets partyDisabled for every HUD.
             if (party == null) { party = new SevenPartyHud(hud); }
-            try { party.Update(carousel); }
+            try { party.Update(showParty); }
             catch (Exception error)
             {
                 SevenAssets.Log.LogWarning("Seven party HUD: " + error.Message);
@@ -421,7 +421,7 @@ namespace GalbeZa
 
             bool low = !deadSeven && frac <= LowFrac;
             bool danger = !deadSeven && frac <= DangerFrac;
-            bool warn = !deadSeven && !danger && frac <= 0.5f;
+            bool warn = !deadSeven && !danger && frac <= MidFrac;
             float pulse = danger ? 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 7f) : 0f;
             frame.color = Color.Lerp(FrameCol, FrameLow, danger ? 0.6f + 0.4f * pulse : 0f);
             // The blend runs from 0.5 to 0.8 with the pulse.

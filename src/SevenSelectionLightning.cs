@@ -109,19 +109,19 @@ namespace GalbeZa
 		void Strike(Bolt b)
 		{
 			// With no parent the bolt is left untouched, so it stays idle.
-			var lens = transform.parent; if (!lens) return;
+			var parent = transform.parent; if (!parent) return;
 			float scale = Scale;
 			b.source = sources[random.Next(sources.Length)];
 			b.from = b.source.position;
 			// The end point lies on a flat ring in the parent's right/forward plane, 0.45 to 1.5
 			// times scale from its centre. It is lifted by 0.01 times scale.
 			float angle = Range(0f, Mathf.PI * 2f), radius = Range(0.45f, 1.5f) * scale;
-			b.to = lens.position + (lens.right * Mathf.Cos(angle) + lens.forward * Mathf.Sin(angle)) * radius + lens.up * (0.01f * scale);
+			b.to = parent.position + (parent.right * Mathf.Cos(angle) + parent.forward * Mathf.Sin(angle)) * radius + parent.up * (0.01f * scale);
 			b.life = Range(0.14f, 0.24f); b.age = 0f; b.nextJitter = 0f;
 			b.hasBranch = random.NextDouble() < 0.5;
 			b.branchAt = Range(0.30f, 0.60f); b.branchLength = Range(0.25f, 0.40f);
 			// The fork points downward with a random sideways lean.
-			b.branchDirection = (lens.up * -1f + (lens.right * Range(-1f, 1f) + lens.forward * Range(-1f, 1f))).normalized;
+			b.branchDirection = (parent.up * -1f + (parent.right * Range(-1f, 1f) + parent.forward * Range(-1f, 1f))).normalized;
 			Jitter(b);
 		}
 		void Jitter(Bolt b)

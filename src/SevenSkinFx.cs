@@ -76,9 +76,9 @@ public sealed class SevenSkinFx : MonoBehaviour
             excluded.Clear();
             // Renderers listed by any SevenSkinModel below this object are skipped by both the
             // material and the vertex-color passes.
-            foreach (var animator in GetComponentsInChildren<SevenSkinModel>(true))
-                if (animator.renderers != null)
-                    foreach (var r in animator.renderers) if (r) excluded.Add(r);
+            foreach (var model in GetComponentsInChildren<SevenSkinModel>(true))
+                if (model.renderers != null)
+                    foreach (var r in model.renderers) if (r) excluded.Add(r);
         }
         foreach (var r in renderers)
         {

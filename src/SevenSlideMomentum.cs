@@ -22,10 +22,10 @@ public sealed class SevenSlideMomentum : MonoBehaviour
         // Only the authority carries momentum; other copies get no component.
         if (!body || !body.characterMotor || !body.hasEffectiveAuthority) return;
         horizontalVelocity.y = 0f;
-        var owner = body.GetComponent<SevenSlideMomentum>();
+        var existing = body.GetComponent<SevenSlideMomentum>();
         // A second jump cancel reuses the component and restarts the carry rather than stacking
         // two.
-        var carry = owner ? owner : body.gameObject.AddComponent<SevenSlideMomentum>();
+        var carry = existing ? existing : body.gameObject.AddComponent<SevenSlideMomentum>();
         carry.body = body; carry.motor = body.characterMotor;
         carry.carried = horizontalVelocity; carry.age = 0f; carry.enabled = true;
     }
@@ -35,7 +35,7 @@ public sealed class SevenSlideMomentum : MonoBehaviour
         if (!body || !motor) { UnityEngine.Object.Destroy(this); return; }
         float dt = Time.fixedDeltaTime;
         age += dt;
-        var capped = motor.velocity; capped.y = 0f;
+        var horizontal = motor.velocity; horizontal.y = 0f;
         float cap = body.moveSpeed * body.sprintingSpeedMultiplier;
         // Grounding after a short grace means support took over; a collapse
         // below the blocked fraction means a wall did.
@@ -43,7 +43,7 @@ public sealed class SevenSlideMomentum : MonoBehaviour
         // Real horizontal speed is compared with the carry from before this step. For example,
         // with a carry of 20, below 12 counts as blocked.
         bool blocked = age > 0.05f
-            && capped.magnitude < carried.magnitude * SevenSlideRules.CarryBlockedFraction;
+            && horizontal.magnitude < carried.magnitude * SevenSlideRules.CarryBlockedFraction;
         carried = SevenSlideRules.CarryStep(carried,
             body.inputBank ? body.inputBank.moveVector : Vector3.zero, dt);
         // Once the carry decays to sprint speed or less, the motor's own velocity takes over.

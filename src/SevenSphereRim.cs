@@ -41,16 +41,16 @@ namespace GalbeZa
             // moved vertices away.
             mesh.bounds = new Bounds(Vector3.zero, Vector3.one * radius * 2.1f);
 
-            GameObject people = new GameObject("SevenAmberSphere");
-            people.transform.SetParent(parent, false);
-            MeshFilter filter = people.AddComponent<MeshFilter>();
+            GameObject sphere = new GameObject("SevenAmberSphere");
+            sphere.transform.SetParent(parent, false);
+            MeshFilter filter = sphere.AddComponent<MeshFilter>();
             filter.sharedMesh = mesh;
-            MeshRenderer surface = people.AddComponent<MeshRenderer>();
+            MeshRenderer surface = sphere.AddComponent<MeshRenderer>();
             surface.sharedMaterial = material;
             surface.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             surface.receiveShadows = false;
 
-            SevenSphereRim component = people.AddComponent<SevenSphereRim>();
+            SevenSphereRim component = sphere.AddComponent<SevenSphereRim>();
             component.radius = radius;
             component.surface = surface;
             component.mesh = mesh;
