@@ -424,7 +424,6 @@ namespace GalbeZa
             if (Owns(attacker.inventory, tesla) && report.victimBody && report.victimBody.mainHurtBox
                 && Util.CheckRoll(25f * report.damageInfo.procCoefficient, attacker.master))
             {
-                OrbManager orbs = OrbManager.instance;
                 LightningOrb orb = new LightningOrb
                 {
                     attacker = attacker.gameObject,
@@ -438,7 +437,7 @@ namespace GalbeZa
                     damageType = new DamageTypeCombo
                     {
                         damageType = RoR2.DamageType.Generic,
-                        damageTypeExtended = (DamageTypeExtended)8192,
+                        damageTypeExtended = DamageTypeExtended.Electrical,
                     },
                     lightningType = LightningOrb.LightningType.Ukulele,
                     damageColorIndex = DamageColorIndex.Bleed,
@@ -449,7 +448,7 @@ namespace GalbeZa
                     // The orb's bounce tracking is a non-null list we must supply.
                     bouncedObjects = new List<HealthComponent>(),
                 };
-                orbs.AddOrb((Orb)orb);
+                OrbManager.instance.AddOrb(orb);
             }
         }
     }

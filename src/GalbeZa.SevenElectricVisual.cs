@@ -37,7 +37,7 @@ namespace GalbeZa
 
         internal static GameObject Storm(Transform owner)
         {
-            SevenElectricVisual visual = Create("SevenStormCloud", 6f, 25f, ModeStorm);
+            SevenElectricVisual visual = Create("SevenStormCloud", StormCloud.Duration, StormCloud.Radius, ModeStorm);
             visual.follow = owner;
             return visual.gameObject;
         }

@@ -425,7 +425,7 @@ namespace GalbeZa
             float pulse = danger ? 0.5f + 0.5f * Mathf.Sin(Time.unscaledTime * 7f) : 0f;
             frame.color = Color.Lerp(FrameCol, FrameLow, danger ? 0.6f + 0.4f * pulse : 0f);
             // The blend runs from 0.5 to 0.8 with the pulse.
-            tag.color = Color.Lerp(TagGreen, TagLow, danger ? 0.5f + LowFrac * pulse : 0f);
+            tag.color = Color.Lerp(TagGreen, TagLow, danger ? 0.5f + 0.3f * pulse : 0f);
             // Under 15% the bar shivers, under 50% it trembles slightly.
             float jitter = danger ? 1.4f : warn ? 0.45f : 0f;
             // Different sine and cosine rates keep the jitter from tracing a simple line.
@@ -623,7 +623,7 @@ namespace GalbeZa
             // the tick lines overlay
             linesR = Rect(inner, "Lines", Vector2.zero, new Vector2(BarW, BarH));
             regenR = Rect(fig, "Regen", new Vector2(-FrameW / 2f + 18f, 119.4f), new Vector2(1f, 1f));
-            regenArrow = Img(regenR, "Arrows", Tex("regen_arrows"), new Color(OffWhite.r, OffWhite.g, OffWhite.b, LowFrac), Vector2.zero, new Vector2(7f * BarScale, 8f * BarScale));
+            regenArrow = Img(regenR, "Arrows", Tex("regen_arrows"), new Color(OffWhite.r, OffWhite.g, OffWhite.b, 0.3f), Vector2.zero, new Vector2(7f * BarScale, 8f * BarScale));
             frame = Img(fig, "Frame", Tex("bar_frame"), FrameCol, Vector2.zero, new Vector2(FrameW, FrameH));
 
             // the number tag: sits between the card and the bar's base, slanted by 10 degrees
@@ -713,7 +713,7 @@ namespace GalbeZa
             float h = 6.6f * BarScale;
             // A 180° turn about Y mirrors the arrow for negative regen.
             regenArrow.rectTransform.localEulerAngles = new Vector3(0f, regen < 0f ? 180f : 0f, 0f);
-            regenArrow.color = regen < 0f ? new Color(LowCol.r, LowCol.g, LowCol.b, 0.9f) : new Color(OffWhite.r, OffWhite.g, OffWhite.b, LowFrac);
+            regenArrow.color = regen < 0f ? new Color(LowCol.r, LowCol.g, LowCol.b, 0.9f) : new Color(OffWhite.r, OffWhite.g, OffWhite.b, 0.3f);
             Glyphs(text, 5.5f * BarScale, 0f, h, new Color(col.r, col.g, col.b, 0.85f), regenGlyphs, false, regenR);
         }
 
@@ -745,7 +745,7 @@ namespace GalbeZa
                     {
                         // Four 1.6 offsets make the outline and the fifth adds a drop shadow, so
                         // each outlined glyph costs six images.
-                        foreach (Vector2 o in new[] { new Vector2(1.6f, 0f), new Vector2(-1.6f, 0f), new Vector2(0f, 1.6f), new Vector2(0f, -1.6f), new Vector2(BarScale, -1.8f) })
+                        foreach (Vector2 o in new[] { new Vector2(1.6f, 0f), new Vector2(-1.6f, 0f), new Vector2(0f, 1.6f), new Vector2(0f, -1.6f), new Vector2(1.2f, -1.8f) })
                         {
                             list.Add(Img(parent ?? numberRoot, "S", glyph, new Color(0.05f, 0.05f, 0.05f, 0.9f), pos + o, size));
                         }
@@ -753,7 +753,7 @@ namespace GalbeZa
                     list.Add(Img(parent ?? numberRoot, "G", glyph, color, pos, size));
                 }
                 // A space always advances 0.3 × h, whether or not it has a glyph.
-                x += c == ' ' ? h * LowFrac : Advance(glyph, h);
+                x += c == ' ' ? h * 0.3f : Advance(glyph, h);
             }
         }
 

@@ -72,8 +72,8 @@ internal static class SevenPunch
     internal static void Effort(string[] pool, GameObject at)
     {
         // At full voice volume this plays at 0.35; nothing plays when voice volume is zero.
-        float stack = VoiceActingSettings.EffectiveVolume * LightHitFraction;
-        if (at && stack > 0f) SevenAssets.Play(Key(pool[UnityEngine.Random.Range(0, pool.Length)]), at, false, stack);
+        float volume = VoiceActingSettings.EffectiveVolume * .35f;
+        if (at && volume > 0f) SevenAssets.Play(Key(pool[UnityEngine.Random.Range(0, pool.Length)]), at, false, volume);
     }
     internal static bool Selected(CharacterBody body) => body && body.TryGetComponent(out SevenPunchInput input) && input.PunchSelected;
     internal static Vector3 Forward(CharacterBody body)
@@ -83,7 +83,7 @@ internal static class SevenPunch
         var aim = body && body.inputBank ? body.inputBank.aimDirection : body ? body.transform.forward : Vector3.forward;
         // The clamp limits the vertical part before normalizing: aim (0.6, −0.8, 0) becomes about
         // (0.86, −0.50, 0). Aim straight up or down, with no horizontal part, stays vertical.
-        aim.y = Mathf.Clamp(aim.y, -.35f, HeavyRecovery);
+        aim.y = Mathf.Clamp(aim.y, -.35f, .45f);
         return aim.normalized;
     }
     internal static HurtBox FirstTarget(CharacterBody body, Vector3 center, float radius)

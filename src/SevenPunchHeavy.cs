@@ -16,8 +16,8 @@ namespace GalbeZa
         {
             base.OnEnter();
             // Wind-up is 0.32 s at attack speed 1, with the same 0.1 floor as the light punch.
-            windup = 0.32f / Mathf.Max(0.1f, attackSpeedStat);
-            if (isAuthority && TryGetComponent(out SevenPunchInput input)) input.StartCooldown(4f);
+            windup = SevenPunch.HeavyWindup / Mathf.Max(0.1f, attackSpeedStat);
+            if (isAuthority && TryGetComponent(out SevenPunchInput input)) input.StartCooldown(SevenPunch.HeavyCooldown);
             GalbeZaelAnimator.Cast(gameObject, "melee_start", windup);
             hold = SevenPunch.Sound(SevenPunch.Hold, gameObject, -1f);
             if (characterBody) characterBody.SetAimTimer(2f);
@@ -32,7 +32,7 @@ namespace GalbeZa
                 // The direction is taken once when the dash starts, so turning the camera
                 // afterwards does not steer it.
                 direction = SevenPunch.Forward(characterBody);
-                GalbeZaelAnimator.Cast(gameObject, "melee_dash", 0.3f);
+                GalbeZaelAnimator.Cast(gameObject, "melee_dash", SevenPunch.HeavyDashMax);
                 SevenPunch.Sound(SevenPunch.SwingCharged, gameObject, -3.5f);
                 SevenPunch.Sound(SevenPunch.FoleyHeavy, gameObject, -7.5f);
                 SevenPunch.Sound(SevenPunch.Dash, gameObject, -4f);
@@ -45,12 +45,12 @@ namespace GalbeZa
             {
                 // Velocity is overwritten every tick rather than added to, so the dash holds 32
                 // units/s, about 9.6 units over its 0.3 s.
-                characterMotor.velocity = direction * 32f;
+                characterMotor.velocity = direction * SevenPunch.HeavyDashSpeed;
                 if (characterDirection) characterDirection.forward = new Vector3(direction.x, 0f, direction.z);
             }
             // The dash ends on the first target found ahead, or after 0.3 s of dashing. The strike
             // reuses the dash direction.
-            if (SevenPunch.FirstTarget(characterBody, characterBody.corePosition + direction * 1.2f, 2.3f) || fixedAge >= windup + 0.3f)
+            if (SevenPunch.FirstTarget(characterBody, characterBody.corePosition + direction * 1.2f, SevenPunch.HeavyContactRadius) || fixedAge >= windup + SevenPunch.HeavyDashMax)
                 outer.SetNextState(new SevenPunchHeavyHit { direction = direction });
         }
 

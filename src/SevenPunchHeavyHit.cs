@@ -16,12 +16,12 @@ namespace GalbeZa
             // A near-zero direction means none was supplied, so the strike falls back to the
             // current aim.
             if (direction.sqrMagnitude < 0.01f) direction = SevenPunch.Forward(characterBody);
-            duration = 0.45f / Mathf.Max(0.1f, attackSpeedStat);
+            duration = SevenPunch.HeavyRecovery / Mathf.Max(0.1f, attackSpeedStat);
             // The animation runs 0.15 s past the state so the follow-through isn't cut off.
             GalbeZaelAnimator.Cast(gameObject, "melee_hit", duration + 0.15f);
             if (isAuthority && characterMotor) characterMotor.velocity = direction * 6f;
             SevenPunch.Hit(characterBody, isAuthority,
-                characterBody.corePosition + direction * 2f, 3.4f, 8f, 1800f, true);
+                characterBody.corePosition + direction * SevenPunch.HeavyReach, SevenPunch.HeavyRadius, SevenPunch.HeavyDamage, SevenPunch.HeavyForce, true);
         }
 
         public override void FixedUpdate()

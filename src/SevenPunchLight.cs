@@ -13,9 +13,9 @@ namespace GalbeZa
             base.OnEnter();
             // Duration shrinks as attack speed rises, e.g. 0.5 s at speed 1 and 0.25 s at speed 2.
             // The 0.1 floor keeps the divisor positive and caps the swing at 5 s.
-            duration = 0.5f / Mathf.Max(0.1f, attackSpeedStat);
+            duration = SevenPunch.LightDuration / Mathf.Max(0.1f, attackSpeedStat);
             var input = GetComponent<SevenPunchInput>();
-            if (input && isAuthority) input.StartCooldown(2f);
+            if (input && isAuthority) input.StartCooldown(SevenPunch.LightCooldown);
             // Each use flips the stored flag, so quick punches alternate between the two
             // animations. Without the component the first animation always plays.
             bool alt = input ? (input.alternate = !input.alternate) : false;
@@ -38,12 +38,12 @@ namespace GalbeZa
             base.FixedUpdate();
             // The blow lands once, 35% into the swing (0.175 s at speed 1). The flag stops it
             // repeating on later ticks.
-            if (!hit && fixedAge >= duration * 0.35f)
+            if (!hit && fixedAge >= duration * SevenPunch.LightHitFraction)
             {
                 hit = true;
                 SevenPunch.Hit(characterBody, isAuthority,
-                    characterBody.corePosition + SevenPunch.Forward(characterBody) * 1.8f,
-                    2.6f, 3.5f, 400f, false);
+                    characterBody.corePosition + SevenPunch.Forward(characterBody) * SevenPunch.LightReach,
+                    SevenPunch.LightRadius, SevenPunch.LightDamage, SevenPunch.LightForce, false);
             }
             if (isAuthority && fixedAge >= duration) outer.SetNextStateToMain();
         }

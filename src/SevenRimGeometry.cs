@@ -28,7 +28,7 @@ namespace GalbeZa
                     // All 96 vertices of ring 0 coincide at the top, so one triangle of each quad
                     // in the first band is degenerate.
                     int v = ring * Segments + i;
-                    double angle = 1.0 * i * Math.PI * 2.0 / Segments;
+                    double angle = i * Math.PI * 2.0 / Segments;
                     float phi = phis[ring];
                     positions[v * 3] = (float)Math.Cos(angle) * phi * radius;
                     positions[v * 3 + 1] = (float)Math.Sin(angle) * phi * radius;

@@ -60,7 +60,7 @@ namespace GalbeZa
 				if (surge.AddDamage(depleted, body.damage, SevenPlugin.SurgeChargeDamage))
 				{
 					Electricity.Pulse(body.corePosition, 1f);
-					SevenAssets.Log.LogInfo("Seven Power Surge activated for " + 30f + " seconds from electrical damage.");
+					SevenAssets.Log.LogInfo("Seven Power Surge activated for " + SevenSurgeMeter.Duration + " seconds from electrical damage.");
 				}
 				PublishSurge();
 			}

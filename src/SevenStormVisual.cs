@@ -205,7 +205,7 @@ namespace GalbeZa
             UpdateStatic(fade);
             UpdateTethers(r, fade);
 
-            light.intensity = 1.1f * fade * (OpenTime + Mathf.PerlinNoise(age * 7f, 0.4f) * 0.4f);
+            light.intensity = 1.1f * fade * (0.8f + Mathf.PerlinNoise(age * 7f, 0.4f) * 0.4f);
             light.transform.position = Chest();
         }
 

@@ -319,10 +319,10 @@ namespace GalbeZa
                 bool complete = RequiredSettings.All(n => controls.Any(c => c && c.settingName == n));
 
                 // The HUD toggle must also share its row with the game's money and experience effects setting.
-                var crystalRow = controls.FirstOrDefault(c => c && c.settingName == "seven_deadlock_health_bar");
+                var hudToggle = controls.FirstOrDefault(c => c && c.settingName == "seven_deadlock_health_bar");
                 // The game's money and experience effects setting is accepted under either name.
-                bool hudDone = crystalRow && crystalRow.transform.parent &&
-                               crystalRow.transform.parent
+                bool hudDone = hudToggle && hudToggle.transform.parent &&
+                               hudToggle.transform.parent
                                    .GetComponentsInChildren<BaseSettingsControl>(true)
                                    .Any(c => c && (c.settingName == "exp_and_money_effects" ||
                                                    c.settingName == "cl_exp_and_money_effects"));
